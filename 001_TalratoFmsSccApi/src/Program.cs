@@ -13,6 +13,8 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Linq;
 using NLog.Targets;
 using NLog.Targets.Syslog.Settings;
+using LogLevel = Microsoft.Extensions.Logging.LogLevel;
+using SyslogTarget = NLog.Targets.Syslog.SyslogTarget;
 
 namespace Talrato.Fms.SccApi
 {

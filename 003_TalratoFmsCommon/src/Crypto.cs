@@ -65,7 +65,7 @@ public class Crypto : IConnectionStringConsumer
         else
         {
             return
-                "protocol=tcp;server=172.17.0.1;port=3306;database=FMS;user=app";
+                "protocol=tcp;server=" + Host + ";port=3306;database=FMS;user=app";
         }
     }
 
@@ -90,6 +90,14 @@ public class Crypto : IConnectionStringConsumer
     public static string Hash(byte[] bytes)
     {
         return PasswordHasher.GenerateSHA256String(bytes);
+    }
+
+    /// <summary>
+    /// The host of the database and of the session service on Linux: FMS_HOST, else 172.17.0.1.
+    /// </summary>
+    public static string Host
+    {
+        get { return System.Environment.GetEnvironmentVariable("FMS_HOST") ?? "172.17.0.1"; }
     }
 
     /// <summary>

@@ -1,5 +1,5 @@
 using Talrato.Fms.Data.CustomModels;
-using Talrato.Fms.Data.Enums;
+using static Talrato.Fms.Data.Utils.Enums;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
 using Microsoft.EntityFrameworkCore;
@@ -59,7 +59,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 auditLog.Message = message;
                 auditLog.IpAddress = ipAddress;
-                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Failure;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 // If no Scc row matches, SccId keeps its default.
                 if(scc != null)
                 {
@@ -68,7 +68,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.UserFullName = loggedInUser.UserName;
                 auditLog.UserId = loggedInUser.Id;
                 auditLog.UserName = loggedInUser.UserName;
-                auditLog.UserTypeId = (int)AuditLogUserType.AdminUser;
+                auditLog.UserTypeId = (int)AuditUserType.User;
 
                 // Get the two latest records
                 SccData[] sccData = result.ReturnObject == null ? null : db.SccData.Where(e => e.SccId == result.ReturnObject.SccId && e.SettingId == result.ReturnObject.SettingId)
@@ -163,10 +163,10 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 auditLog.IpAddress = ipAddress;
                 auditLog.Message = msg;
-                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Failure;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 auditLog.SccId = loggedInScc.Id;
                 // The device is the actor, so UserId and UserName are left unset.
-                auditLog.UserTypeId = (int)AuditLogUserType.Scc;
+                auditLog.UserTypeId = (int)AuditUserType.Scc;
                 auditLog.NewValue = null;
                 auditLog.OldValue = null;
 
@@ -217,9 +217,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 auditLog.IpAddress = ipAddress;
                 auditLog.Message = msg;
-                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Failure;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 auditLog.SccId = loggedInScc.Id;
-                auditLog.UserTypeId = (int)AuditLogUserType.Scc;
+                auditLog.UserTypeId = (int)AuditUserType.Scc;
                 auditLog.NewValue = null;
                 auditLog.OldValue = null;
 
@@ -262,9 +262,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 auditLog.IpAddress = ipAddress;
                 auditLog.Message = msg;
-                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Failure;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 auditLog.SccId = loggedInScc.Id;
-                auditLog.UserTypeId = (int)AuditLogUserType.Scc;
+                auditLog.UserTypeId = (int)AuditUserType.Scc;
 
                 AssignedFirmwareModel newValue = new AssignedFirmwareModel();
                 // The "Assigned" key must exist. A missing key throws into the outer catch, and no
@@ -326,9 +326,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 auditLog.IpAddress = ipAddress;
                 auditLog.Message = msg;
-                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Failure;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 auditLog.SccId = loggedInScc.Id;
-                auditLog.UserTypeId = (int)AuditLogUserType.Scc;
+                auditLog.UserTypeId = (int)AuditUserType.Scc;
                 auditLog.NewValue = null;
                 auditLog.OldValue = null;
 

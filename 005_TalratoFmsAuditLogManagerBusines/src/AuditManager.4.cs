@@ -50,7 +50,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
                 // Every entry in this file is recorded as UserType.User.
-                log.UserTypeId = (int)Enums.UserType.User;
+                log.UserTypeId = (int)Enums.AuditUserType.User;
                 if (result.Success)
                 {
                     // SccId is set only on success, so a failed delete leaves no link to a device.
@@ -114,7 +114,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                     log.UserFullName = loggedInUser.UserName;
                     log.UserId = loggedInUser.Id;
                     log.UserName = loggedInUser.UserName;
-                    log.UserTypeId = (int)Enums.UserType.User;
+                    log.UserTypeId = (int)Enums.AuditUserType.User;
                     db.AuditLog.Add(log);
                     db.SaveChanges();
                     Syslog(log);
@@ -157,7 +157,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)Enums.UserType.User;
+                log.UserTypeId = (int)Enums.AuditUserType.User;
                 if (result.Success)
                 {
                     // The old and new snapshots differ only in IsRegistered, false before and true
@@ -219,7 +219,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                     log.UserFullName = loggedInUser.UserName;
                     log.UserId = loggedInUser.Id;
                     log.UserName = loggedInUser.UserName;
-                    log.UserTypeId = (int)Enums.UserType.User;
+                    log.UserTypeId = (int)Enums.AuditUserType.User;
                     db.AuditLog.Add(log);
                     db.SaveChanges();
                     Syslog(log);
@@ -280,7 +280,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                     log.UserFullName = loggedInUser.UserName;
                     log.UserId = loggedInUser.Id;
                     log.UserName = loggedInUser.UserName;
-                    log.UserTypeId = (int)Enums.UserType.User;
+                    log.UserTypeId = (int)Enums.AuditUserType.User;
                     db.AuditLog.Add(log);
                     db.SaveChanges();
                     Syslog(log);
@@ -320,7 +320,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)Enums.UserType.User;
+                log.UserTypeId = (int)Enums.AuditUserType.User;
                 if (result.Success)
                 {
                     // Kept so the model can be put back after the old snapshot is taken.
@@ -399,7 +399,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                     log.UserFullName = loggedInUser.UserName;
                     log.UserId = loggedInUser.Id;
                     log.UserName = loggedInUser.UserName;
-                    log.UserTypeId = (int)Enums.UserType.User;
+                    log.UserTypeId = (int)Enums.AuditUserType.User;
                     db.AuditLog.Add(log);
                     db.SaveChanges();
                     Syslog(log);
@@ -438,7 +438,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)Enums.UserType.User;
+                log.UserTypeId = (int)Enums.AuditUserType.User;
                 if (result.Success)
                 {
                     var currentRegionId = result.ReturnObject.RegionId;
@@ -495,7 +495,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)Enums.UserType.User;
+                log.UserTypeId = (int)Enums.AuditUserType.User;
                 // Scc5NetId and OldValue depend only on the before copy and are null when it is
                 // null. NewValue is written only on success.
                 log.Scc5NetId = scc5NetBeforeChange?.Id;
@@ -562,7 +562,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                     log.UserFullName = loggedInUser.UserName;
                     log.UserId = loggedInUser.Id;
                     log.UserName = loggedInUser.UserName;
-                    log.UserTypeId = (int)Enums.UserType.User;
+                    log.UserTypeId = (int)Enums.AuditUserType.User;
                     db.AuditLog.Add(log);
                     db.SaveChanges();
                     Syslog(log);
@@ -602,7 +602,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)Enums.UserType.User;
+                log.UserTypeId = (int)Enums.AuditUserType.User;
                 log.Scc5NetId = result.ReturnObject?.Id;
                 if (result.Success)
                 {
@@ -655,7 +655,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)Enums.UserType.User;
+                log.UserTypeId = (int)Enums.AuditUserType.User;
                 // Null-conditional so a failure with no model still saves an entry instead of
                 // throwing into the catch.
                 log.Scc5NetId = result.ReturnObject?.Id;

@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Talrato.Fms.Data.Utils.Constant;
+using static Talrato.Fms.Data.Utils.Enums;
 using Action = Talrato.Fms.Data.Models.Action;
 
 namespace Talrato.Fms.AuditLogManager.Business
@@ -43,11 +43,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Message = message;
                 // Status and UserTypeId are stored as the integer values of their enums, so
                 // reordering those enums would change the meaning of stored rows.
-                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Failure;
+                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)AuditLogUserType.AdminUser;
+                log.UserTypeId = (int)AuditUserType.User;
                 // A failed create records no NewValue, since there is no stored authority to
                 // snapshot.
                 if (result.Success)
@@ -92,11 +92,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Failure;
+                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)AuditLogUserType.AdminUser;
+                log.UserTypeId = (int)AuditUserType.User;
                 // The sign id is taken through a null-conditional, so a failed push with no
                 // ReturnObject stores a null MercurySignId instead of throwing.
                 log.MercurySignId = result.ReturnObject?.MercurySignId;
@@ -137,8 +137,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Deleted = false;
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.Message = message;
-                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Failure;
-                log.UserTypeId = (int)AuditLogUserType.HttpRequest;
+                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Error;
+                log.UserTypeId = (int)AuditUserType.System;
                 log.MercurySignId = result.ReturnObject?.MercurySignId;
                 // NewValue is written on failure as well. If ReturnObject were null, Json.NET
                 // would serialize it as "null".
@@ -173,11 +173,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Failure;
+                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)AuditLogUserType.AdminUser;
+                log.UserTypeId = (int)AuditUserType.User;
                 if (result.Success)
                 {
                     // A delete stores the removed image as OldValue and leaves NewValue empty, so
@@ -214,11 +214,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Failure;
+                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)AuditLogUserType.AdminUser;
+                log.UserTypeId = (int)AuditUserType.User;
                 if (result.Success)
                 {
                     log.NewValue = JsonConvert.SerializeObject(result.ReturnObject);
@@ -253,11 +253,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Failure;
+                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)AuditLogUserType.AdminUser;
+                log.UserTypeId = (int)AuditUserType.User;
                 log.MercurySignId = result.ReturnObject?.MercurySignId;
                 if (result.ReturnObject != null)
                 {
@@ -294,8 +294,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Deleted = false;
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.Message = message;
-                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Failure;
-                log.UserTypeId = (int)AuditLogUserType.HttpRequest;
+                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Error;
+                log.UserTypeId = (int)AuditUserType.System;
                 log.MercurySignId = result.ReturnObject?.MercurySignId;
                 log.NewValue = JsonConvert.SerializeObject(result.ReturnObject);
                 db.AuditLog.Add(log);
@@ -333,8 +333,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Deleted = false;
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.Message = message;
-                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Failure;
-                log.UserTypeId = (int)AuditLogUserType.HttpRequest;
+                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Error;
+                log.UserTypeId = (int)AuditUserType.System;
                 // Only the sign id and outcome are stored for credential updates; no old or new
                 // snapshot is taken.
                 log.MercurySignId = result.ReturnObject?.Id;
@@ -370,11 +370,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Failure;
+                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)AuditLogUserType.AdminUser;
+                log.UserTypeId = (int)AuditUserType.User;
                 log.MercurySignId = result.ReturnObject?.Id;
                 if (result.Success)
                 {
@@ -445,11 +445,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                     log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                     log.IpAddress = ipAddress;
                     log.Message = message;
-                    log.Status = (int)AuditLogStatus.Failure;
+                    log.Status = (int)AuditLogStatus.Error;
                     log.UserFullName = loggedInUser.UserName;
                     log.UserId = loggedInUser.Id;
                     log.UserName = loggedInUser.UserName;
-                    log.UserTypeId = (int)AuditLogUserType.AdminUser;
+                    log.UserTypeId = (int)AuditUserType.User;
                     db.AuditLog.Add(log);
                     db.SaveChanges();
                     Syslog(log);
@@ -483,11 +483,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Failure;
+                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)AuditLogUserType.AdminUser;
+                log.UserTypeId = (int)AuditUserType.User;
                 log.MercurySignId = result.ReturnObject?.Id;
                 // A failed region update stores no snapshots. regionBeforeChange is only read on
                 // success, so it may be null when the update failed.
@@ -539,11 +539,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Failure;
+                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)AuditLogUserType.AdminUser;
+                log.UserTypeId = (int)AuditUserType.User;
                 log.MercurySignId = result.ReturnObject?.Id;
                 if (result.Success)
                 {
@@ -584,8 +584,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Deleted = false;
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.Message = message;
-                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Failure;
-                log.UserTypeId = (int)AuditLogUserType.HttpRequest;
+                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Error;
+                log.UserTypeId = (int)AuditUserType.System;
                 log.MercurySignId = result.ReturnObject?.Id;
                 db.AuditLog.Add(log);
                 db.SaveChanges();
@@ -617,11 +617,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Failure;
+                log.Status = result.Success ? (int)AuditLogStatus.Success : (int)AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
-                log.UserTypeId = (int)AuditLogUserType.AdminUser;
+                log.UserTypeId = (int)AuditUserType.User;
                 // The CSI id comes from the before snapshot, so it is null when no prior CSI was
                 // passed. This holds even when the update succeeded.
                 log.CsiId = csiBeforeChange?.Id;

@@ -45,8 +45,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                     auditLog.Details += m;
                 }
                 auditLog.Message = message;
-                auditLog.Status = result.Success ? (int)AuditStatus.Success : (int)AuditStatus.Failure;
-                auditLog.UserTypeId = (int)UserType.Operator;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.System;
                 // Null when ReturnObject is null or not a DeviceModel.
                 auditLog.CsiId = (result.ReturnObject as DeviceModel)?.Id;
                 db.AuditLog.Add(auditLog);

@@ -14,7 +14,7 @@ namespace Talrato.Fms.AuditLogManager.Business
     /// logs them, so a failed audit write never reaches the caller and never undoes the action
     /// being audited.
     /// </summary>
-    public class AuditManager
+    public partial class AuditManager
     {
         private readonly SccContext db;
 
@@ -24,7 +24,7 @@ namespace Talrato.Fms.AuditLogManager.Business
         /// Accepts a plain ILogger rather than ILogger&lt;AuditManager&gt;. The bool only sets this
         /// overload apart from the one below; the body never reads it.
         /// </summary>
-        public AuditManager(SccContext context, ILogger logger, bool notDi)
+        public AuditManager(SccContext context, ILogger logger, bool notDi = true)
         {
             _logger = logger;
             db = context;

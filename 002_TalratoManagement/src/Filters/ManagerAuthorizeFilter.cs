@@ -317,7 +317,7 @@ namespace Talrato.Management.Filters
                 byte[] response = new byte[1024];
                 byte[] temp = new byte[256];
 
-                await sender.ConnectAsync("172.17.0.1", 2312);
+                await sender.ConnectAsync(Crypto.Host, 2312);
 
                 int bytesSent = 0;
                 while (bytesSent < request.Length)

@@ -1,4 +1,3 @@
-using Talrato.Fms.Data.EntityModels;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

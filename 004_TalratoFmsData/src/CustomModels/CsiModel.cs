@@ -19,13 +19,13 @@ namespace Talrato.Fms.Data.CustomModels
                 foreach (var update in csi.DeviceUpdate)
                 {
                     string type = string.Empty;
-                    if (update.UpdateType == (int)Enums.FirmwareTaskType.CSICredentials)
+                    if (update.UpdateType == (int)Enums.UpdateType.RegionAdminCredentials)
                         type = "CSI Credentials";
-                    else if (update.UpdateType == (int)Enums.FirmwareTaskType.CSIInRoomPIN)
+                    else if (update.UpdateType == (int)Enums.UpdateType.RegionInRoomPin)
                         type = "CSI In-Room PIN";
-                    else if (update.UpdateType == (int)Enums.FirmwareTaskType.Firmware)
+                    else if (update.UpdateType == (int)Enums.UpdateType.Firmware)
                         type = "Firmware";
-                    else if (update.UpdateType == (int)Enums.FirmwareTaskType.LicenseKeys)
+                    else if (update.UpdateType == (int)Enums.UpdateType.LicenseKey)
                         type = "License Keys";
 
                     PendingUpdates.Add(type);

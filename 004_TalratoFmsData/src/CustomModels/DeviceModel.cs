@@ -1,5 +1,4 @@
 using Talrato.Fms.Data.CustomModels;
-using Talrato.Fms.Data.EntityModels;
 using Talrato.Fms.Data.Models;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,4 +1,3 @@
-using Talrato.Fms.Data.EntityModels;
 using Talrato.Fms.Data.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

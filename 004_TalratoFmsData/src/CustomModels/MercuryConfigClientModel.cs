@@ -1,4 +1,3 @@
-using Talrato.Fms.Data.EntityModels;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
 using System;

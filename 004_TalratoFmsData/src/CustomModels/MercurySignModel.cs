@@ -26,17 +26,17 @@ namespace Talrato.Fms.Data.CustomModels
                 foreach (var update in sign.DeviceUpdate)
                 {
                     string type = string.Empty;
-                    if (update.UpdateType == (int)Enums.FirmwareTaskType.SignAdminCredential)
+                    if (update.UpdateType == (int)Enums.UpdateType.RegionAdminCredentials)
                         type = "Admin Credentials";
-                    else if (update.UpdateType == (int)Enums.FirmwareTaskType.SignAPICredential)
+                    else if (update.UpdateType == (int)Enums.UpdateType.RegionApiCredentials)
                         type = "API Credentials";
-                    else if (update.UpdateType == (int)Enums.FirmwareTaskType.Firmware)
+                    else if (update.UpdateType == (int)Enums.UpdateType.Firmware)
                         type = "Firmware";
-                    else if (update.UpdateType == (int)Enums.FirmwareTaskType.LicenseKeys)
+                    else if (update.UpdateType == (int)Enums.UpdateType.LicenseKey)
                         type = "License Keys";
-                    else if (update.UpdateType == (int)Enums.FirmwareTaskType.CertificateAuthorities)
+                    else if (update.UpdateType == (int)Enums.UpdateType.CertificateAuthorities)
                         type = "Certificate Authorities";
-                    else if (update.UpdateType == (int)Enums.FirmwareTaskType.ImageList)
+                    else if (update.UpdateType == (int)Enums.UpdateType.MercuryImageList)
                         type = "Image List";
 
                     PendingUpdates.Add(type);

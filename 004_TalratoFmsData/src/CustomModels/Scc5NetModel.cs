@@ -19,13 +19,13 @@ namespace Talrato.Fms.Data.CustomModels
                 foreach (var update in scc5Net.DeviceUpdate)
                 {
                     string type = string.Empty;
-                    if (update.UpdateType == (int)Enums.FirmwareTaskType.SCC5NetCredential)
+                    if (update.UpdateType == (int)Enums.UpdateType.RegionAdminCredentials)
                         type = "SCC5Net Credentials";
-                    else if (update.UpdateType == (int)Enums.FirmwareTaskType.SCC5NetPIN)
+                    else if (update.UpdateType == (int)Enums.UpdateType.RegionInRoomPin)
                         type = "SCC5Net In-Room PIN";
-                    else if (update.UpdateType == (int)Enums.FirmwareTaskType.Firmware)
+                    else if (update.UpdateType == (int)Enums.UpdateType.Firmware)
                         type = "Firmware";
-                    else if (update.UpdateType == (int)Enums.FirmwareTaskType.LicenseKeys)
+                    else if (update.UpdateType == (int)Enums.UpdateType.LicenseKey)
                         type = "License Keys";
 
                     PendingUpdates.Add(type);

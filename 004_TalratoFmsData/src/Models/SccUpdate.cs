@@ -1,5 +1,5 @@
 using System;
-using Talrato.Fms.Data.Utils.Enums;
+using static Talrato.Fms.Data.Utils.Enums;
 
 namespace Talrato.Fms.Data.Models
 {

@@ -76,18 +76,21 @@ namespace Talrato.Fms.Data.Utils
         {
             SCC,
             Manager,
-            Merge
+            Merge,
+            Remove
         }
 
         public enum SccState
         {
+            None = -1,
             OffNetwork = 0,
             EnteringNetwork = 1,
             OnNetwork = 2,
             LeavingNetwork = 3,
             SccFirmwareUpdate = 4,
             ErrorRecovery = 5,
-            MaintenanceMode = 6
+            MaintenanceMode = 6,
+            UploadDone = 7
         }
 
         public enum AsyncTaskStatus
@@ -102,7 +105,8 @@ namespace Talrato.Fms.Data.Utils
         public enum SccSettingStatus
         {
             Passive = 0,
-            Current = 1
+            Current = 1,
+            Alarm = 2
         }
 
         /// <summary>
@@ -139,6 +143,10 @@ namespace Talrato.Fms.Data.Utils
             {
                 return SccState.MaintenanceMode;
             }
+            else if (state.ToLower().Equals("UploadDone".ToLower()))
+            {
+                return SccState.UploadDone;
+            }
             else
             {
                 // Any unrecognised string ends up here, so callers must expect an exception.
@@ -146,6 +154,21 @@ namespace Talrato.Fms.Data.Utils
             }
         }
 
+
+        /// <summary>
+        /// The fixed region settings that are not codec settings; their negative ids stand in for
+        /// a CodecSetting id.
+        /// </summary>
+        public enum SettingType
+        {
+            SCCCredential = -1,
+            SCC5NetCredential = -2,
+            SCC5NetPIN = -3,
+            SignAdminCredential = -4,
+            SignAPICredential = -5,
+            CSICredential = -6,
+            CSIPIN = -7
+        }
 
         public enum UserType
         {

@@ -6,10 +6,10 @@ using System.Text.RegularExpressions;
 
 namespace Talrato.Fms.Data.Utils
 {
-    public class SccUtils
+    public static class SccUtils
     {
 
-        public static Result<string> ExtractFirmwareVersion(string input)
+        public static Result<string> ExtractFirmwareVersion(this string input)
         {
             Result<string> result = new Result<string>();
             result.ReturnObject = "";
@@ -69,7 +69,7 @@ namespace Talrato.Fms.Data.Utils
         /// Returns a negative, zero or positive value like CompareTo. A version that cannot be
         /// extracted sorts before any that can, and two such versions are equal.
         /// </summary>
-        public static int CompareFirmwareVersion(string v1, string v2)
+        public static int CompareFirmwareVersion(this string v1, string v2)
         {
             string testString = ExtractFirmwareVersion(v1).ReturnObject;
             string baseString = ExtractFirmwareVersion(v2).ReturnObject;
@@ -100,6 +100,10 @@ namespace Talrato.Fms.Data.Utils
                 return -1;
             if (testMinor > baseMinor)
                 return 1;
+            if (testPatch < basePatch)
+                return -1;
+            if (testPatch > basePatch)
+                return 1;
 
             // Numeric builds compare as numbers, so 10 is greater than 9.
             if (int.TryParse(testBuild, out int testBuildNum) && int.TryParse(baseBuild, out int baseBuildNum))
@@ -123,7 +127,7 @@ namespace Talrato.Fms.Data.Utils
         /// least three entries. The build is ignored, e.g. "2.4.0" against {2,3,9} gives true.
         /// Unparsable input gives false.
         /// </summary>
-        public static bool VersionAtLeast(string strFirmwareVersion, int[] target)
+        public static bool VersionAtLeast(this string strFirmwareVersion, params int[] target)
         {
             try
             {

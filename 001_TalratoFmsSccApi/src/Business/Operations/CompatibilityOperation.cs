@@ -102,7 +102,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     scc.SccUpdate = new List<SccUpdate>();
 
                     // 1. Settings update will always be first
-                    scc.SccUpdate.Add(new SccUpdate(UpdateType.Settings, -1));
+                    scc.SccUpdate.Add(new SccUpdate(UpdateType.SccPassword, -1));
 
                     // 2. Add passwords to the list of updates
                     List<CodecSetting> codecSettings = db.CodecSetting.Where(e => e.CodecId == scc.CodecId && e.IsPassword).ToList();
@@ -112,7 +112,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         // data for that setting.
                         if (db.CodecData.Any(e => e.CodecSettingId == codecSetting.Id && e.RegionId == scc.RegionId && !e.Deleted))
                         {
-                            scc.SccUpdate.Add(new SccUpdate(UpdateType.Password, codecSetting.Id));
+                            scc.SccUpdate.Add(new SccUpdate(UpdateType.CodecSetting, codecSetting.Id));
                         }
                     }
 
@@ -137,7 +137,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         scc.SccUpdate = new List<SccUpdate>();
 
                         // 1. Settings update will always be first
-                        scc.SccUpdate.Add(new SccUpdate(UpdateType.Settings, -1));
+                        scc.SccUpdate.Add(new SccUpdate(UpdateType.SccPassword, -1));
 
                         // 2. Add passwords to the list of updates
                         List<CodecSetting> codecSettings = db.CodecSetting.Where(e => e.CodecId == scc.CodecId && e.IsPassword).ToList();
@@ -145,7 +145,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         {
                             if (db.CodecData.Any(e => e.CodecSettingId == codecSetting.Id && e.RegionId == scc.RegionId && !e.Deleted))
                             {
-                                scc.SccUpdate.Add(new SccUpdate(UpdateType.Password, codecSetting.Id));
+                                scc.SccUpdate.Add(new SccUpdate(UpdateType.CodecSetting, codecSetting.Id));
                             }
                         }
                     }
@@ -173,7 +173,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     if (IsCodecChanged)
                     {
                         // Clear out any passwords...
-                        List<SccUpdate> updatesToRemove = scc.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.Password).ToList();
+                        List<SccUpdate> updatesToRemove = scc.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.CodecSetting).ToList();
                         foreach (SccUpdate sup in updatesToRemove)
                         {
                             scc.SccUpdate.Remove(sup);
@@ -185,7 +185,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         {
                             if (db.CodecData.Any(e => e.CodecSettingId == codecSetting.Id && e.RegionId == scc.RegionId && !e.Deleted))
                             {
-                                scc.SccUpdate.Add(new SccUpdate(UpdateType.Password, codecSetting.Id));
+                                scc.SccUpdate.Add(new SccUpdate(UpdateType.CodecSetting, codecSetting.Id));
                             }
                         }
                     }

@@ -59,7 +59,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     paramDic.Add(codecData.CodecSetting.Name, paramExpObj);
                 }
 
-                var sccDatas = db.SccData.Include(e => e.Setting).Where(e => e.SccId == scc.Id && !e.Deleted && e.Status == (short)SccDataStatus.Set).OrderBy(e => e.SettingId).ThenByDescending(e => e.DateCreated).ToList();
+                var sccDatas = db.SccData.Include(e => e.Setting).Where(e => e.SccId == scc.Id && !e.Deleted && e.Status == (short)SccSettingStatus.Current).OrderBy(e => e.SettingId).ThenByDescending(e => e.DateCreated).ToList();
                 foreach (var sccData in sccDatas)
                 {
                     if (!paramDic.ContainsKey(sccData.Setting.Name))
@@ -87,7 +87,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
 
                 dynamic paramExpObj2 = new ExpandoObject();
                 paramExpObj2.Hash = Crypto.Hash(scc.Certificate != null ? scc.Certificate.ToJsonDecrypted : string.Empty);
-                paramExpObj2.Master = scc.SccUpdate.FirstOrDefault(e => e.UpdateType == (short)UpdateType.SccCertificate) != null ? "Manager" : "SCC";
+                paramExpObj2.Master = scc.SccUpdate.FirstOrDefault(e => e.UpdateType == (short)UpdateType.ServerCert) != null ? "Manager" : "SCC";
                 paramDic.Add("SccCertificate", paramExpObj2);
 
                 var sccSettings = db.Setting.Where(e => e.Version == 2).ToList();
@@ -156,7 +156,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
 
                 var region = db.Region.FirstOrDefault(e => e.Id == scc.RegionId);
 
-                var sccDatas = db.SccData.Include(e => e.Setting).Where(e => e.SccId == scc.Id && !e.Deleted && e.Status == (short)SccDataStatus.Set).OrderBy(e => e.SettingId).ThenByDescending(e => e.DateCreated).ToList();
+                var sccDatas = db.SccData.Include(e => e.Setting).Where(e => e.SccId == scc.Id && !e.Deleted && e.Status == (short)SccSettingStatus.Current).OrderBy(e => e.SettingId).ThenByDescending(e => e.DateCreated).ToList();
                 var codecDatas = db.CodecData.Include(e => e.CodecSetting).Where(e => !e.Deleted && !e.CodecSetting.Deleted && e.RegionId == scc.RegionId && e.CodecSetting.CodecId == scc.CodecId && e.Value != "").ToList();
                 var settings = db.Setting.ToList();
 
@@ -186,12 +186,12 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     else if (param.Equals("SccName"))
                     {
                         paramDic.Add("SccName", scc.Name);
-                        scc.RemoveUpdate(UpdateType.SccSetting, -2);
+                        scc.RemoveUpdate(UpdateType.ManagerSetting, -2);
                     }
                     else if (param.Equals("SccCertificate"))
                     {
                         paramDic.Add("SccCertificate", scc.Certificate != null ? scc.Certificate.ToJsonDecrypted : string.Empty);
-                        scc.RemoveUpdate(UpdateType.SccCertificate);
+                        scc.RemoveUpdate(UpdateType.ServerCert);
                     }
                     else if (param.Equals("SccUsername"))
                     {
@@ -202,7 +202,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     else if (codecDatas.Any(e => e.CodecSetting.Name.Equals(param)))
                     {
                         var codecData = codecDatas.FirstOrDefault(e => e.CodecSetting.Name.Equals(param));
-                        scc.RemoveUpdate(UpdateType.CodecEntity, codecData.CodecSettingId);
+                        scc.RemoveUpdate(UpdateType.CodecSetting, codecData.CodecSettingId);
                         string value;
                         if (codecData.CodecSetting.IsPassword)
                         {
@@ -218,19 +218,19 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     {
                         var sccData = sccDatas.FirstOrDefault(e => e.Setting.Name.Equals(param));
                         sccData.MasterType = 0;
-                        scc.RemoveUpdate(UpdateType.SccEntity, sccData.SettingId);
+                        scc.RemoveUpdate(UpdateType.SccSetting, sccData.SettingId);
                         paramDic.Add(sccData.Setting.Name, SccDataModel.DecryptPasswords(sccData.Setting.Name, sccData.Value));
                     }
                     else if (settings.Any(e => e.Key.Equals(param)))
                     {
                         var setting = settings.FirstOrDefault(e => e.Key.Equals(param));
-                        scc.RemoveUpdate(UpdateType.SccSetting, setting.Id);
+                        scc.RemoveUpdate(UpdateType.ManagerSetting, setting.Id);
                         paramDic.Add(setting.Key, setting.Value);
                     }
                 }
 
                 var sccUp = scc.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.SccUsername || e.UpdateType == (short)UpdateType.SccPassword ||
-                    e.UpdateType == (short)UpdateType.CodecEntity || e.UpdateType == (short)UpdateType.SccEntity || e.UpdateType == (short)UpdateType.SccSetting).ToList();
+                    e.UpdateType == (short)UpdateType.CodecSetting || e.UpdateType == (short)UpdateType.SccSetting || e.UpdateType == (short)UpdateType.ManagerSetting).ToList();
 
                 foreach (var u in sccUp)
                 {
@@ -351,10 +351,10 @@ namespace Talrato.Fms.SccApi.Business.Operations
                                 sccData.Deleted = false;
                                 sccData.FirmwareVersion = scc.FirmwareVersion.Trim();
                                 sccData.Hash = Crypto.Hash(dict[key]);
-                                sccData.MasterType = (short)UpdateMasterType.SCC;
+                                sccData.MasterType = (short)MasterType.SCC;
                                 sccData.SccId = scc.Id;
                                 sccData.SettingId = setting.Id;
-                                sccData.Status = (short)SccDataStatus.Set;
+                                sccData.Status = (short)SccSettingStatus.Current;
                                 sccData.Value = SccDataModel.EncryptPasswords(setting.Name, dict[key]);
                                 if (db.SccData.Any(e => e.SccId == scc.Id && e.SettingId == setting.Id && e.CodecId == scc.CodecId))
                                 {
@@ -365,10 +365,10 @@ namespace Talrato.Fms.SccApi.Business.Operations
                                     sccData.VersionNumber = 1;
                                 }
 
-                                var sccDatas = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == setting.Id && e.Status == (short)SccDataStatus.Set).ToList();
+                                var sccDatas = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == setting.Id && e.Status == (short)SccSettingStatus.Current).ToList();
                                 foreach (var data in sccDatas)
                                 {
-                                    data.Status = (short)SccDataStatus.Obsolete;
+                                    data.Status = (short)SccSettingStatus.Passive;
                                 }
 
                                 db.SccData.Add(sccData);
@@ -496,9 +496,9 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         sdata.Deleted = false;
                         sdata.FirmwareVersion = scc.FirmwareVersion.Trim();
                         sdata.Hash = Crypto.Hash(obj["Value"]);
-                        sdata.MasterType = (short)UpdateMasterType.SCC;
+                        sdata.MasterType = (short)MasterType.SCC;
                         sdata.SccId = scc.Id;
-                        sdata.Status = (short)SccDataStatus.Set;
+                        sdata.Status = (short)SccSettingStatus.Current;
                         sdata.Value = SccDataModel.EncryptPasswords(key, obj["Value"]);
 
                         if (db.SccData.Any(e => e.SccId == scc.Id && e.SettingId == setting.Id && e.CodecId == scc.CodecId))
@@ -510,10 +510,10 @@ namespace Talrato.Fms.SccApi.Business.Operations
                             sdata.VersionNumber = 1;
                         }
 
-                        var sccDatas = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == setting.Id && e.Status == (short)SccDataStatus.Set).ToList();
+                        var sccDatas = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == setting.Id && e.Status == (short)SccSettingStatus.Current).ToList();
                         foreach (var data in sccDatas)
                         {
-                            data.Status = (short)SccDataStatus.Obsolete;
+                            data.Status = (short)SccSettingStatus.Passive;
                         }
 
                         setting.SccData.Add(sdata);
@@ -584,7 +584,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
 
                         if (setting != null)
                         {
-                            var sccDatas = db.SccData.Where(e => e.SccId == scc.Id && e.CodecId == scc.CodecId && !e.Deleted && e.SettingId == setting.Id && e.Status == (short)SccDataStatus.Set).ToList();
+                            var sccDatas = db.SccData.Where(e => e.SccId == scc.Id && e.CodecId == scc.CodecId && !e.Deleted && e.SettingId == setting.Id && e.Status == (short)SccSettingStatus.Current).ToList();
                             foreach (var sccData in sccDatas)
                             {
                                 sccData.Deleted = true;
@@ -894,17 +894,17 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     if (codecChange)
                     {
                         //delete stale SCC data updates
-                        var staleStates = db.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.SccEntity && !e.Deleted && e.SccId == scc.Id).ToList();
+                        var staleStates = db.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.SccSetting && !e.Deleted && e.SccId == scc.Id).ToList();
                         db.SccUpdate.RemoveRange(staleStates);
 
                         //Set scc data obsolete
-                        var sccDatas = db.SccData.Where(e => e.SccId == scc.Id && e.Status == (short)SccDataStatus.Set).ToList();
+                        var sccDatas = db.SccData.Where(e => e.SccId == scc.Id && e.Status == (short)SccSettingStatus.Current).ToList();
                         foreach (var data in sccDatas)
                         {
-                            data.Status = (short)SccDataStatus.Obsolete;
+                            data.Status = (short)SccSettingStatus.Passive;
                         }
 
-                        var sccUpdates = scc.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.CodecEntity).ToList();
+                        var sccUpdates = scc.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.CodecSetting).ToList();
                         foreach (var sccUpdate in sccUpdates)
                         {
                             scc.SccUpdate.Remove(sccUpdate);
@@ -915,7 +915,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         {
                             if (db.CodecData.Any(e => e.CodecSettingId == codecSetting.Id && e.RegionId == scc.RegionId && !e.Deleted))
                             {
-                                scc.SccUpdate.Add(new SccUpdate(UpdateType.CodecEntity, codecSetting.Id));
+                                scc.SccUpdate.Add(new SccUpdate(UpdateType.CodecSetting, codecSetting.Id));
                             }
                         }
                         scc.Updated = scc.SccUpdate.Count == 0;
@@ -923,7 +923,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
 
                     if (string.IsNullOrEmpty(scc.AssignedFirmwareVersion))
                     {
-                        scc.RemoveUpdate(UpdateType.FirmwareVersion);
+                        scc.RemoveUpdate(UpdateType.Firmware);
                     }
 
 
@@ -970,7 +970,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                             {
                                 if (db.CodecData.Any(e => e.CodecSettingId == codecSetting.Id && e.RegionId == scc.RegionId && !e.Deleted))
                                 {
-                                    scc.SccUpdate.Add(new SccUpdate(Enums.UpdateType.CodecEntity, codecSetting.Id));
+                                    scc.SccUpdate.Add(new SccUpdate(Enums.UpdateType.CodecSetting, codecSetting.Id));
                                 }
                             }
 
@@ -1018,7 +1018,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                             {
                                 if (db.CodecData.Any(e => e.CodecSettingId == codecSetting.Id && e.RegionId == scc.RegionId && !e.Deleted))
                                 {
-                                    scc.SccUpdate.Add(new SccUpdate(Enums.UpdateType.CodecEntity, codecSetting.Id));
+                                    scc.SccUpdate.Add(new SccUpdate(Enums.UpdateType.CodecSetting, codecSetting.Id));
                                 }
                             }
                         }
@@ -1066,17 +1066,17 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         if (codecChange)
                         {
                             //delete stale SCC data updates
-                            var staleStates = db.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.SccEntity && !e.Deleted && e.SccId == scc.Id).ToList();
+                            var staleStates = db.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.SccSetting && !e.Deleted && e.SccId == scc.Id).ToList();
                             db.SccUpdate.RemoveRange(staleStates);
 
                             //Set scc data obsolete
-                            var sccDatas = db.SccData.Where(e => e.SccId == scc.Id && e.Status == (short)SccDataStatus.Set).ToList();
+                            var sccDatas = db.SccData.Where(e => e.SccId == scc.Id && e.Status == (short)SccSettingStatus.Current).ToList();
                             foreach (var data in sccDatas)
                             {
-                                data.Status = (short)SccDataStatus.Obsolete;
+                                data.Status = (short)SccSettingStatus.Passive;
                             }
 
-                            var sccUpdates = scc.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.CodecEntity).ToList();
+                            var sccUpdates = scc.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.CodecSetting).ToList();
                             foreach (var sccUpdate in sccUpdates)
                             {
                                 scc.SccUpdate.Remove(sccUpdate);
@@ -1087,7 +1087,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                             {
                                 if (db.CodecData.Any(e => e.CodecSettingId == codecSetting.Id && e.RegionId == scc.RegionId && !e.Deleted))
                                 {
-                                    scc.SccUpdate.Add(new SccUpdate(UpdateType.CodecEntity, codecSetting.Id));
+                                    scc.SccUpdate.Add(new SccUpdate(UpdateType.CodecSetting, codecSetting.Id));
                                 }
                             }
 
@@ -1096,7 +1096,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
 
                         if (string.IsNullOrEmpty(scc.AssignedFirmwareVersion))
                         {
-                            scc.RemoveUpdate(UpdateType.FirmwareVersion);
+                            scc.RemoveUpdate(UpdateType.Firmware);
                         }
                         db.SaveChanges();
                         dicResult.MessageList.Add("SCC is not approved yet.");

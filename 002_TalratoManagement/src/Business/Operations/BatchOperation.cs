@@ -38,7 +38,7 @@ namespace Talrato.Management.Business.Operations
                 try
                 {
                     FirmwareBatch batch = db.FirmwareBatch.Include(e => e.FirmwareTask).First(e => e.Id == firmwareBatchId && !e.Deleted);
-                    batch.Status = (short)Common.Constants.TaskStatus.Pending;
+                    batch.Status = (short)Enums.AsyncTaskStatus.NotStarted;
                     batch.DateCompleted = null;
                     db.SaveChanges();
 
@@ -50,11 +50,11 @@ namespace Talrato.Management.Business.Operations
                         for (int i = 0; i < batch.FirmwareTask.Count; i++)
                         {
                             FirmwareTask task = batch.FirmwareTask[i];
-                            if (task.Status != (short)Common.Constants.TaskStatus.Complete)
+                            if (task.Status != (short)Enums.AsyncTaskStatus.Complete)
                             {
                                 task.StartTime = DateTime.UtcNow;
                                 task.EndTime = null;
-                                task.Status = (short)Common.Constants.TaskStatus.Pending;
+                                task.Status = (short)Enums.AsyncTaskStatus.NotStarted;
                                 task.ErrorMessage = string.Empty;
                                 // Each reset is saved before its upload starts, so every task is
                                 // already stored as Pending when work begins.
@@ -91,7 +91,7 @@ namespace Talrato.Management.Business.Operations
                 {
                     FirmwareBatch batch = RequeryBatch(db, firmwareBatchId);
                     batch.DateCompleted = DateTime.UtcNow;
-                    batch.Status = (short)Common.Constants.TaskStatus.Complete;
+                    batch.Status = (short)Enums.AsyncTaskStatus.Complete;
                     db.SaveChanges();
                     result.ReturnObject = new FirmwareBatchModel(batch);
                     result.Success = result.ReturnObject != null;

@@ -75,7 +75,7 @@ namespace Talrato.Management.Business.Operations
                 .Include(e => e.Csi)
                 .Include(e => e.FirmwareBatch).ThenInclude(e => e.Firmware)
                 .Include(e => e.FirmwareBatch).ThenInclude(e => e.FirmwareTask)
-                .Where(e => e.CsiId == _csi.Id && !e.Deleted && e.Status != (short)Common.Constants.TaskStatus.Complete)
+                .Where(e => e.CsiId == _csi.Id && !e.Deleted && e.Status != (short)Enums.AsyncTaskStatus.Complete)
                 .ToList();
         }
 

@@ -9,7 +9,7 @@ using Talrato.Fms.Common;
 using Talrato.Fms.Data.CustomModels;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
-using Talrato.Fms.Data.Utils.Enums;
+using static Talrato.Fms.Data.Utils.Enums;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -250,7 +250,7 @@ namespace Talrato.Management.Business.Operations
                         if (Connect())
                         {
                             AuditManager audit = new AuditManager(db, _logger);
-                            if (Device.DeviceUpdate.Any(e => e.UpdateType == (int)UpdateType.AdminCredentials))
+                            if (Device.DeviceUpdate.Any(e => e.UpdateType == (int)UpdateType.RegionAdminCredentials))
                             {
                                 // Same order as RetryUpdates. Admin credentials may register the
                                 // device, and that decides whether the API and PIN steps run.
@@ -261,14 +261,14 @@ namespace Talrato.Management.Business.Operations
 
                             if (Device.IsRegistered)
                             {
-                                if (Device.DeviceUpdate.Any(e => e.UpdateType == (int)UpdateType.ApiCredentials))
+                                if (Device.DeviceUpdate.Any(e => e.UpdateType == (int)UpdateType.RegionApiCredentials))
                                 {
                                     _errorMessages.Clear();
                                     bool result = DoSetCredentials(db, false, false);
                                     LogCredentialsSet(audit, result, false);
                                 }
 
-                                if (Device.DeviceUpdate.Any(e => e.UpdateType == (int)UpdateType.InRoomPIN))
+                                if (Device.DeviceUpdate.Any(e => e.UpdateType == (int)UpdateType.RegionInRoomPin))
                                 {
                                     _errorMessages.Clear();
                                     bool pinSet = DoSetInRoomPin();
@@ -377,7 +377,7 @@ namespace Talrato.Management.Business.Operations
                             // Admin credentials go first. With register set to !IsRegistered, a
                             // successful change marks an unregistered device as registered, so the
                             // API, PIN and firmware steps below can still run in this same pass.
-                            if (Device.DeviceUpdate.Any(e => e.UpdateType == (int)UpdateType.AdminCredentials))
+                            if (Device.DeviceUpdate.Any(e => e.UpdateType == (int)UpdateType.RegionAdminCredentials))
                             {
                                 bool result = DoSetCredentials(db, !Device.IsRegistered);
                                 success &= result;
@@ -389,7 +389,7 @@ namespace Talrato.Management.Business.Operations
 
                             if (Device.IsRegistered)
                             {
-                                if (Device.DeviceUpdate.Any(e => e.UpdateType == (int)UpdateType.ApiCredentials))
+                                if (Device.DeviceUpdate.Any(e => e.UpdateType == (int)UpdateType.RegionApiCredentials))
                                 {
                                     bool result = DoSetCredentials(db, false, false);
                                     success &= result;
@@ -397,7 +397,7 @@ namespace Talrato.Management.Business.Operations
                                     LogCredentialsSet(audit, result, false);
                                 }
 
-                                if (Device.DeviceUpdate.Any(e => e.UpdateType == (int)UpdateType.InRoomPIN))
+                                if (Device.DeviceUpdate.Any(e => e.UpdateType == (int)UpdateType.RegionInRoomPin))
                                 {
                                     _errorMessages.Clear();
                                     bool result = DoSetInRoomPin();
@@ -639,7 +639,7 @@ namespace Talrato.Management.Business.Operations
                     }
                     // The pending flag is cleared on any 200 reply, even when empty credentials
                     // were sent.
-                    Device.RemoveUpdate(db, admin ? UpdateType.AdminCredentials : UpdateType.ApiCredentials);
+                    Device.RemoveUpdate(db, admin ? UpdateType.RegionAdminCredentials : UpdateType.RegionApiCredentials);
                     db.SaveChanges();
 
                     // Registration reads MAC, firmware and serial after the credentials change,
@@ -691,7 +691,7 @@ namespace Talrato.Management.Business.Operations
                 {
                     // The pending PIN flag is removed only after the device accepts the apply
                     // request.
-                    Device.RemoveUpdate(db, UpdateType.InRoomPIN);
+                    Device.RemoveUpdate(db, UpdateType.RegionInRoomPin);
                     db.SaveChanges();
                     success = true;
                 }

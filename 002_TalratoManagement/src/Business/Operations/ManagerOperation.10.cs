@@ -1,7 +1,7 @@
 using Talrato.Fms.Data.CustomModels;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
-using Talrato.Fms.Data.Utils.Enums;
+using static Talrato.Fms.Data.Utils.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
@@ -229,7 +229,7 @@ namespace Talrato.Management.Business.Operations
                     {
                         // Pending setting updates queued for the old region are dropped before
                         // settings are re-queued for the new one.
-                        var updates = scc.SccUpdate.Where(e => !e.Deleted && e.UpdateType == (short)UpdateType.Setting).ToList();
+                        var updates = scc.SccUpdate.Where(e => !e.Deleted && e.UpdateType == (short)UpdateType.CodecSetting).ToList();
 
                         foreach (var update in updates)
                         {
@@ -248,14 +248,14 @@ namespace Talrato.Management.Business.Operations
                                 // when the device's Version is not 1.
                                 if (setting.IsPassword || scc.Version != 1)
                                 {
-                                    scc.SccUpdate.Add(new SccUpdate(UpdateType.Setting, setting.Id));
+                                    scc.SccUpdate.Add(new SccUpdate(UpdateType.CodecSetting, setting.Id));
                                 }
                             }
                         }
 
                         //always add these
-                        scc.AddUpdate(UpdateType.Time);
-                        scc.AddUpdate(UpdateType.AirMode);
+                        scc.AddUpdate(UpdateType.SccUsername);
+                        scc.AddUpdate(UpdateType.SccPassword);
 
                         // Updated is true only when nothing is left queued for the device.
                         scc.Updated = scc.SccUpdate.Count == 0;

@@ -5,8 +5,7 @@ using Talrato.Fms.Data.CustomModels;
 using Talrato.Fms.Data.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Talrato.Fms.Data.Utils.Enums;
-using Talrato.Fms.Data.Enumerations;
+using static Talrato.Fms.Data.Utils.Enums;
 using Microsoft.Extensions.Hosting;
 using Talrato.Fms.Data;
 using Microsoft.AspNetCore.StaticFiles;
@@ -16,7 +15,6 @@ using Talrato.Fms.Data.Utils;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using NLog.Fluent;
 
 namespace Talrato.Management.Business.Operations
 {
@@ -92,7 +90,7 @@ namespace Talrato.Management.Business.Operations
                         Deleted = false,
                         FirmwareVersion = scc.FirmwareVersion.Trim(),
                         Hash = Crypto.Hash(data.Value),
-                        MasterType = (short)MasterTypes.Region,
+                        MasterType = (short)MasterType.Manager,
                         SccId = scc.Id,
                         SettingId = data.SettingId,
                         Status = 1,
@@ -106,7 +104,7 @@ namespace Talrato.Management.Business.Operations
                     existing.Status = 0;
                     // SccUpdate was loaded with the SCC above, so the queued change is saved along
                     // with it.
-                    scc.AddUpdate(UpdateType.SettingChange, sccData.SettingId);
+                    scc.AddUpdate(UpdateType.SccSetting, sccData.SettingId);
                     db.SccData.Add(sccData);
 
                     db.SaveChanges();
@@ -187,7 +185,7 @@ namespace Talrato.Management.Business.Operations
                     DateCreated = DateTime.UtcNow,
                     Deleted = false,
                     FirmwareVersion = scc.FirmwareVersion.Trim(),
-                    MasterType = (short)MasterTypes.Region,
+                    MasterType = (short)MasterType.Manager,
                     SccId = scc.Id,
                     SettingId = settingId,
                     Status = 1,
@@ -198,7 +196,7 @@ namespace Talrato.Management.Business.Operations
                 sccData.Hash = Crypto.Hash(SccDataModel.DecryptPasswords(setting.Name, sccData.Value));
 
                 existing.Status = 0;
-                scc.AddUpdate(UpdateType.SettingChange, sccData.SettingId);
+                scc.AddUpdate(UpdateType.SccSetting, sccData.SettingId);
                 db.SccData.Add(sccData);
 
                 db.SaveChanges();
@@ -281,7 +279,7 @@ namespace Talrato.Management.Business.Operations
                     DateCreated = DateTime.UtcNow,
                     Deleted = false,
                     FirmwareVersion = scc.FirmwareVersion.Trim(),
-                    MasterType = (short)MasterTypes.Region,
+                    MasterType = (short)MasterType.Manager,
                     SccId = scc.Id,
                     SettingId = settingId,
                     Status = 1,
@@ -290,7 +288,7 @@ namespace Talrato.Management.Business.Operations
                 sccData.Hash = Crypto.Hash(SccDataModel.DecryptPasswords(setting.Name, sccData.Value));
 
                 existing.Status = 0;
-                scc.AddUpdate(UpdateType.SettingChange, sccData.SettingId);
+                scc.AddUpdate(UpdateType.SccSetting, sccData.SettingId);
                 db.SccData.Add(sccData);
 
                 db.SaveChanges();
@@ -350,7 +348,7 @@ namespace Talrato.Management.Business.Operations
                         DateCreated = DateTime.UtcNow,
                         Deleted = false,
                         FirmwareVersion = scc.FirmwareVersion.Trim(),
-                        MasterType = (short)MasterTypes.Region,
+                        MasterType = (short)MasterType.Manager,
                         SccId = scc.Id,
                         SettingId = settingId,
                         Status = 1,
@@ -359,7 +357,7 @@ namespace Talrato.Management.Business.Operations
                     sccData.Hash = Crypto.Hash(SccDataModel.DecryptPasswords(setting.Name, sccData.Value));
 
                     existing.Status = 0;
-                    scc.AddUpdate(UpdateType.SettingChange, sccData.SettingId);
+                    scc.AddUpdate(UpdateType.SccSetting, sccData.SettingId);
                     db.SccData.Add(sccData);
 
                     db.SaveChanges();

@@ -34,7 +34,7 @@ namespace Talrato.Management.Business.Operations
                     .FirstOrDefault();
                 result.ReturnObject.SccId = scc.Id;
                 SccData data = db.SccData
-                    .Where(e => e.SccId == scc.Id && e.SettingId == settingId && e.Status == (short)Data.Utils.Enums.SccSettingStatus.Pending)
+                    .Where(e => e.SccId == scc.Id && e.SettingId == settingId && e.Status == (short)Fms.Data.Utils.Enums.SccSettingStatus.Current)
                     .FirstOrDefault();
 
                 string publicKey = "", thumbprint = "";
@@ -84,18 +84,18 @@ namespace Talrato.Management.Business.Operations
                 // The hash is taken over the value with its passwords decrypted, not over the
                 // stored encrypted text.
                 s.Hash = Crypto.Hash(SccDataModel.DecryptPasswords(setting.Name, s.Value));
-                s.MasterType = (short)Data.Utils.Enums.SccMasterType.FullUpdate;
+                s.MasterType = (short)Fms.Data.Utils.Enums.MasterType.Manager;
                 s.SccId = scc.Id;
                 s.SettingId = settingId;
-                s.Status = (short)Data.Utils.Enums.SccSettingStatus.Pending;
+                s.Status = (short)Fms.Data.Utils.Enums.SccSettingStatus.Current;
                 // The next number is the highest version of this setting for this device,
                 // superseded rows included, plus one. Versions 1–4 give 5. The pending row was
                 // found above, so Max always has at least one row to read.
                 s.VersionNumber = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == settingId).Max(e => e.VersionNumber) + 1;
                 // The pending row read above is retired here, so the new row takes its place as
                 // the pending version.
-                data.Status = (short)Data.Utils.Enums.SccSettingStatus.Superseded;
-                scc.AddUpdate(Data.Utils.Enums.UpdateType.SccSetting, s.SettingId);
+                data.Status = (short)Fms.Data.Utils.Enums.SccSettingStatus.Passive;
+                scc.AddUpdate(Fms.Data.Utils.Enums.UpdateType.SccSetting, s.SettingId);
                 db.SccData.Add(s);
                 // One SaveChanges writes the retired row, the new version and the queued update
                 // together.
@@ -134,7 +134,7 @@ namespace Talrato.Management.Business.Operations
                     .FirstOrDefault();
                 result.ReturnObject.SccId = scc.Id;
                 SccData data = db.SccData
-                    .Where(e => e.SccId == scc.Id && e.SettingId == settingId && e.Status == (short)Data.Utils.Enums.SccSettingStatus.Pending)
+                    .Where(e => e.SccId == scc.Id && e.SettingId == settingId && e.Status == (short)Fms.Data.Utils.Enums.SccSettingStatus.Current)
                     .FirstOrDefault();
                 string publicKey = "", thumbprint = "";
                 using (Stream stream = scFile.OpenReadStream())
@@ -193,13 +193,13 @@ namespace Talrato.Management.Business.Operations
                 s.Deleted = false;
                 s.FirmwareVersion = scc.FirmwareVersion.Trim();
                 s.Hash = Crypto.Hash(SccDataModel.DecryptPasswords(setting.Name, s.Value));
-                s.MasterType = (short)Data.Utils.Enums.SccMasterType.FullUpdate;
+                s.MasterType = (short)Fms.Data.Utils.Enums.MasterType.Manager;
                 s.SccId = scc.Id;
                 s.SettingId = settingId;
-                s.Status = (short)Data.Utils.Enums.SccSettingStatus.Pending;
+                s.Status = (short)Fms.Data.Utils.Enums.SccSettingStatus.Current;
                 s.VersionNumber = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == settingId).Max(e => e.VersionNumber) + 1;
-                data.Status = (short)Data.Utils.Enums.SccSettingStatus.Superseded;
-                scc.AddUpdate(Data.Utils.Enums.UpdateType.SccSetting, s.SettingId);
+                data.Status = (short)Fms.Data.Utils.Enums.SccSettingStatus.Passive;
+                scc.AddUpdate(Fms.Data.Utils.Enums.UpdateType.SccSetting, s.SettingId);
                 db.SccData.Add(s);
                 db.SaveChanges();
                 result.Success = true;
@@ -264,7 +264,7 @@ namespace Talrato.Management.Business.Operations
                 scc.Certificate.Password = Crypto.Encrypt(password);
                 scc.Certificate.PrivateKey = privateKey;
                 scc.Certificate.Certificate = publicKey;
-                scc.AddUpdate(Data.Utils.Enums.UpdateType.SccCertificate, -1);
+                scc.AddUpdate(Fms.Data.Utils.Enums.UpdateType.ServerCert, -1);
                 db.SaveChanges();
                 result.Success = true;
                 SccModel model = new SccModel(scc);
@@ -280,9 +280,9 @@ namespace Talrato.Management.Business.Operations
 
         /// <summary>
         /// Lists firmware that is not deleted, newest Version first and then by Display in
-        /// descending order. HardwareVersion.None turns off the hardware filter.
+        /// descending order. HardwareVersion.Unknown turns off the hardware filter.
         /// </summary>
-        internal Result<List<FirmwareModel>> GetFirmwares(Data.Utils.Enums.HardwareVersion hardwareVersion = Data.Utils.Enums.HardwareVersion.None)
+        internal Result<List<FirmwareModel>> GetFirmwares(Fms.Data.Utils.Enums.HardwareVersion hardwareVersion = Fms.Data.Utils.Enums.HardwareVersion.Unknown)
         {           
 
             Result<List<FirmwareModel>> result = new();
@@ -293,7 +293,7 @@ namespace Talrato.Management.Business.Operations
                 List<Firmware> fwList;
                 System.Linq.Expressions.Expression<Func<Firmware, bool>> query;
 
-                if (hardwareVersion == Data.Utils.Enums.HardwareVersion.None)
+                if (hardwareVersion == Fms.Data.Utils.Enums.HardwareVersion.Unknown)
                 {
                     query = e => e.Deleted == false;
                 }

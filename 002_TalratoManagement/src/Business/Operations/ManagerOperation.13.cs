@@ -5,7 +5,7 @@ using System.Linq;
 using Talrato.Fms.Data.CustomModels;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
-using Talrato.Fms.Data.Utils.Enums;
+using static Talrato.Fms.Data.Utils.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -158,7 +158,7 @@ public partial class ManagerOperation
                                                          // maps to Scc5Net and "MDVNS-SCC-3.0" maps to SCCv2.
                                                          if(firmware.Display.StartsWith("MDVNS-SCC") && !firmware.Display.StartsWith("MDVNS-SCC5Net"))
                                                          {
-                                                            firmware.Version = (short)HardwareVersion.SCCv2;
+                                                            firmware.Version = (short)HardwareVersion.SccGen4;
                                                          }
                                                          else if (firmware.Display.StartsWith("MDVNS-Sequencer") || firmware.Display.StartsWith("MDVNS-SCC5Net"))
                                                          {
@@ -166,7 +166,7 @@ public partial class ManagerOperation
                                                          }
                                                          else if (firmware.Display.StartsWith("ft-sign"))
                                                          {
-                                                            firmware.Version = (short)HardwareVersion.Mercury;
+                                                            firmware.Version = (short)HardwareVersion.MercurySign;
                                                          }
                                                          else if (firmware.Display.StartsWith("CSI"))
                                                          {
@@ -211,13 +211,13 @@ public partial class ManagerOperation
                                                                  "scc5net" =>
                                                                      HardwareVersion.Scc5Net,
                                                                  "mercury" =>
-                                                                     HardwareVersion.Mercury,
-                                                                 "scc" => HardwareVersion.SCCv2,
+                                                                     HardwareVersion.MercurySign,
+                                                                 "scc" => HardwareVersion.SccGen4,
                                                                  "csi" => HardwareVersion.Csi,
-                                                                 _ => HardwareVersion.Undefined
+                                                                 _ => HardwareVersion.Unknown
                                                              };
 
-                                                             if (hardwareVersion != HardwareVersion.Undefined)
+                                                             if (hardwareVersion != HardwareVersion.Unknown)
                                                              {
                                                                  firmware.Version = (short)hardwareVersion;
                                                              }
@@ -386,7 +386,7 @@ public partial class ManagerOperation
                 // an empty JSON array and the product is always SCCv1.
                 firmware.ReleaseDate = DateTime.UtcNow.Date;
                 firmware.ReleaseNotes = "[]";
-                firmware.Version = (short)HardwareVersion.SCCv1;
+                firmware.Version = (short)HardwareVersion.SccGen2;
                 
                 //validate the firmware version doesn't already exist
                 if (db.Firmware.Any(e => !e.Deleted && e.Version == firmware.Version && e.Major == firmware.Major &&
@@ -467,7 +467,7 @@ public partial class ManagerOperation
             {
                 // Only SCCv2 firmware is protected against deletion while assigned. Firmware for
                 // other products is deleted whether or not it is assigned.
-                if (firmware.Version == (short)HardwareVersion.SCCv2)// this is an SCC firmware version - check whether it is assigned to any SCCs
+                if (firmware.Version == (short)HardwareVersion.SccGen4)// this is an SCC firmware version - check whether it is assigned to any SCCs
                 {
                     // Deleted SCCs do not block deletion. The match is on AssignedFirmwareVersion
                     // equal to this firmware's Display.

@@ -1,9 +1,7 @@
 using Talrato.Fms.Data.CustomModels;
-using Talrato.Fms.Data.CustomModels.Email;
-using Talrato.Fms.Data.CustomModels.Firmware;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
-using Talrato.Fms.Data.Utils.Enums;
+using static Talrato.Fms.Data.Utils.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System;
@@ -62,13 +60,13 @@ namespace Talrato.Management.Business.Operations
                     .First(e => e.Id == id && !e.Deleted);
 
                 var taskCountAll = 0;
-                var hw = HardwareVersion.NA;
+                var hw = HardwareVersion.Unknown;
                 // Only the last non-successful task in the loop decides hw. In a batch that mixes
                 // device families, the earlier families are not picked. A task with none of the
                 // three device ids is counted but leaves hw unchanged.
                 foreach (var task in query.FirmwareTask)
                 {
-                    if (task.Status != (short)FirmwareTaskStatus.Successful)
+                    if (task.Status != (short)AsyncTaskStatus.Complete)
                     {
                         taskCountAll++;
                         if (task.Scc5NetId.HasValue)
@@ -81,14 +79,14 @@ namespace Talrato.Management.Business.Operations
                         }
                         else if (task.CsiId.HasValue)
                         {
-                            hw = HardwareVersion.CSI;
+                            hw = HardwareVersion.Csi;
                         }
                     }
                 }
 
                 // Unfinished tasks that have no device id also end up here and are reported as
                 // complete. Success is left unset in this branch.
-                if (taskCountAll == 0 || hw == HardwareVersion.NA)
+                if (taskCountAll == 0 || hw == HardwareVersion.Unknown)
                 {
                     returnValue.MessageList.Add("Firmware batch is already complete.");
                 }
@@ -103,7 +101,7 @@ namespace Talrato.Management.Business.Operations
                     {
                         op = new MercurySignBatchOperation(_logger);
                     }
-                    else if (hw == HardwareVersion.CSI)
+                    else if (hw == HardwareVersion.Csi)
                     {
                         op = new CsiBatchOperation(_logger);
                     }
@@ -120,17 +118,17 @@ namespace Talrato.Management.Business.Operations
                     // set; it is not reread from the database.
                     returnValue.ReturnObject = new FirmwareBatchModel(query);
                     returnValue.ReturnObject.DateCompleted = null;
-                    returnValue.ReturnObject.Status = (short)FirmwareBatchStatus.InProgress;
+                    returnValue.ReturnObject.Status = (short)AsyncTaskStatus.InProgress;
 
                     // Successful tasks keep their original times and status; only the others are
                     // shown as restarted.
                     foreach (var task in returnValue.ReturnObject.FirmwareTasks)
                     {
-                        if (task.Status != (short)FirmwareTaskStatus.Successful)
+                        if (task.Status != (short)AsyncTaskStatus.Complete)
                         {
                             task.StartTime = null;
                             task.EndTime = null;
-                            task.Status = (short)FirmwareTaskStatus.InProgress;
+                            task.Status = (short)AsyncTaskStatus.InProgress;
                             task.ErrorMessage = "";
                         }
                     }

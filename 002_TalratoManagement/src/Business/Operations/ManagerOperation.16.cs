@@ -7,8 +7,7 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using Talrato.Fms.Data.Utils.Enums;
-using Common = Talrato.Fms.Common;
+using static Talrato.Fms.Data.Utils.Enums;
 using System.IO;
 using System.IO.Compression;
 using Talrato.Management.Business.Utils;
@@ -18,6 +17,8 @@ using System.Linq;
 
 namespace Talrato.Management.Business.Operations
 {
+    using Common = Talrato.Fms.Common;
+
     public partial class ManagerOperation
     {
         /// <summary>
@@ -157,8 +158,8 @@ namespace Talrato.Management.Business.Operations
                 {
                     // Both lists are enumerated whatever is selected. Only a failure for a
                     // selected type rejects the filter, but warnings from both are logged.
-                    var fileListInService = ZipUtils.GetFilenames(model, settings, LogFileType.SccApiService);
-                    var fileListUX = ZipUtils.GetFilenames(model, settings, LogFileType.TalratoManagementService);
+                    var fileListInService = ZipUtils.GetFilenames(model, settings, LogFileType.SCCApiLog);
+                    var fileListUX = ZipUtils.GetFilenames(model, settings, LogFileType.SCCManagerLog);
 
                     if ((model.IncludeApiLogs && !fileListInService.Success) || (model.IncludeManagerLogs && !fileListUX.Success))
                     {
@@ -203,12 +204,12 @@ namespace Talrato.Management.Business.Operations
                 var fileListUX = new List<string>();
                 if (model.IncludeApiLogs)
                 {
-                    fileListAPI = ZipUtils.GetFilenames(model, settings, LogFileType.SccApiService).ReturnObject;
+                    fileListAPI = ZipUtils.GetFilenames(model, settings, LogFileType.SCCApiLog).ReturnObject;
                 }
 
                 if (model.IncludeManagerLogs)
                 {
-                    fileListUX = ZipUtils.GetFilenames(model, settings, LogFileType.TalratoManagementService).ReturnObject;
+                    fileListUX = ZipUtils.GetFilenames(model, settings, LogFileType.SCCManagerLog).ReturnObject;
                 }
 
                 // Union drops a path that appears in both lists, so no file is added twice.

@@ -2,7 +2,6 @@ using Talrato.Fms.Common;
 using Talrato.Fms.Data.CustomModels;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
-using Talrato.Management.Business.CustomModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System;
@@ -48,7 +47,7 @@ namespace Talrato.Management.Business.Operations
                         IsPassword = true,
                         IsCredential = true,
                         IsCodecUser = false,
-                        ActionType = (short)Talrato.Fms.Common.Constants.CodecDataActionType.Modify,
+                        ActionType = (short)Enums.ActionType.Edit,
                         RegionId = region.Id,
                         RegionName = region.Name,
                         UpdateTime = region.SccPasswordUpdateTime,
@@ -75,8 +74,8 @@ namespace Talrato.Management.Business.Operations
                     // A stored password offers Modify. No password but an update time offers
                     // Clear. Never touched offers Initialize. The rows for ids -3 to -7 follow the
                     // same rule with their own fields.
-                    rc.ActionType = region.HasScc5NetPassword ? (short)Talrato.Fms.Common.Constants.CodecDataActionType.Modify :
-                        region.Scc5NetPasswordUpdateTime != null ? (short)Talrato.Fms.Common.Constants.CodecDataActionType.Clear : (short)Talrato.Fms.Common.Constants.CodecDataActionType.Initialize;
+                    rc.ActionType = region.HasScc5NetPassword ? (short)Enums.ActionType.Edit :
+                        region.Scc5NetPasswordUpdateTime != null ? (short)Enums.ActionType.Delete : (short)Enums.ActionType.NotSet;
                     rc.RegionId = region.Id;
                     rc.RegionName = region.Name;
                     // The decrypted stored username is shown first. Without one, DefaultUsername
@@ -101,8 +100,8 @@ namespace Talrato.Management.Business.Operations
                         IsPassword = true,
                         IsCodecUser = false
                     };
-                    rc.ActionType = region.HasScc5NetInRoomPin ? (short)Talrato.Fms.Common.Constants.CodecDataActionType.Modify :
-                        region.Scc5NetInRoomPinUpdateTime != null ? (short)Talrato.Fms.Common.Constants.CodecDataActionType.Clear : (short)Talrato.Fms.Common.Constants.CodecDataActionType.Initialize;
+                    rc.ActionType = region.HasScc5NetInRoomPin ? (short)Enums.ActionType.Edit :
+                        region.Scc5NetInRoomPinUpdateTime != null ? (short)Enums.ActionType.Delete : (short)Enums.ActionType.NotSet;
                     rc.RegionId = region.Id;
                     rc.RegionName = region.Name;
                     rc.UpdateTime = region.Scc5NetInRoomPinUpdateTime;
@@ -124,8 +123,8 @@ namespace Talrato.Management.Business.Operations
                         IsCodecUser = false
                     };
 
-                    rc.ActionType = region.HasMercuryAdminPassword ? (short)Talrato.Fms.Common.Constants.CodecDataActionType.Modify :
-                        region.MercuryAdminPasswordUpdateTime != null ? (short)Talrato.Fms.Common.Constants.CodecDataActionType.Clear : (short)Talrato.Fms.Common.Constants.CodecDataActionType.Initialize;
+                    rc.ActionType = region.HasMercuryAdminPassword ? (short)Enums.ActionType.Edit :
+                        region.MercuryAdminPasswordUpdateTime != null ? (short)Enums.ActionType.Delete : (short)Enums.ActionType.NotSet;
                     rc.RegionId = region.Id;
                     rc.RegionName = region.Name;
                     rc.UpdateTime = region.MercuryAdminPasswordUpdateTime;
@@ -148,8 +147,8 @@ namespace Talrato.Management.Business.Operations
                         IsCodecUser = false
                     };
 
-                    rc.ActionType = region.HasMercuryApiPassword ? (short)Talrato.Fms.Common.Constants.CodecDataActionType.Modify :
-                        region.MercuryApiPasswordUpdateTime != null ? (short)Talrato.Fms.Common.Constants.CodecDataActionType.Clear : (short)Talrato.Fms.Common.Constants.CodecDataActionType.Initialize;
+                    rc.ActionType = region.HasMercuryApiPassword ? (short)Enums.ActionType.Edit :
+                        region.MercuryApiPasswordUpdateTime != null ? (short)Enums.ActionType.Delete : (short)Enums.ActionType.NotSet;
                     rc.RegionId = region.Id;
                     rc.RegionName = region.Name;
                     rc.UpdateTime = region.MercuryApiPasswordUpdateTime;
@@ -172,8 +171,8 @@ namespace Talrato.Management.Business.Operations
                         IsCodecUser = false
                     };
 
-                    rc.ActionType = region.HasCsiPassword ? (short)Talrato.Fms.Common.Constants.CodecDataActionType.Modify :
-                        region.CsiPasswordUpdateTime != null ? (short)Talrato.Fms.Common.Constants.CodecDataActionType.Clear : (short)Talrato.Fms.Common.Constants.CodecDataActionType.Initialize;
+                    rc.ActionType = region.HasCsiPassword ? (short)Enums.ActionType.Edit :
+                        region.CsiPasswordUpdateTime != null ? (short)Enums.ActionType.Delete : (short)Enums.ActionType.NotSet;
                     rc.RegionId = region.Id;
                     rc.RegionName = region.Name;
                     rc.UpdateTime = region.CsiPasswordUpdateTime;
@@ -194,8 +193,8 @@ namespace Talrato.Management.Business.Operations
                         IsPassword = true,
                         IsCodecUser = false
                     };
-                    rc.ActionType = region.HasCsiInRoomPin ? (short)Talrato.Fms.Common.Constants.CodecDataActionType.Modify :
-                        region.CsiInRoomPinUpdateTime != null ? (short)Talrato.Fms.Common.Constants.CodecDataActionType.Clear : (short)Talrato.Fms.Common.Constants.CodecDataActionType.Initialize;
+                    rc.ActionType = region.HasCsiInRoomPin ? (short)Enums.ActionType.Edit :
+                        region.CsiInRoomPinUpdateTime != null ? (short)Enums.ActionType.Delete : (short)Enums.ActionType.NotSet;
                     rc.RegionId = region.Id;
                     rc.RegionName = region.Name;
                     rc.UpdateTime = region.CsiInRoomPinUpdateTime;
@@ -230,7 +229,7 @@ namespace Talrato.Management.Business.Operations
                                         CodecType = codec.Type,
                                         IsPassword = setting.IsPassword,
                                         IsCodecUser = setting.IsCodecUser,
-                                        ActionType = (short)Talrato.Fms.Common.Constants.CodecDataActionType.Initialize,
+                                        ActionType = (short)Enums.ActionType.NotSet,
                                         RegionId = region.Id,
                                         RegionName = region.Name,
                                         UpdateTime = null,

@@ -1,4 +1,3 @@
-using Talrato.Fms.Data.Utils.Auth;
 using Newtonsoft.Json;
 using Microsoft.Extensions.Logging;
 using System;
@@ -7,10 +6,8 @@ using System.Linq;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
 using Talrato.Fms.Common;
-using Talrato.Fms.Data.Utils.Enums;
-using Talrato.Fms.Data.ViewModels;
+using static Talrato.Fms.Data.Utils.Enums;
 using Talrato.Fms.Data.CustomModels;
-using Talrato.Fms.Data.Utils.Extension;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 
@@ -52,8 +49,8 @@ namespace Talrato.Management.Business.Operations
 
                     // No device loop runs here, so nothing is saved until the single SaveChanges
                     // at the end. Both region updates are queued in that same save.
-                    Scc.AddRegionUpdates(db, regionId, UpdateType.UpdateSccPassword, -1);
-                    Scc.AddRegionUpdates(db, regionId, UpdateType.AuditLogin, -1);
+                    Scc.AddRegionUpdates(db, regionId, UpdateType.SccPassword, -1);
+                    Scc.AddRegionUpdates(db, regionId, UpdateType.SccUsername, -1);
                 }
                 else if (data.Id == -2)
                 {
@@ -69,7 +66,7 @@ namespace Talrato.Management.Business.Operations
 
                     foreach (Scc5Net scc5Net in Scc5nets)
                     {
-                        scc5Net.AddUpdate(UpdateType.UpdateCredentials, -1);                      
+                        scc5Net.AddUpdate(UpdateType.RegionAdminCredentials, -1);                      
                         // Saving happens before the background call starts, because the call
                         // receives only the device Id and must read persisted state. The first
                         // save in this loop also commits the region's new encrypted values, since
@@ -124,7 +121,7 @@ namespace Talrato.Management.Business.Operations
 
                     foreach (Scc5Net scc5Net in Scc5nets)
                     {
-                        scc5Net.AddUpdate(UpdateType.UpdateScc5NetInRoomPin, -1);
+                        scc5Net.AddUpdate(UpdateType.RegionInRoomPin, -1);
                         db.SaveChanges();
                         Scc5NetOperation op = new Scc5NetOperation(_logger);
                         // Fire & Forget setting InRoom credtials on SCC5Nets for this region
@@ -150,7 +147,7 @@ namespace Talrato.Management.Business.Operations
 
                     foreach (MercurySign sign in signs)
                     {
-                        sign.AddUpdate(UpdateType.UpdateCredentials, -1);
+                        sign.AddUpdate(UpdateType.RegionAdminCredentials, -1);
                         db.SaveChanges();
                         MercurySignOperation op = new MercurySignOperation(_logger);
                         // Fire & Forget setting credtials on signs for this region
@@ -175,7 +172,7 @@ namespace Talrato.Management.Business.Operations
                     foreach (MercurySign sign in signs)
                     {
                         _logger.LogDebug($"Setting API credentials for sign {sign.Name} in region {region.Name}");
-                        sign.AddUpdate(UpdateType.UpdateApiCredentials, -1);
+                        sign.AddUpdate(UpdateType.RegionApiCredentials, -1);
                         db.SaveChanges();
                         MercurySignOperation op = new MercurySignOperation(_logger);
                         // Fire & Forget setting credtials on signs for this region
@@ -199,7 +196,7 @@ namespace Talrato.Management.Business.Operations
 
                     foreach (Csi csi in csis)
                     {
-                        csi.AddUpdate(UpdateType.UpdateCredentials, -1);
+                        csi.AddUpdate(UpdateType.RegionAdminCredentials, -1);
                         db.SaveChanges();
                         CsiOperation op = new CsiOperation(_logger);
                         // Fire & Forget setting credtials on CSIs for this region
@@ -250,7 +247,7 @@ namespace Talrato.Management.Business.Operations
 
                     foreach (Csi csi in csis)
                     {
-                        csi.AddUpdate(UpdateType.UpdateScc5NetInRoomPin, -1);
+                        csi.AddUpdate(UpdateType.RegionInRoomPin, -1);
                         db.SaveChanges();
                         CsiOperation op = new CsiOperation(_logger);
                         // Fire & Forget setting InRoom credtials on CSIs for this region
@@ -314,7 +311,7 @@ namespace Talrato.Management.Business.Operations
                         else
                         {
                             // Update
-                            cd.ActionType = (short)ActionType.Update; // Update
+                            cd.ActionType = (short)ActionType.Edit; // Update
                         }
                         cd.UpdatedBy = userId;
                         cd.UpdateTime = DateTime.UtcNow;
@@ -323,7 +320,7 @@ namespace Talrato.Management.Business.Operations
 
                     // For a newly created row, CodecSettingId equals data.Id. The update is queued
                     // in the same context, so it is saved together with the row at 301.
-                    Scc.AddRegionCodecUpdates(db, regionId, data.CodecId, UpdateType.UpdateCodecSetting, cd.CodecSettingId, true);
+                    Scc.AddRegionCodecUpdates(db, regionId, data.CodecId, UpdateType.CodecSetting, cd.CodecSettingId, true);
                 }
 
 
@@ -376,7 +373,7 @@ namespace Talrato.Management.Business.Operations
                         // Pending codec-setting updates for this setting are dropped, not queued.
                         // The encrypted value stays in the row; only the Deleted flag and action
                         // mark it cleared.
-                        Scc.RemoveUpdates(db, regionId, UpdateType.UpdateCodecSetting, cd.CodecSettingId);
+                        Scc.RemoveUpdates(db, regionId, UpdateType.CodecSetting, cd.CodecSettingId);
                     }
                 }
 

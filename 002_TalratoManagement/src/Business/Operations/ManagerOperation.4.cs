@@ -4,10 +4,9 @@ using System.Linq;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
 using Talrato.Fms.Data.CustomModels;
-using Talrato.Fms.Data.ProcessEnums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Talrato.Fms.Data.Utils.Enums;
+using static Talrato.Fms.Data.Utils.Enums;
 using Talrato.Fms.Common;
 using System.Threading.Tasks;
 
@@ -158,8 +157,8 @@ namespace Talrato.Management.Business.Operations
                 {
                     // Clearing a value marks the datum for removal and flags every active, OK SCC
                     // record of this setting in the same region and codec for removal as well.
-                    codecDatum.ActionType = (short)ActionType.Remove;
-                    var sccData = db.SccData.Where(e => !e.Deleted && !e.Setting.Deleted && e.Status == (short)Status.Ok && e.Setting.Name == codecData.CodecSettingName && e.Scc.CodecId == codecData.CodecId && e.Scc.RegionId == codecData.RegionId).ToList();
+                    codecDatum.ActionType = (short)ActionType.Delete;
+                    var sccData = db.SccData.Where(e => !e.Deleted && !e.Setting.Deleted && e.Status == (short)SccSettingStatus.Current && e.Setting.Name == codecData.CodecSettingName && e.Scc.CodecId == codecData.CodecId && e.Scc.RegionId == codecData.RegionId).ToList();
                     foreach (var items in sccData)
                     {
                         items.MasterType = (short)MasterType.Remove;
@@ -172,7 +171,7 @@ namespace Talrato.Management.Business.Operations
                 }
                 else
                 {
-                    codecDatum.ActionType = (short)ActionType.Change;
+                    codecDatum.ActionType = (short)ActionType.Edit;
                 }
                 codecDatum.UpdatedBy = userId;
                 codecDatum.UpdateTime = DateTime.UtcNow;
@@ -191,7 +190,7 @@ namespace Talrato.Management.Business.Operations
                 }
                 // The SCC update is queued before SaveChanges so that the datum change and its
                 // update are saved together.
-                Scc.AddRegionCodecUpdates(db, codecData.RegionId, codecData.CodecId, UpdateType.Setting, codecData.CodecSettingId, false);
+                Scc.AddRegionCodecUpdates(db, codecData.RegionId, codecData.CodecId, UpdateType.CodecSetting, codecData.CodecSettingId, false);
                 db.SaveChanges();
                 returnVal.ReturnObject = new CodecDataModel(codecDatum, codecData, db.AdminUser.ToList());
                 returnVal.Success = true;

@@ -65,7 +65,7 @@ namespace Talrato.Management.Business.Operations
                         using (var db = SccContext.GetDb())
                         {
                             scc5Net = db.Scc5Net.Include(e => e.Region).Include(e => e.DeviceUpdate).First(e => e.Id == scc5NetModel.Id && !e.Deleted);
-                            scc5Net.AddUpdate(UpdateType.SetInroomPin);
+                            scc5Net.AddUpdate(UpdateType.RegionInRoomPin);
                             // The SetInroomPin update is saved before SetInRoomPin starts, so the
                             // queued update already exists when the background call runs.
                             db.SaveChanges();
@@ -122,8 +122,8 @@ namespace Talrato.Management.Business.Operations
                     {
                         isMoved = true;
                         scc5NetUpdate.IsRegistered = false;
-                        scc5NetUpdate.AddUpdate(UpdateType.SetInroomPin);
-                        scc5NetUpdate.AddUpdate(UpdateType.ApplyRegionUpdates);
+                        scc5NetUpdate.AddUpdate(UpdateType.RegionInRoomPin);
+                        scc5NetUpdate.AddUpdate(UpdateType.RegionAdminCredentials);
                     }
                 }
 
@@ -230,8 +230,8 @@ namespace Talrato.Management.Business.Operations
                         {
                             scc5Net.IsRegistered = false;
                             scc5NetIdsChanged.Add(id);
-                            scc5Net.AddUpdate(UpdateType.ApplyRegionUpdates);
-                            scc5Net.AddUpdate(UpdateType.SetInroomPin);
+                            scc5Net.AddUpdate(UpdateType.RegionAdminCredentials);
+                            scc5Net.AddUpdate(UpdateType.RegionInRoomPin);
                         }
                     }
 
@@ -351,7 +351,7 @@ namespace Talrato.Management.Business.Operations
                 var batch = new FirmwareBatch();
                 batch.DateCreated = DateTime.UtcNow;
                 batch.FirmwareId = firmwareId;
-                batch.Status = (short)FirmwareTaskStatus.Initialized;
+                batch.Status = (short)AsyncTaskStatus.NotStarted;
                 batch.FirmwareTask = new List<FirmwareTask>();
                 batch.Deleted = false;
 
@@ -360,13 +360,13 @@ namespace Talrato.Management.Business.Operations
                     var task = new FirmwareTask();
                     task.FirmwareBatch = batch;
                     task.Deleted = false;
-                    task.Status = (short)FirmwareTaskStatus.Initialized;
+                    task.Status = (short)AsyncTaskStatus.NotStarted;
                     task.Scc5NetId = scc5NetModel.Id;
                     // Setting the navigation lets EF link each task to its tracked device in the
                     // same save.
                     task.Scc5Net = scc5NetModel;
                     batch.FirmwareTask.Add(task);
-                    scc5NetModel.AddUpdate(UpdateType.PushFirmwareDevice);
+                    scc5NetModel.AddUpdate(UpdateType.Firmware);
                 }
 
                 db.FirmwareBatch.Add(batch);

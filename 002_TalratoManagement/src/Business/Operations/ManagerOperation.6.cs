@@ -7,11 +7,10 @@ using Talrato.Fms.Data.Utils;
 using Talrato.Fms.Data.CustomModels;
 using System.Linq;
 using System.Security.Claims;
-using Talrato.Fms.Data.Utils.Enums;
+using static Talrato.Fms.Data.Utils.Enums;
 using Talrato.Fms.Common;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
-using System.Drawing;
 using SharpCompress;
 using System.Threading.Tasks;
 
@@ -197,7 +196,7 @@ namespace Talrato.Management.Business.Operations
                 MercurySign sign = db.MercurySign.Include(e => e.Region).Include(e => e.DeviceUpdate).Where(e => e.Id == signModel.Id && !e.Deleted).First();
 
                 sign.Username = signModel.Username;
-                sign.Password = signModel.Password.Encrypt();
+                sign.Password = Crypto.Encrypt(signModel.Password);
                 db.SaveChanges();
 
                 MercurySignOperation op = new MercurySignOperation(_logger);
@@ -222,7 +221,7 @@ namespace Talrato.Management.Business.Operations
                         using (SccContext context = SccContext.GetDb())
                         {
                             sign = context.MercurySign.Include(e => e.Region).Include(e => e.DeviceUpdate).Where(e => e.Id == signModel.Id && !e.Deleted).First();
-                            sign.AddUpdate(UpdateType.GetSignConnectionInfo, -1);
+                            sign.AddUpdate(UpdateType.RegionApiCredentials, -1);
                             context.SaveChanges();
                             Task.Run(() => { new MercurySignOperation(_logger).RetryUpdates(sign.Id); });
                         }

@@ -24,7 +24,7 @@ namespace Talrato.Management.Business.Operations
                 result.Success = true;
                 // Success is already set, so if the notification throws, the result still reports
                 // success and also carries the error message.
-                MercurySign.AddUpdateToAll(db, Enums.UpdateType.MercuryCertificateAuthorities);
+                MercurySign.AddUpdateToAll(db, Enums.UpdateType.CertificateAuthorities);
             }
             catch (Exception e)
             {
@@ -217,7 +217,7 @@ namespace Talrato.Management.Business.Operations
                 result.Success = true;
 
                 // Signs are notified only after the change is saved.
-                MercurySign.AddUpdateToAll(db, Enums.UpdateType.MercuryImages);
+                MercurySign.AddUpdateToAll(db, Enums.UpdateType.MercuryImageList);
             }
             catch (Exception e)
             {

@@ -2,7 +2,7 @@ using Talrato.Fms.Common;
 using Talrato.Fms.Data.CustomModels;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
-using Talrato.Fms.Data.Utils.Enums;
+using static Talrato.Fms.Data.Utils.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
@@ -59,7 +59,7 @@ namespace Talrato.Management.Business.Operations
                         // and queues the SetDevicePin update through that context rather than the
                         // request's db.
                         csiUpdate = dbSetPin.Csi.Include(e => e.Region).Include(e => e.DeviceUpdate).First(e => e.Id == csiModel.Id && e.Deleted == false);
-                        csiUpdate.AddUpdate(UpdateType.SetDevicePin);
+                        csiUpdate.AddUpdate(UpdateType.RegionInRoomPin);
                         dbSetPin.SaveChanges();
                         var setPinOp = new CsiOperation(_logger);
                         // This is not awaited, so success is returned before the PIN is set, and
@@ -100,8 +100,8 @@ namespace Talrato.Management.Business.Operations
                 {
                     csiUpdate.IsRegistered = false;
                     updateRegion = true;
-                    csiUpdate.AddUpdate(UpdateType.SetDevicePin);
-                    csiUpdate.AddUpdate(UpdateType.ClearRegistration);
+                    csiUpdate.AddUpdate(UpdateType.RegionInRoomPin);
+                    csiUpdate.AddUpdate(UpdateType.RegionAdminCredentials);
                 }
                 csiUpdate.RegionId = csi.RegionId;
                 // The navigation is set as well as RegionId so the model built below shows the new
@@ -182,8 +182,8 @@ namespace Talrato.Management.Business.Operations
                         {
                             csi.IsRegistered = false;
                             refreshRequired.Add(csiId);
-                            csi.AddUpdate(UpdateType.ClearRegistration);
-                            csi.AddUpdate(UpdateType.SetDevicePin);
+                            csi.AddUpdate(UpdateType.RegionAdminCredentials);
+                            csi.AddUpdate(UpdateType.RegionInRoomPin);
                         }
                     }
                     var csiModel = new CsiModel(csi);
@@ -249,7 +249,7 @@ namespace Talrato.Management.Business.Operations
                 {
                     op.MessageList.Add("Firmware not found.");
                 }
-                else if (firmware.Version != (int)FirmwareVersion.CSI)
+                else if (firmware.Version != (int)HardwareVersion.Csi)
                 {
                     op.MessageList.Add("Can't assign this firmware to product CSI.");
                 }
@@ -282,7 +282,7 @@ namespace Talrato.Management.Business.Operations
                         {
                             DateCreated = DateTime.UtcNow,
                             FirmwareId = firmwareId,
-                            Status = (short)FirmwareBatchStatus.Preparing,
+                            Status = (short)AsyncTaskStatus.NotStarted,
                             FirmwareTask = new List<FirmwareTask>(),
                             Deleted = false
                         };
@@ -292,14 +292,14 @@ namespace Talrato.Management.Business.Operations
                             {
                                 FirmwareBatch = batch,
                                 Deleted = false,
-                                Status = (short)FirmwareTaskStatus.Created,
+                                Status = (short)AsyncTaskStatus.NotStarted,
                                 CsiId = csi.Id,
                                 Csi = csi
                             };
                             batch.FirmwareTask.Add(task);
                             // This marks each device as having a firmware upgrade pending while
                             // the batch runs.
-                            csi.AddUpdate(UpdateType.UpgradeFirmware); // Indicate there's an upgrade task underway
+                            csi.AddUpdate(UpdateType.Firmware); // Indicate there's an upgrade task underway
                         }
                         // The tasks are saved through the batch's collection. batch.Id is only set
                         // after SaveChanges, which is why the run starts afterwards.

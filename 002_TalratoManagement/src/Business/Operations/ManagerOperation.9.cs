@@ -1,7 +1,7 @@
 using Talrato.Fms.Data.CustomModels;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
-using Talrato.Fms.Data.Utils.Enums;
+using static Talrato.Fms.Data.Utils.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System;
@@ -15,12 +15,9 @@ namespace Talrato.Management.Business.Operations
     /// base exception and adds its message to MessageList. Success is set true only after the work
     /// completes.
     /// </summary>
-    public class ManagerOperation
+    public partial class ManagerOperation
     {
-        private readonly SccContext db;
-        private readonly Microsoft.Extensions.Logging.ILogger _logger;
-
-        internal Result<List<SccModel>> GetSccs(HardwareVersion hardwareVersion = HardwareVersion.Both)
+        internal Result<List<SccModel>> GetSccs(HardwareVersion hardwareVersion = HardwareVersion.Unknown)
         {
             Result<List<SccModel>> result = new Result<List<SccModel>>();
             List<SccModel> sccs = new List<SccModel>();
@@ -30,7 +27,7 @@ namespace Talrato.Management.Business.Operations
                 // Filters by bit subset: a device matches when every bit of its Version is among
                 // the requested flags, so a device whose Version has extra bits outside the
                 // request is left out.
-                if (hardwareVersion == HardwareVersion.Both)
+                if (hardwareVersion == HardwareVersion.Unknown)
                 {
                     where = e => !e.Deleted;
                 }
@@ -127,7 +124,7 @@ namespace Talrato.Management.Business.Operations
                 // settings.
                 if (updateScc.RegionId != scc.RegionId)
                 {
-                    var removeUpdates = db.SccUpdate.Where(e => !e.Deleted && e.SccId == scc.Id && e.UpdateType == ((short)UpdateType.TvSettings)).ToList();
+                    var removeUpdates = db.SccUpdate.Where(e => !e.Deleted && e.SccId == scc.Id && e.UpdateType == ((short)UpdateType.CodecSetting)).ToList();
                     foreach (var update in removeUpdates)
                     {
                         updateScc.SccUpdate.Remove(update);
@@ -137,21 +134,21 @@ namespace Talrato.Management.Business.Operations
                     {
                         // On P10 hardware only password settings are re-queued. All other hardware
                         // gets every codec setting.
-                        if (setting.IsPassword || updateScc.Version != (short)(HardwareVersion.P10))
+                        if (setting.IsPassword || updateScc.Version != (short)(HardwareVersion.SccGen2))
                         {
-                            updateScc.SccUpdate.Add(new SccUpdate(UpdateType.TvSettings, setting.Id));
+                            updateScc.SccUpdate.Add(new SccUpdate(UpdateType.CodecSetting, setting.Id));
                         }
                     }
 
-                    updateScc.AddUpdate(UpdateType.InitialSetupWizard, -1);
-                    updateScc.AddUpdate(UpdateType.Diagnostics, -1);
+                    updateScc.AddUpdate(UpdateType.SccUsername, -1);
+                    updateScc.AddUpdate(UpdateType.SccPassword, -1);
                 }
 
                 // Must compare before the name is assigned below. Only P20 hardware gets an
                 // FmsSetting update when its name changes.
-                if (scc.Name != updateScc.Name && updateScc.Version == (short)(HardwareVersion.P20))
+                if (scc.Name != updateScc.Name && updateScc.Version == (short)(HardwareVersion.SccGen4))
                 {
-                    updateScc.AddUpdate(UpdateType.FmsSetting, -2);
+                    updateScc.AddUpdate(UpdateType.ManagerSetting, -2);
                 }
 
                 updateScc.Name = scc.Name;
@@ -183,7 +180,7 @@ namespace Talrato.Management.Business.Operations
                         sccKey.LicenseKey = scc.FirmwareLicenseKey;
                         sccKey.SccId = updateScc.Id;
                         updateScc.SccKey.Add(sccKey);
-                        updateScc.AddUpdate(UpdateType.FirmwareUpdates, -1);
+                        updateScc.AddUpdate(UpdateType.LicenseKey, -1);
                     }
                 }
 
@@ -269,9 +266,9 @@ namespace Talrato.Management.Business.Operations
                 scc.RegionId = Guid.Empty;
                 scc.AssignedFirmwareVersion = "";
                 // Alarm data is reset to OK so a deleted device leaves no active alarms.
-                foreach (SccData sccData in scc.SccData.Where(e => e.Status == (short)(SccDataStatus.Alarm)))
+                foreach (SccData sccData in scc.SccData.Where(e => e.Status == (short)(SccSettingStatus.Alarm)))
                 {
-                    sccData.Status = (short)(SccDataStatus.OK);
+                    sccData.Status = (short)(SccSettingStatus.Current);
                 }
                 scc.SccUpdate.Clear();
                 // The certificate row itself is removed, and both the navigation and the foreign

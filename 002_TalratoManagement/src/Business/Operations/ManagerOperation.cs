@@ -2,8 +2,7 @@ using Talrato.Fms.Common;
 using Talrato.Fms.Data.CustomModels;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
-using Talrato.Fms.Data.Utils.Enums;
-using Talrato.Fms.Data.ViewModels;
+using static Talrato.Fms.Data.Utils.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Reflection;
@@ -190,7 +189,7 @@ namespace Talrato.Management.Business.Operations
                         List<Scc> sccList = db.Scc.Include(e => e.SccUpdate).Where(e => e.Version == 2 && !e.Deleted).ToList();
                         foreach (Scc scc in sccList)
                         {
-                            scc.AddUpdate(UpdateType.Update_CodecData, setting.Id);
+                            scc.AddUpdate(UpdateType.ManagerSetting, setting.Id);
                         }
                     }
                     // Each item is saved on its own. If a later item fails, the earlier ones stay
@@ -314,17 +313,17 @@ namespace Talrato.Management.Business.Operations
                     scc.Updated = false;
                     // These checks query the database, so they skip a type already queued and
                     // saved, but they do not see updates added in this call before SaveChanges.
-                    if (!db.SccUpdate.Any(e => e.SccId == scc.Id && !scc.Deleted && e.UpdateType == (short)UpdateType.Update_Region))
+                    if (!db.SccUpdate.Any(e => e.SccId == scc.Id && !scc.Deleted && e.UpdateType == (short)UpdateType.SccUsername))
                     {
-                        db.SccUpdate.Add(new SccUpdate(scc.Id, UpdateType.Update_Region, -1));
+                        db.SccUpdate.Add(new SccUpdate(scc.Id, UpdateType.SccUsername, -1));
                     }
-                    if (!db.SccUpdate.Any(e => e.SccId == scc.Id && !scc.Deleted && e.UpdateType == (short)UpdateType.Update_ApplyRegion))
+                    if (!db.SccUpdate.Any(e => e.SccId == scc.Id && !scc.Deleted && e.UpdateType == (short)UpdateType.SccPassword))
                     {
-                        db.SccUpdate.Add(new SccUpdate(scc.Id, UpdateType.Update_ApplyRegion, -1));
+                        db.SccUpdate.Add(new SccUpdate(scc.Id, UpdateType.SccPassword, -1));
                     }
 
                     //remove all the local settings in this region
-                    List<SccUpdate> deleteList = db.SccUpdate.Where(e => e.SccId == scc.Id && e.UpdateType == (short)UpdateType.Add_CodecSetting).ToList();
+                    List<SccUpdate> deleteList = db.SccUpdate.Where(e => e.SccId == scc.Id && e.UpdateType == (short)UpdateType.CodecSetting).ToList();
                     db.SccUpdate.RemoveRange(deleteList);
 
                     //add an update for every codec setting they have that is not default
@@ -337,7 +336,7 @@ namespace Talrato.Management.Business.Operations
                         {
                             if (setting.IsPassword || scc.Version != 1) //Only CodecV1 adds the local overrides for non passwords.
                             {
-                                scc.SccUpdate.Add(new SccUpdate(UpdateType.Add_CodecSetting, setting.Id));
+                                scc.SccUpdate.Add(new SccUpdate(UpdateType.CodecSetting, setting.Id));
                             }
                         }
                     }
@@ -352,8 +351,8 @@ namespace Talrato.Management.Business.Operations
                     if (scc5Net.IsRegistered)
                     {
                         scc5Net.IsRegistered = false;
-                        scc5Net.AddUpdate(UpdateType.Update_StopApplication);
-                        scc5Net.AddUpdate(UpdateType.Update_Action);
+                        scc5Net.AddUpdate(UpdateType.RegionAdminCredentials);
+                        scc5Net.AddUpdate(UpdateType.RegionInRoomPin);
                         scc5NetWorkers.Add(scc5Net.Id);
                     }
                 }
@@ -379,8 +378,8 @@ namespace Talrato.Management.Business.Operations
                     if (csi.IsRegistered)
                     {
                         csi.IsRegistered = false;
-                        csi.AddUpdate(UpdateType.Update_StopApplication);
-                        csi.AddUpdate(UpdateType.Update_Action);
+                        csi.AddUpdate(UpdateType.RegionAdminCredentials);
+                        csi.AddUpdate(UpdateType.RegionInRoomPin);
                         csiWorkers.Add(csi.Id);
                     }
                 }

@@ -1,7 +1,7 @@
 using Talrato.Fms.Data.CustomModels;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
-using Talrato.Fms.Data.Utils.Enums;
+using static Talrato.Fms.Data.Utils.Enums;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -32,7 +32,7 @@ namespace Talrato.Management.Business.Operations
                     return result;
                 }
 
-                if (firmware.Version != (short)ManufactureModel.MercurySign)
+                if (firmware.Version != (short)HardwareVersion.MercurySign)
                 {
                     result.MessageList.Add("Can't assign this firmware to product Mercury Sign.");
                     return result;
@@ -69,7 +69,7 @@ namespace Talrato.Management.Business.Operations
                 var batch = new FirmwareBatch();
                 batch.DateCreated = DateTime.UtcNow;
                 batch.FirmwareId = firmwareId;
-                batch.Status = (short)BatchStatus.Pending;
+                batch.Status = (short)AsyncTaskStatus.NotStarted;
                 batch.FirmwareTask = new List<FirmwareTask>();
                 batch.Deleted = false;
 
@@ -78,7 +78,7 @@ namespace Talrato.Management.Business.Operations
                     var task = new FirmwareTask();
                     task.FirmwareBatch = batch;
                     task.Deleted = false;
-                    task.Status = (short)BatchStatus.Pending;
+                    task.Status = (short)AsyncTaskStatus.NotStarted;
                     task.MercurySignId = sign.Id;
                     task.MercurySign = sign;
                     batch.FirmwareTask.Add(task);
@@ -553,7 +553,7 @@ namespace Talrato.Management.Business.Operations
 
                 // Runs after the CA row is saved, so every sign gets a pending CA upload that
                 // includes the new certificate.
-                MercurySign.AddUpdateToAll(db, UpdateType.UploadCACertificate);
+                MercurySign.AddUpdateToAll(db, UpdateType.CertificateAuthorities);
             }
             catch (Exception ex)
             {

@@ -71,7 +71,7 @@ namespace Talrato.Management.Business.Operations
                 .Include(e => e.MercurySign)
                 .Include(e => e.FirmwareBatch).ThenInclude(e => e.Firmware)
                 .Include(e => e.FirmwareBatch).ThenInclude(e => e.FirmwareTask)
-                .Where(e => e.MercurySignId == _sign.Id && !e.Deleted && e.Status != (int)TaskStatus.Completed)
+                .Where(e => e.MercurySignId == _sign.Id && !e.Deleted && e.Status != (int)Enums.AsyncTaskStatus.Complete)
                 .ToList();
         }
 
@@ -162,7 +162,7 @@ namespace Talrato.Management.Business.Operations
         {
             // Retries push the full current CA table from the database, not the list given to the
             // original push.
-            if (_sign.DeviceUpdate.Any(e => e.UpdateType == (int)Fms.Data.Utils.Enums.UpdateType.MERCURY_CA_PUSH))
+            if (_sign.DeviceUpdate.Any(e => e.UpdateType == (int)Fms.Data.Utils.Enums.UpdateType.CertificateAuthorities))
             {
                 // Cleared so this audit record carries only the CA push errors. They are then
                 // copied to the caller's list.
@@ -186,7 +186,7 @@ namespace Talrato.Management.Business.Operations
                 }
                 audit.LogMercuryCaSync(res);
             }
-            if (_sign.DeviceUpdate.Any(e => e.UpdateType == (int)Fms.Data.Utils.Enums.UpdateType.MERCURY_IMAGE_PUSH))
+            if (_sign.DeviceUpdate.Any(e => e.UpdateType == (int)Fms.Data.Utils.Enums.UpdateType.MercuryImageList))
             {
                 _errorMessages.Clear();
                 List<MercuryImage> images = [];
@@ -534,7 +534,7 @@ namespace Talrato.Management.Business.Operations
                     // The pending marker is saved before the sign is contacted. If the push fails
                     // or never runs, RetryCustomUpdates finds MERCURY_CA_PUSH and pushes again.
                     // DoPushCertificateAuthorities removes the marker only after full success.
-                    _sign.AddUpdate(Fms.Data.Utils.Enums.UpdateType.MERCURY_CA_PUSH);
+                    _sign.AddUpdate(Fms.Data.Utils.Enums.UpdateType.CertificateAuthorities);
                     db.SaveChanges();
                     res = new MercurySignOpModel(_sign);
                     if (Connect())
@@ -570,7 +570,7 @@ namespace Talrato.Management.Business.Operations
                     QueryForDevice(db, signId);
                     // Saved before contacting the sign for the same reason as the CA push.
                     // DoPushImageList clears it only when every upload succeeds.
-                    _sign.AddUpdate(Fms.Data.Utils.Enums.UpdateType.MERCURY_IMAGE_PUSH);
+                    _sign.AddUpdate(Fms.Data.Utils.Enums.UpdateType.MercuryImageList);
                     db.SaveChanges();
                     res = new MercurySignOpModel(_sign);
                     if (Connect())
@@ -681,7 +681,7 @@ namespace Talrato.Management.Business.Operations
                 ret = (failures == 0 && !getFailed);
                 if (ret)
                 {
-                    _sign.RemoveUpdate(db, Fms.Data.Utils.Enums.UpdateType.MERCURY_CA_PUSH);
+                    _sign.RemoveUpdate(db, Fms.Data.Utils.Enums.UpdateType.CertificateAuthorities);
                     db.SaveChanges();
                 }
             }
@@ -721,7 +721,7 @@ namespace Talrato.Management.Business.Operations
                 ret = failures == 0;
                 if (ret)
                 {
-                    _sign.RemoveUpdate(db, Fms.Data.Utils.Enums.UpdateType.MERCURY_IMAGE_PUSH);
+                    _sign.RemoveUpdate(db, Fms.Data.Utils.Enums.UpdateType.MercuryImageList);
                     db.SaveChanges();
                 }
             }

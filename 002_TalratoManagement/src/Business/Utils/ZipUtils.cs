@@ -1,6 +1,6 @@
 using Talrato.Fms.Data.CustomModels;
 using Talrato.Fms.Data.Utils;
-using Talrato.Fms.Data.Utils.Enums;
+using static Talrato.Fms.Data.Utils.Enums;
 using System.Globalization;
 
 namespace Talrato.Management.Business.Utils
@@ -20,7 +20,7 @@ namespace Talrato.Management.Business.Utils
             {
                 DateTime fromDate = DateTime.ParseExact(filter.FromDate, "MM/dd/yyyy", CultureInfo.InvariantCulture);
                 DateTime toDate = DateTime.ParseExact(filter.ToDate, "MM/dd/yyyy", CultureInfo.InvariantCulture);
-                string logsFolder = logFileType == LogFileType.Api ? settings.SCCApiLogsPath : settings.SCCManagerLogsPath;
+                string logsFolder = logFileType == LogFileType.SCCApiLog ? settings.SCCApiLogsPath : settings.SCCManagerLogsPath;
                 var files = Directory.EnumerateFiles(logsFolder, "*", SearchOption.TopDirectoryOnly);
 
                 foreach (var file in files)                  
@@ -29,14 +29,14 @@ namespace Talrato.Management.Business.Utils
                     bool allFileFormat = false;
                     // The own format is tried first. A name that matches it is always kept, while
                     // a name that matches only the all format is kept only with IncludeSystemLogs.
-                    Result<DateTime> logDateResult = ParseFilename(Path.GetFileName(file), logFileType == LogFileType.Api ? settings.SCCApiOwnLogFileNameFormat : settings.SCCManagerOwnLogFileNameFormat);
+                    Result<DateTime> logDateResult = ParseFilename(Path.GetFileName(file), logFileType == LogFileType.SCCApiLog ? settings.SCCApiOwnLogFileNameFormat : settings.SCCManagerOwnLogFileNameFormat);
                     if (logDateResult.Success)
                     {
                         ownFileFormat = true;
                     }
                     else
                     {
-                        logDateResult = ParseFilename(Path.GetFileName(file), logFileType == LogFileType.Api ? settings.SCCApiAllLogFileNameFormat : settings.SCCManagerAllLogFileNameFormat);
+                        logDateResult = ParseFilename(Path.GetFileName(file), logFileType == LogFileType.SCCApiLog ? settings.SCCApiAllLogFileNameFormat : settings.SCCManagerAllLogFileNameFormat);
                         if (logDateResult.Success)
                         {
                             allFileFormat = true;
