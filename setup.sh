@@ -34,3 +34,10 @@ if [ ! -f $keys/ca.pem ]; then
         -keyout $keys/ca.key -out $keys/ca.pem 2>/dev/null
 fi
 cp $keys/ca.pem 001_TalratoFmsSccApi/SCC-CA.pem
+# The certificate of the device stand-in (stubs/DeviceStandIn), issued by that CA for this machine.
+if [ ! -f $keys/device.pem ]; then
+    openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout $keys/device.key -out $keys/device.csr 2>/dev/null
+    printf "subjectAltName=IP:127.0.0.1,DNS:localhost\n" > $keys/device.ext
+    openssl x509 -req -in $keys/device.csr -CA $keys/ca.pem -CAkey $keys/ca.key -CAcreateserial -days 3650 \
+        -extfile $keys/device.ext -out $keys/device.pem 2>/dev/null
+fi

@@ -10,7 +10,8 @@ namespace Talrato.Fms.Tests;
 
 /// <summary>
 /// One of the two programs, built by the solution and started as its README starts it: from its
-/// project folder, on a free port of 127.0.0.1, against the database of setup.sh.
+/// project folder, on a free port of 127.0.0.1, against the database of setup.sh. The device
+/// stand-in starts the same way, over https, with its own arguments.
 /// </summary>
 public sealed class ProgramHost : IDisposable
 {
@@ -18,6 +19,7 @@ public sealed class ProgramHost : IDisposable
     private readonly Process _process;
     private readonly System.Text.StringBuilder _output = new();
     public HttpClient Client { get; }
+    public int Port { get; }
 
     static ProgramHost()
     {
@@ -27,9 +29,9 @@ public sealed class ProgramHost : IDisposable
         }
     }
 
-    public ProgramHost(string folder, string assembly)
+    public ProgramHost(string folder, string assembly, string scheme = "http", params string[] arguments)
     {
-        var port = FreePort();
+        var port = Port = FreePort();
         var configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent!.Name;
         var start = new ProcessStartInfo("dotnet")
         {
@@ -39,7 +41,11 @@ public sealed class ProgramHost : IDisposable
         };
         start.ArgumentList.Add(Path.Combine(Root, folder, "bin", configuration, "net10.0", assembly + ".dll"));
         start.ArgumentList.Add("--urls");
-        start.ArgumentList.Add($"http://127.0.0.1:{port}");
+        start.ArgumentList.Add($"{scheme}://127.0.0.1:{port}");
+        foreach (var argument in arguments)
+        {
+            start.ArgumentList.Add(argument);
+        }
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
@@ -67,7 +73,7 @@ public sealed class ProgramHost : IDisposable
         return ((IPEndPoint)socket.LocalEndPoint!).Port;
     }
 
-    private static bool Listening(int port)
+    public static bool Listening(int port)
     {
         try
         {
@@ -101,17 +107,42 @@ public sealed class ProgramHost : IDisposable
 }
 
 /// <summary>
-/// Both programs, started once for the tests that share them.
+/// Both programs, started once for the tests that share them, and the session stand-in on TCP
+/// 2312 unless one already answers there (its sessions.json gives the tokens).
 /// </summary>
 public sealed class Programs : IDisposable
 {
+    private readonly Process _sessions;
+
+    public Programs()
+    {
+        if (!ProgramHost.Listening(2312))
+        {
+            _sessions = Process.Start("python3", Path.Combine(ProgramHost.Root, "stubs", "session-service", "session_service.py"));
+            for (var i = 0; i < 100 && !ProgramHost.Listening(2312); i++)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+
     public ProgramHost SccApi { get; } = new("001_TalratoFmsSccApi", "Talrato.Fms.SccApi");
     public ProgramHost Management { get; } = new("002_TalratoManagement", "Talrato.Management");
+
+    /// <summary>A management client signed in with a token of stubs/session-service/sessions.json.</summary>
+    public HttpClient SignedIn(string token)
+    {
+        var client = new HttpClient { BaseAddress = Management.Client.BaseAddress };
+        client.DefaultRequestHeaders.Add("Cookie", "OpisSession=" + token);
+        return client;
+    }
 
     public void Dispose()
     {
         SccApi.Dispose();
         Management.Dispose();
+        _sessions?.Kill();
+        _sessions?.Dispose();
     }
 }
 
