@@ -40,6 +40,7 @@ namespace Talrato.Fms.SccApi.Filters
             response.StatusCode = (int)httpStatusCode;
             response.ContentType = "application/json";
             response.WriteAsync(JsonConvert.SerializeObject(result));
+            context.ExceptionHandled = true;
         }
     }
 }
