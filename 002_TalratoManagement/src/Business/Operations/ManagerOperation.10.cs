@@ -29,6 +29,7 @@ namespace Talrato.Management.Business.Operations
                     res.Deleted = true;
                     res.IsRegistered = false;
                     res.RegionId = Guid.Empty;
+                    res.Region = db.Region.First(e => e.Id == Guid.Empty);
                     res.AssignedFirmwareVersion = "";
                     res.SccUpdate.Clear();
 

@@ -477,6 +477,8 @@ public partial class ManagerOperation
                     {
                         result.MessageList.Add(
                             $"There are SCCs set to download this firmware. Unassign this firmware from those SCCs first.");
+                        // The audit entry of the refusal names the firmware.
+                        result.ReturnObject = new FirmwareModel(firmware);
                     }
                     else
                     {

@@ -264,6 +264,9 @@ namespace Talrato.Management.Business.Operations
                 scc.Deleted = true;
                 scc.IsRegistered = false;
                 scc.RegionId = Guid.Empty;
+                // The navigation follows the key, as in DeleteRegion; left on the old region, the
+                // certificate removal below clears it and the model can not be built.
+                scc.Region = db.Region.First(e => e.Id == Guid.Empty);
                 scc.AssignedFirmwareVersion = "";
                 // Alarm data is reset to OK so a deleted device leaves no active alarms.
                 foreach (SccData sccData in scc.SccData.Where(e => e.Status == (short)(SccSettingStatus.Alarm)))
