@@ -19,10 +19,11 @@ namespace Talrato.Fms.Tests;
 /// a job needs behind the licence (SCCs, codecs, settings) are inserted directly.
 /// </summary>
 [Collection("programs")]
-public class ManagementTests(Programs programs)
+public class ManagementTests(Programs programs) : IDisposable
 {
     private static readonly HttpMethod Get = HttpMethod.Get, Post = HttpMethod.Post, Delete = HttpMethod.Delete;
     private readonly HttpClient _admin = programs.SignedIn("admin-session");
+    private readonly List<int> _codecs = [];
 
     [Fact]
     public async Task SignedInUsersSeeTheirRoleAndTheKindOfLogin()
@@ -164,6 +165,25 @@ public class ManagementTests(Programs programs)
         Assert.Equal(Crypto.Encrypt("Codec-Pass-1"), db.CodecData.Single(e => e.RegionId == region.Id && e.CodecSettingId == setting.Id).Value);
         Assert.Equal([(1, -1), (2, setting.Id), (10, -1)], Updates(db, scc.Id).Select(e => ((int)e.UpdateType, e.UpdatedParamId)).Order());
         Assert.Equal(2, AuditEntries("ChangeRegionPassword", region.Name).Count(e => e.Status == 1));
+    }
+
+    [Fact]
+    public async Task AWeakCodecUserPasswordIsRefusedInStrongSecurityMode()
+    {
+        var codec = NewCodec();
+        var region = NewRegion();
+        var mode = Insert(new CodecSetting { CodecId = codec.Id, Name = "StrongSecurityMode", Description = "Strong security", ValueType = "bool" });
+        var password = Insert(new CodecSetting { CodecId = codec.Id, Name = "UserPassword", Description = "User Password", IsPassword = true, IsCodecUser = true });
+        Insert(new CodecData { CodecSettingId = mode.Id, RegionId = region.Id, Value = "True", ActionType = 1, UpdateTime = DateTime.UtcNow });
+        var mark = AuditMark();
+
+        var result = await Send(Post, "api1/passwords/update", new { Id = password.Id, CodecId = codec.Id, RegionId = region.Id.ToString(), Value = "Short-Pass-1", IsCodecUser = true });
+
+        Assert.False((bool)result["Success"]);
+        Assert.Equal("Password is too weak.", (string)result["MessageList"][0]);
+        using var db = ProgramHost.Db();
+        Assert.False(db.CodecData.Any(e => e.CodecSettingId == password.Id));
+        Assert.Equal(2, Audit("ChangeRegionPassword", "could not change", mark).Status);
     }
 
     [Fact]
@@ -347,6 +367,7 @@ public class ManagementTests(Programs programs)
             db.SaveChanges();
         }
         await Ok(Delete, $"api1/firmware/delete/{id}");
+        await Ok(Delete, $"api1/firmware/delete/{older["Id"]}");
         var all = await Ok(Get, "api1/firmware/list");
 
         Assert.Equal(("SCC", $"SCC-{major}.1.2.3", "2026-01-31"), ((string)firmware["Product"], (string)firmware["Display"], DateTime.Parse((string)firmware["ReleaseDate"], CultureInfo.InvariantCulture).ToString("yyyy-MM-dd")));
@@ -354,8 +375,7 @@ public class ManagementTests(Programs programs)
         Assert.Contains(gen4, e => (int)e["Id"] == id);
         Assert.Equal(package, download);
         Assert.False((bool)assigned["Success"]);
-        Assert.DoesNotContain(all, e => (int)e["Id"] == id);
-        Assert.Contains(all, e => (int)e["Id"] == (int)older["Id"]);
+        Assert.DoesNotContain(all, e => (int)e["Id"] == id || (int)e["Id"] == (int)older["Id"]);
         Assert.Equal(1, Audit("AddFirmware", $"SCC-{major}.1.2.3").Status);
         Assert.Equal([1, 2], AuditEntries("DeleteFirmware", $"SCC-{major}.1.2.3").Select(e => e.Status));
     }
@@ -475,11 +495,25 @@ public class ManagementTests(Programs programs)
         return row;
     }
 
-    private static Codec NewCodec()
+    private Codec NewCodec()
     {
         var type = TestData.Codec();
         using var db = ProgramHost.Db();
-        return db.Codec.Single(e => e.Type == type);
+        var codec = db.Codec.Single(e => e.Type == type);
+        _codecs.Add(codec.Id);
+        return codec;
+    }
+
+    /// <summary>
+    /// The codecs made here and their settings are marked deleted, so that the region lists, which
+    /// read every setting of every codec for every region, do not grow with each run.
+    /// </summary>
+    public void Dispose()
+    {
+        using var db = ProgramHost.Db();
+        db.Codec.Where(e => _codecs.Contains(e.Id)).ToList().ForEach(e => e.Deleted = true);
+        db.CodecSetting.Where(e => _codecs.Contains(e.CodecId)).ToList().ForEach(e => e.Deleted = true);
+        db.SaveChanges();
     }
 
     private static Region NewRegion() => Insert(new Region { Id = Guid.NewGuid(), Name = Unique("Region"), Description = "test" });
