@@ -265,7 +265,7 @@ namespace Talrato.Management.Business.Operations
                 scc.IsRegistered = false;
                 scc.RegionId = Guid.Empty;
                 // The navigation follows the key, as in DeleteRegion; left on the old region, the
-                // certificate removal below clears it and the model can not be built.
+                // certificate removal or the save below clears it and the model can not be built.
                 scc.Region = db.Region.First(e => e.Id == Guid.Empty);
                 scc.AssignedFirmwareVersion = "";
                 // Alarm data is reset to OK so a deleted device leaves no active alarms.
