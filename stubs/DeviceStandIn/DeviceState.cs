@@ -27,11 +27,14 @@ public class DeviceState
     /// <summary>Major.Minor.Patch.Build of the running firmware.</summary>
     public string Firmware { get; set; }
 
+    /// <summary>A second user that may sign in (a Mercury sign's API user), or null.</summary>
+    public LoginRequest ApiLogin { get; set; }
+
     public IResult Login(HttpContext context, LoginRequest login)
     {
         lock (this)
         {
-            if (login.UserName != Username || login.Password != Password)
+            if ((login.UserName != Username || login.Password != Password) && login != ApiLogin)
             {
                 return Results.Json(new { ErrorMessage = "Invalid username or password" }, statusCode: StatusCodes.Status401Unauthorized);
             }

@@ -277,7 +277,7 @@ namespace Talrato.Management.Business.Operations
 
                 result.Success = true;
 
-                if (regionChange && signUpdate.IsRegistered)
+                if (regionChange)
                 {
                     MercurySignOperation op = new MercurySignOperation(_logger);
                     Task.Run(() => { op.ApplyRegionUpdates(signUpdate.Id); });
