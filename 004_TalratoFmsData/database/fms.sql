@@ -510,4 +510,6 @@ INSERT IGNORE INTO `Action` (`Id`, `ActionGroupId`, `Name`, `Description`) VALUE
 (77, 9, 'AdminGroupUpdate', 'Admin Group Update'),
 (78, 9, 'AdminPasswordChange', 'Admin Password Change'),
 (79, 9, 'LicenseUpdate', 'License Update'),
-(80, 9, 'SCCManagerSettingsUpdate', 'SCC Manager Settings Update');
+(80, 9, 'SCCManagerSettingsUpdate', 'SCC Manager Settings Update'),
+(81, 7, 'MercuryAdminCredentials', 'Mercury Admin Credentials'),
+(82, 7, 'MercuryApiCredentials', 'Mercury API Credentials');

@@ -44,18 +44,20 @@ public static class MercuryRoutes
         api.MapGet("serial-number", () => Results.Json(new { serialNumber = device.Serial }));
         api.MapPost("security/credentials", (JsonObject body) =>
         {
+            // An empty pair removes the API user; the admin user cannot be removed.
             var login = new LoginRequest((string)body["UserName"], (string)body["Password"]);
-            if (string.IsNullOrEmpty(login.UserName) || string.IsNullOrEmpty(login.Password))
+            var empty = string.IsNullOrEmpty(login.UserName) || string.IsNullOrEmpty(login.Password);
+            if (!(bool)body["Usertype"])
+            {
+                device.ApiLogin = empty ? null : login;
+            }
+            else if (empty)
             {
                 return Results.BadRequest(new { ErrorMessage = "Username and password are required" });
             }
-            if ((bool)body["Usertype"])
-            {
-                (device.Username, device.Password) = (login.UserName, login.Password);
-            }
             else
             {
-                device.ApiLogin = login;
+                (device.Username, device.Password) = (login.UserName, login.Password);
             }
             return Results.Ok(new { });
         });
