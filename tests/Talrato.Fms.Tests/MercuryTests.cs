@@ -389,7 +389,7 @@ public sealed class MercuryTests(Programs programs) : IDisposable
 
         Assert.True((bool)body["Success"]);
         using var db = ProgramHost.Db();
-        Assert.False(db.MercuryImage.Any(e => e.Id == image.Id));
+        Assert.False(db.MercuryImage.Any(e => e.Id == image.Id) || db.MercuryImageContent.Any(e => e.Id == image.Id));
     }
 
     [Fact]

@@ -234,7 +234,9 @@ namespace Talrato.Management.Business.Operations
 
             try
             {
-                var toRemove = db.MercuryImage.First(e => e.Id == id);
+                // The content row goes with the image only when it is loaded: the database has no
+                // foreign key to cascade the delete.
+                var toRemove = db.MercuryImage.Include(e => e.MercuryImageContent).First(e => e.Id == id);
                 db.Remove(toRemove);
                 db.SaveChanges();
                 result.ReturnObject = new MercuryImageModel(toRemove);
