@@ -371,8 +371,8 @@ namespace Talrato.Management.Business.Operations
                         QueryForDevice(db, deviceId);
 
                         // When nothing is pending, no connection is made and success stays true,
-                        // so the retry is audited as successful.
-                        if (Device.DeviceUpdate.Count > 0 && Connect(FirmwareLoadTimeout))
+                        // so the retry is audited as successful. A refused login fails the retry.
+                        if (Device.DeviceUpdate.Count > 0 && (success = Connect(FirmwareLoadTimeout)))
                         {
                             // Admin credentials go first. With register set to !IsRegistered, a
                             // successful change marks an unregistered device as registered, so the
@@ -672,8 +672,7 @@ namespace Talrato.Management.Business.Operations
 
         protected bool DoSetInRoomPin()
         {
-            // Always sent as PUT.
-            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Put, InRoomPinUri);
+            HttpRequestMessage request = new HttpRequestMessage(InRoomPinMethod, InRoomPinUri);
             JObject jContent = JObject.FromObject(InRoomPinContent);
             byte[] bytes = Encoding.UTF8.GetBytes(jContent.ToString());
             request.Content = new ByteArrayContent(bytes);
