@@ -25,6 +25,7 @@ public static class CsiRoutes
             var seen = device.Upgrades;
             try
             {
+                await context.Response.Body.FlushAsync(context.RequestAborted);
                 while (true)
                 {
                     if (device.Upgrades != seen)
