@@ -12,15 +12,14 @@ namespace DeviceStandIn;
 
 /// <summary>
 /// What a Mercury sign holds beyond DeviceState: its configuration sections (network from the
-/// start, the others once imported), its certificate authorities by lowercase thumbprint, its
-/// images by file name and the firmware version of a loaded package.
+/// start, the others once imported), its certificate authorities by lowercase thumbprint and its
+/// images by file name.
 /// </summary>
 public class MercuryState
 {
     public JsonObject Config { get; } = new() { ["network"] = new JsonObject { ["deviceName"] = "Mercury sign" } };
     public Dictionary<string, string> Authorities { get; } = new();
     public Dictionary<string, byte[]> Images { get; } = new();
-    public string LoadedFirmware { get; set; }
 }
 
 public static class MercuryRoutes
@@ -49,7 +48,7 @@ public static class MercuryRoutes
             var empty = string.IsNullOrEmpty(login.UserName) || string.IsNullOrEmpty(login.Password);
             if (!(bool)body["Usertype"])
             {
-                device.ApiLogin = empty ? null : login;
+                (device.ApiUsername, device.ApiPassword) = empty ? (null, null) : (login.UserName, login.Password);
             }
             else if (empty)
             {
@@ -68,7 +67,7 @@ public static class MercuryRoutes
                 using var package = new ZipArchive(request.Form.Files["newFirmwareFile"]!.OpenReadStream());
                 using var inner = new ZipArchive(package.GetEntry("firmware.bin")!.Open());
                 var version = JsonNode.Parse(inner.Entries.First(e => e.Name.EndsWith(".data")).Open())!["FirmwareVersion"]!;
-                sign.LoadedFirmware = $"{version["Major"]}.{version["Minor"]}.{version["Patch"]}.{version["Build"]}";
+                device.LoadedFirmware = $"{version["Major"]}.{version["Minor"]}.{version["Patch"]}.{version["Build"]}";
                 return Results.Ok(new { });
             }
             catch (Exception e) when (e is InvalidDataException or NullReferenceException or InvalidOperationException or System.Text.Json.JsonException)
@@ -76,16 +75,8 @@ public static class MercuryRoutes
                 return Results.BadRequest(new { ErrorMessage = "Invalid firmware package" });
             }
         });
-        api.MapPost("firmware/upgrade", () =>
-        {
-            if (sign.LoadedFirmware == null)
-            {
-                return Results.BadRequest(new { ErrorMessage = "No firmware loaded" });
-            }
-            (device.Firmware, sign.LoadedFirmware) = (sign.LoadedFirmware, null);
-            return Results.Ok(new { });
-        });
-        api.MapPost("reboot", () => Results.Ok(new { }));
+        api.MapPost("firmware/upgrade", device.UpgradeFirmware);
+        api.MapPost("reboot", device.Reboot);
         api.MapPost("export", (JsonObject options) =>
         {
             var export = new JsonObject { ["version"] = device.Firmware };
