@@ -32,7 +32,7 @@ public class DeviceJobTests(Programs programs) : IDisposable
         Assert.Equal(MacOf(unit), (string)result["ReturnObject"]["MacAddress"]);
         Assert.Equal("SCC5Net-4.8.0.3", (string)result["ReturnObject"]["FirmwareVersion"]);
         Assert.Equal(SerialOf(unit), (string)result["ReturnObject"]["SerialNumber"]);
-        Until(db => !db.Set<DeviceUpdate>().Any(e => e.Scc5NetId == unit.Id));
+        TestData.Until(db => !db.Set<DeviceUpdate>().Any(e => e.Scc5NetId == unit.Id));
         Assert.Equal("2468", (string)(await OnUnit(unit, "ru", "rp", "inroom/pin"))["AppliedPin"]);
         using var check = ProgramHost.Db();
         var row = check.Scc5Net.Single(e => e.Id == unit.Id);
@@ -66,12 +66,12 @@ public class DeviceJobTests(Programs programs) : IDisposable
         var result = await _admin.PostAsync($"api1/scc5net/update/{unit.Id}", null);
 
         Assert.Equal(HttpStatusCode.OK, result.StatusCode);
-        Until(db => !db.Set<DeviceUpdate>().Any(e => e.Scc5NetId == unit.Id));
+        TestData.Until(db => !db.Set<DeviceUpdate>().Any(e => e.Scc5NetId == unit.Id));
         Assert.Equal("1357", (string)(await OnUnit(unit, "ru", "rp", "inroom/pin"))["AppliedPin"]);
         Assert.Equal(version, string.Join(".", (await OnUnit(unit, "ru", "rp", "firmware")).Properties().Select(p => p.Value)));
         using var db = ProgramHost.Db();
         Assert.Equal((short)AsyncTaskStatus.Complete, db.FirmwareTask.Single(e => e.FirmwareBatchId == batchId).Status);
-        Until(db => db.AuditLog.Any(e => e.Scc5NetId == unit.Id && e.Action.Name == "RetryScc5Net" && e.Status == 1));
+        TestData.Until(db => db.AuditLog.Any(e => e.Scc5NetId == unit.Id && e.Action.Name == "RetryScc5Net" && e.Status == 1));
     }
 
     [Fact]
@@ -83,7 +83,7 @@ public class DeviceJobTests(Programs programs) : IDisposable
         var result = await Post("api1/passwords/update", new { Id = -2, RegionId = region, Value = "np", Value2 = "nu" });
 
         Assert.True((bool)result["Success"], result.ToString());
-        Until(db => db.Scc5Net.Any(e => e.Id == unit.Id && e.Username == "nu") && !db.Set<DeviceUpdate>().Any(e => e.Scc5NetId == unit.Id));
+        TestData.Until(db => db.Scc5Net.Any(e => e.Id == unit.Id && e.Username == "nu") && !db.Set<DeviceUpdate>().Any(e => e.Scc5NetId == unit.Id));
         Assert.NotNull(await OnUnit(unit, "nu", "np", "networkinfo"));
     }
 
@@ -96,7 +96,7 @@ public class DeviceJobTests(Programs programs) : IDisposable
         var result = await Post("api1/passwords/update", new { Id = -7, RegionId = region, Value = "97531" });
 
         Assert.True((bool)result["Success"], result.ToString());
-        Until(db => !db.Set<DeviceUpdate>().Any(e => e.CsiId == unit.Id));
+        TestData.Until(db => !db.Set<DeviceUpdate>().Any(e => e.CsiId == unit.Id));
         Assert.Equal("97531", (string)(await OnUnit(unit, "u", "p", "irc/pin/0"))["appliedPin"]);
     }
 
@@ -109,7 +109,7 @@ public class DeviceJobTests(Programs programs) : IDisposable
         var result = await Post("api1/csi/region", new { csiIds = new[] { unit.Id }, regionId = target });
 
         Assert.True((bool)result["Success"], result.ToString());
-        Until(db => db.Csi.Any(e => e.Id == unit.Id && e.IsRegistered && e.RegionId == target) && !db.Set<DeviceUpdate>().Any(e => e.CsiId == unit.Id));
+        TestData.Until(db => db.Csi.Any(e => e.Id == unit.Id && e.IsRegistered && e.RegionId == target) && !db.Set<DeviceUpdate>().Any(e => e.CsiId == unit.Id));
         Assert.Equal("8642", (string)(await OnUnit(unit, "tu", "tp", "irc/pin/0"))["appliedPin"]);
     }
 
@@ -126,7 +126,7 @@ public class DeviceJobTests(Programs programs) : IDisposable
         var result = JObject.Parse(await _admin.GetStringAsync("api1/csi/list"));
 
         Assert.True((bool)result["Success"], result.ToString());
-        Until(db => db.Csi.Any(e => e.Id == unit.Id && e.FirmwareVersion == "1.3.0.4" && e.SerialNumber == SerialOf(unit)));
+        TestData.Until(db => db.Csi.Any(e => e.Id == unit.Id && e.FirmwareVersion == "1.3.0.4" && e.SerialNumber == SerialOf(unit)));
     }
 
     [Fact]
@@ -140,7 +140,7 @@ public class DeviceJobTests(Programs programs) : IDisposable
 
         Assert.True((bool)result["Success"], result.ToString());
         var batchId = (int)result["ReturnObject"]["Id"];
-        Until(db => db.FirmwareBatch.Any(e => e.Id == batchId && e.Status == (short)AsyncTaskStatus.Complete));
+        TestData.Until(db => db.FirmwareBatch.Any(e => e.Id == batchId && e.Status == (short)AsyncTaskStatus.Complete));
         using var db = ProgramHost.Db();
         Assert.All(db.FirmwareTask.Where(e => e.FirmwareBatchId == batchId), e => Assert.Equal((short)AsyncTaskStatus.Complete, e.Status));
         Assert.False(db.Set<DeviceUpdate>().Any(e => e.CsiId == units[0].Id || e.CsiId == units[1].Id));
@@ -164,7 +164,7 @@ public class DeviceJobTests(Programs programs) : IDisposable
         Assert.Contains(batchId, list["ReturnObject"].Select(e => (int)e["Id"]));
         Assert.Equal((short)AsyncTaskStatus.Error, (short)batch["ReturnObject"]["FirmwareTasks"][0]["Status"]);
         Assert.True((bool)retry["Success"], retry.ToString());
-        Until(db => db.FirmwareTask.Any(e => e.FirmwareBatchId == batchId && e.Status == (short)AsyncTaskStatus.Complete)
+        TestData.Until(db => db.FirmwareTask.Any(e => e.FirmwareBatchId == batchId && e.Status == (short)AsyncTaskStatus.Complete)
             && db.FirmwareBatch.Any(e => e.Id == batchId && e.Status == (short)AsyncTaskStatus.Complete)
             && !db.Set<DeviceUpdate>().Any(e => e.Scc5NetId == unit.Id));
         Assert.Equal(version, string.Join(".", (await OnUnit(unit, "u", "p", "firmware")).Properties().Select(p => p.Value)));
@@ -183,7 +183,7 @@ public class DeviceJobTests(Programs programs) : IDisposable
         var result = await Post("api1/scc5net/firmware", new { scc5NetIds = new[] { unit.Id }, firmwareId });
 
         var batchId = (int)result["ReturnObject"]["Id"];
-        Until(db => db.FirmwareBatch.Any(e => e.Id == batchId && e.Status == (short)AsyncTaskStatus.Complete));
+        TestData.Until(db => db.FirmwareBatch.Any(e => e.Id == batchId && e.Status == (short)AsyncTaskStatus.Complete));
         using (var db = ProgramHost.Db())
         {
             var task = db.FirmwareTask.Single(e => e.FirmwareBatchId == batchId);
@@ -191,11 +191,11 @@ public class DeviceJobTests(Programs programs) : IDisposable
             Assert.Contains("Invalid username or password", task.ErrorMessage);
             Assert.True(db.Set<DeviceUpdate>().Any(e => e.Scc5NetId == unit.Id && e.UpdateType == (short)UpdateType.Firmware));
         }
-        Until(db => db.AuditLog.Any(e => e.Scc5NetId == unit.Id && e.Action.Name == "EndPush" && e.Status == 2));
+        TestData.Until(db => db.AuditLog.Any(e => e.Scc5NetId == unit.Id && e.Action.Name == "EndPush" && e.Status == 2));
 
         await _admin.PostAsync($"api1/scc5net/update/{unit.Id}", null);
 
-        Until(db => db.AuditLog.Any(e => e.Scc5NetId == unit.Id && e.Action.Name == "RetryScc5Net" && e.Status == 2));
+        TestData.Until(db => db.AuditLog.Any(e => e.Scc5NetId == unit.Id && e.Action.Name == "RetryScc5Net" && e.Status == 2));
     }
 
     [Fact]
@@ -299,20 +299,6 @@ public class DeviceJobTests(Programs programs) : IDisposable
         return JObject.Parse(await client.GetStringAsync(path));
     }
 
-    /// <summary>Background work of the program: waits up to ten seconds for its effect.</summary>
-    private static void Until(Func<SccContext, bool> condition)
-    {
-        for (var i = 0; i < 100; i++)
-        {
-            using var db = ProgramHost.Db();
-            if (condition(db))
-            {
-                return;
-            }
-            Thread.Sleep(100);
-        }
-        Assert.Fail("The background work left no effect within ten seconds.");
-    }
 
     /// <summary>The units are marked deleted, so later list refreshes leave them alone.</summary>
     public void Dispose()

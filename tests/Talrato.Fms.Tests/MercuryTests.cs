@@ -33,7 +33,7 @@ public sealed class MercuryTests(Programs programs) : IDisposable
         var body = await Send(HttpMethod.Get, "api1/mercury/list");
 
         Assert.Contains(body["ReturnObject"], e => (Guid)e["Id"] == sign);
-        await Until(db => db.MercurySign.Any(e => e.Id == sign && e.FirmwareVersion == "1.6.0.2" && e.SerialNumber == "SN-" + _tag));
+        TestData.Until(db => db.MercurySign.Any(e => e.Id == sign && e.FirmwareVersion == "1.6.0.2" && e.SerialNumber == "SN-" + _tag));
     }
 
     [Fact]
@@ -70,7 +70,7 @@ public sealed class MercuryTests(Programs programs) : IDisposable
             new { Id = sign, DeviceName = "moved-" + _tag, IpAddress = $"127.0.0.1:{standIn.Port}", RegionId = region });
 
         Assert.True((bool)body["Success"]);
-        await Until(db => db.MercurySign.Any(e => e.Id == sign && e.Name == "moved-" + _tag && e.IsRegistered && e.Username == "boss" && !e.DeviceUpdate.Any()));
+        TestData.Until(db => db.MercurySign.Any(e => e.Id == sign && e.Name == "moved-" + _tag && e.IsRegistered && e.Username == "boss" && !e.DeviceUpdate.Any()));
         Assert.NotNull(await Device(standIn, "boss", "b055"));
     }
 
@@ -109,7 +109,7 @@ public sealed class MercuryTests(Programs programs) : IDisposable
         var body = await Send(HttpMethod.Post, "api1/mercury/region", new { signIds = new[] { registered, unregistered }, regionId = region });
 
         Assert.True((bool)body["Success"]);
-        await Until(db => db.MercurySign.Any(e => e.Id == registered && e.RegionId == region && e.IsRegistered && !e.DeviceUpdate.Any()));
+        TestData.Until(db => db.MercurySign.Any(e => e.Id == registered && e.RegionId == region && e.IsRegistered && !e.DeviceUpdate.Any()));
         Assert.NotNull(await Device(standIn, "robot", "r0b0t"));
         using var db = ProgramHost.Db();
         Assert.False(db.MercurySign.Single(e => e.Id == unregistered && e.RegionId == region).IsRegistered);
@@ -126,7 +126,7 @@ public sealed class MercuryTests(Programs programs) : IDisposable
 
         Assert.True((bool)body["Success"]);
         Assert.Equal(mac, (string)body["ReturnObject"]["MacAddress"]);
-        await Until(db => db.MercurySign.Any(e => e.Id == sign && e.IsRegistered && e.Username == "boss" && e.SerialNumber == "SN-" + _tag && !e.DeviceUpdate.Any()));
+        TestData.Until(db => db.MercurySign.Any(e => e.Id == sign && e.IsRegistered && e.Username == "boss" && e.SerialNumber == "SN-" + _tag && !e.DeviceUpdate.Any()));
         Assert.NotNull(await Device(standIn, "boss", "b055"));
         Assert.NotNull(await Device(standIn, "robot", "r0b0t"));
         Assert.Null(await Device(standIn));
@@ -157,7 +157,7 @@ public sealed class MercuryTests(Programs programs) : IDisposable
         var body = await Send(HttpMethod.Post, $"api1/mercury/update/{sign}");
 
         Assert.True((bool)body["Success"]);
-        await Until(db => !Pending(db, sign) && db.AuditLog.Count(e => e.MercurySignId == sign && e.Status == 1
+        TestData.Until(db => !Pending(db, sign) && db.AuditLog.Count(e => e.MercurySignId == sign && e.Status == 1
             && (e.Action.Name == "MercuryAdminCredentials" || e.Action.Name == "MercuryApiCredentials")) == 2);
         Assert.NotNull(await Device(standIn, "robot", "r0b0t"));
         var device = await Device(standIn, "boss", "b055");
@@ -177,7 +177,7 @@ public sealed class MercuryTests(Programs programs) : IDisposable
         var body = await Send(HttpMethod.Post, "api1/mercury/firmware", new { mercurySignIds = new[] { sign }, firmwareId = firmware.Id });
 
         Assert.True((bool)body["Success"]);
-        await Until(db => db.FirmwareTask.Any(e => e.MercurySignId == sign && e.Status == (short)AsyncTaskStatus.Complete)
+        TestData.Until(db => db.FirmwareTask.Any(e => e.MercurySignId == sign && e.Status == (short)AsyncTaskStatus.Complete)
             && !Pending(db, sign));
         Assert.Contains("\"2.1.0.7\"", await (await Device(standIn)).GetStringAsync("setup/firmware/version"));
     }
@@ -451,20 +451,6 @@ public sealed class MercuryTests(Programs programs) : IDisposable
         return new MultipartFormDataContent { { new ByteArrayContent(bytes), field, name } };
     }
 
-    /// <summary>Waits a few seconds for the background work to show in the database.</summary>
-    private static async Task Until(Func<SccContext, bool> effect)
-    {
-        for (var i = 0; i < 100; i++)
-        {
-            using var db = ProgramHost.Db();
-            if (effect(db))
-            {
-                return;
-            }
-            await Task.Delay(100);
-        }
-        Assert.Fail("The background work left no effect in the database.");
-    }
 
     private void Add<T>(T row, Action<SccContext> cleanup) where T : class
     {

@@ -79,19 +79,6 @@ public class SccApiTests(Programs programs)
         return db.AuditLog.Where(e => e.SccId == sccId && e.Action.Name == action).Select(e => e.Message).ToArray();
     }
 
-    private static void Until(Func<SccContext, bool> done)
-    {
-        for (var i = 0; i < 150; i++)
-        {
-            using var db = ProgramHost.Db();
-            if (done(db))
-            {
-                return;
-            }
-            Thread.Sleep(100);
-        }
-        Assert.Fail("The background update did not finish.");
-    }
 
     [Fact]
     public async Task StateCreatesAnUnknownUnitUnregisteredInTheDefaultRegion()
@@ -296,7 +283,7 @@ public class SccApiTests(Programs programs)
         var response = await SccEvent(scc.MacAddress, scc.Codec.Type, "enter");
 
         Assert.Equal("<!--newdata-->", await Text(response));
-        Until(db => db.Scc.Any(e => e.Id == scc.Id && e.Updated && e.Password == region.SccPassword));
+        TestData.Until(db => db.Scc.Any(e => e.Id == scc.Id && e.Updated && e.Password == region.SccPassword));
     }
 
     [Fact]
@@ -318,7 +305,7 @@ public class SccApiTests(Programs programs)
         var response = await SccEvent(scc.MacAddress, codec, "update");
 
         Assert.Equal("<!--firmware-->", await Text(response));
-        Until(db => db.NetBurnerTask.Any(e => e.SccId == scc.Id && e.FirmwareId == firmware.Id && e.Success && e.ReturnCode == 0));
+        TestData.Until(db => db.NetBurnerTask.Any(e => e.SccId == scc.Id && e.FirmwareId == firmware.Id && e.Success && e.ReturnCode == 0));
         using (var db = ProgramHost.Db())
         {
             Assert.Equal("", db.Scc.Single(e => e.Id == scc.Id).AssignedFirmwareVersion);

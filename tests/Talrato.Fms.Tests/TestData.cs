@@ -54,4 +54,19 @@ public static class TestData
             Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json"),
         };
     }
+
+    /// <summary>Background work of a program: waits up to fifteen seconds for its effect in the database.</summary>
+    public static void Until(Func<SccContext, bool> effect)
+    {
+        for (var i = 0; i < 150; i++)
+        {
+            using var db = ProgramHost.Db();
+            if (effect(db))
+            {
+                return;
+            }
+            Thread.Sleep(100);
+        }
+        Xunit.Assert.Fail("The background work left no effect in the database.");
+    }
 }
