@@ -52,7 +52,7 @@ public static class MercuryRoutes
             }
             else if (empty)
             {
-                return Results.BadRequest(new { ErrorMessage = "Username and password are required" });
+                return DeviceState.Error("Username and password are required");
             }
             else
             {
@@ -72,7 +72,7 @@ public static class MercuryRoutes
             }
             catch (Exception e) when (e is InvalidDataException or NullReferenceException or InvalidOperationException or System.Text.Json.JsonException)
             {
-                return Results.BadRequest(new { ErrorMessage = "Invalid firmware package" });
+                return DeviceState.Error("Invalid firmware package");
             }
         });
         api.MapPost("firmware/upgrade", device.UpgradeFirmware);
@@ -109,7 +109,7 @@ public static class MercuryRoutes
             }
             catch (System.Security.Cryptography.CryptographicException)
             {
-                return Results.BadRequest(new { ErrorMessage = "Not a PEM certificate" });
+                return DeviceState.Error("Not a PEM certificate");
             }
         });
         api.MapDelete("security/authority/{thumbprint}", (string thumbprint) =>

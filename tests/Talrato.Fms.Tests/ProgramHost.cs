@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using Microsoft.EntityFrameworkCore;
-using Talrato.Fms.Common;
 using Talrato.Fms.Data.Models;
 using Xunit;
 
@@ -59,12 +57,7 @@ public sealed class ProgramHost : IDisposable
         }
     }
 
-    public static SccContext Db()
-    {
-        var connection = Crypto.GetConnectionString();
-        return new SccContext(new DbContextOptionsBuilder<SccContext>()
-            .UseMySql(connection, ServerVersion.AutoDetect(connection)).Options);
-    }
+    public static SccContext Db() => SccContext.GetDb();
 
     public static int FreePort(SocketType type = SocketType.Stream)
     {
