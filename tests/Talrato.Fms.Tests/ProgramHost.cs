@@ -19,6 +19,9 @@ public sealed class ProgramHost : IDisposable
     public HttpClient Client { get; }
     public int Port { get; }
 
+    /// <summary>What the program and the programs it starts have printed so far.</summary>
+    public string Output { get { lock (_output) return _output.ToString(); } }
+
     static ProgramHost()
     {
         if (Environment.GetEnvironmentVariable("FMS_HOST") == null)

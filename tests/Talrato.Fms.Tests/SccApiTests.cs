@@ -275,7 +275,14 @@ public class SccApiTests(Programs programs)
         var scc = Approved(regionId: region.Id, version: 1);
         using (var db = ProgramHost.Db())
         {
+            // A plain value and a password value, as 002 stores them, and the updates that 002
+            // queues for a region's new SCC credentials.
+            db.CodecData.Add(new CodecData { RegionId = region.Id, Value = "42", UpdateTime = DateTime.UtcNow,
+                CodecSetting = new CodecSetting { CodecId = scc.Codec.Id, Name = "Volume", Description = "Volume", ValueType = "int" } });
+            db.CodecData.Add(new CodecData { RegionId = region.Id, Value = Crypto.Encrypt("Codec-Pass-1"), UpdateTime = DateTime.UtcNow,
+                CodecSetting = new CodecSetting { CodecId = scc.Codec.Id, Name = "AdminPassword", Description = "Admin Password", IsPassword = true } });
             db.SccUpdate.Add(new SccUpdate(scc.Id, UpdateType.SccPassword));
+            db.SccUpdate.Add(new SccUpdate(scc.Id, UpdateType.SccUsername));
             db.Scc.Single(e => e.Id == scc.Id).Updated = false;
             db.SaveChanges();
         }
@@ -283,7 +290,15 @@ public class SccApiTests(Programs programs)
         var response = await SccEvent(scc.MacAddress, scc.Codec.Type, "enter");
 
         Assert.Equal("<!--newdata-->", await Text(response));
-        TestData.Until(db => db.Scc.Any(e => e.Id == scc.Id && e.Updated && e.Password == region.SccPassword));
+        TestData.Until(db => db.Scc.Any(e => e.Id == scc.Id && e.Updated && e.Password == region.SccPassword && !e.SccUpdate.Any()));
+        var data = $"data sccpass={Crypto.Decrypt(region.SccPassword)}&";
+        var run = programs.SccApi.Output.Split('\n').Single(e => e.Contains(data));
+        Assert.Contains("&Volume=42&", run.Replace(",", "&"));
+        Assert.Contains("&AdminPassword=Codec-Pass-1&", run.Replace(",", "&"));
+
+        Assert.Equal("<!--nodata-->", await Text(await SccEvent(scc.MacAddress, scc.Codec.Type, "enter")));
+        Thread.Sleep(500);
+        Assert.Single(programs.SccApi.Output.Split('\n').Where(e => e.Contains(data)));
     }
 
     [Fact]

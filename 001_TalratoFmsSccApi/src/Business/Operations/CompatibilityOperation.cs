@@ -1,4 +1,5 @@
 using Talrato.Fms.Common;
+using Talrato.Fms.Data.CustomModels;
 using Talrato.Fms.Data.Models;
 using Talrato.Fms.Data.Utils;
 using Talrato.Fms.SccApi.Business.Utils;
@@ -554,8 +555,8 @@ namespace Talrato.Fms.SccApi.Business.Operations
 
         /// <summary>
         /// Sends the region's settings and SCC password to the unit through the external tool, and
-        /// clears the settings and password updates on exit code 0. emulateSuccess forces that
-        /// outcome whatever the real exit code is.
+        /// clears the settings, password and user name updates on exit code 0. emulateSuccess forces
+        /// that outcome whatever the real exit code is.
         /// </summary>
         private void UpdateSccUsingPython(Guid sccId, bool emulateSuccess = false)
         {
@@ -598,7 +599,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         }
                         else
                         {
-                            data = data + "&" + setting.CodecSetting.Name + "=" + Crypto.Decrypt(setting.Value);
+                            data = data + "&" + setting.CodecSetting.Name + "=" + (setting.CodecSetting.IsPassword ? Crypto.Decrypt(setting.Value) : CodecDataModel.DecryptPasswords(setting.CodecSetting.ValueType, setting.Value));
                         }
                     }
 
@@ -641,7 +642,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         scc.Password = region.SccPassword;
 
                         // Remove associated scc updates
-                        var updatestoRemove = scc.SccUpdate.Where(e => e.UpdateType == 1 | e.UpdateType == 2).ToList();
+                        var updatestoRemove = scc.SccUpdate.Where(e => e.UpdateType == 1 | e.UpdateType == 2 | e.UpdateType == 10).ToList();
                         foreach (var sup in updatestoRemove)
                         {
                             scc.SccUpdate.Remove(sup);
