@@ -43,18 +43,15 @@ public static class MercuryRoutes
         api.MapGet("serial-number", () => Results.Json(new { serialNumber = device.Serial }));
         api.MapPost("security/credentials", (JsonObject body) =>
         {
-            // An empty pair removes the API user; the admin user cannot be removed.
+            // An empty pair removes the API user; the admin user cannot be removed, so an empty
+            // admin pair (a region without them) changes nothing.
             var login = new LoginRequest((string)body["UserName"], (string)body["Password"]);
             var empty = string.IsNullOrEmpty(login.UserName) || string.IsNullOrEmpty(login.Password);
             if (!(bool)body["Usertype"])
             {
                 (device.ApiUsername, device.ApiPassword) = empty ? (null, null) : (login.UserName, login.Password);
             }
-            else if (empty)
-            {
-                return DeviceState.Error("Username and password are required");
-            }
-            else
+            else if (!empty)
             {
                 (device.Username, device.Password) = (login.UserName, login.Password);
             }

@@ -72,6 +72,15 @@ public sealed class MercuryTests(Programs programs) : IDisposable
         Assert.True((bool)body["Success"]);
         TestData.Until(db => db.MercurySign.Any(e => e.Id == sign && e.Name == "moved-" + _tag && e.IsRegistered && e.Username == "boss" && !e.DeviceUpdate.Any()));
         Assert.NotNull(await Device(standIn, "boss", "b055"));
+
+        // A region without Mercury credentials sends an empty pair, which leaves the admin user.
+        var bare = Region();
+        body = await Send(HttpMethod.Post, $"api1/mercury/edit/{sign}",
+            new { Id = sign, DeviceName = "moved-" + _tag, IpAddress = $"127.0.0.1:{standIn.Port}", RegionId = bare });
+
+        Assert.True((bool)body["Success"]);
+        TestData.Until(db => db.MercurySign.Any(e => e.Id == sign && e.RegionId == bare && e.IsRegistered && e.Username == "boss" && !e.DeviceUpdate.Any()));
+        Assert.NotNull(await Device(standIn, "boss", "b055"));
     }
 
     [Fact]
@@ -365,6 +374,15 @@ public sealed class MercuryTests(Programs programs) : IDisposable
         using var db = ProgramHost.Db();
         Assert.Equal(Png, db.MercuryImage.Include(e => e.MercuryImageContent).Single(e => e.Filename == name).MercuryImageContent.Image);
         Assert.True(Pending(db, sign, UpdateType.MercuryImageList));
+
+        // Re-uploading the name replaces the content and hash of the same row.
+        byte[] changed = [.. Png, 4];
+        body = await Send(HttpMethod.Post, "api1/mercury/image/add", File("imageFile", name, changed));
+
+        Assert.Equal(Crypto.Hash(changed), (string)body["ReturnObject"]["Hash"]);
+        Assert.Equal(changed, await _admin.GetByteArrayAsync($"api1/mercury/image/{body["ReturnObject"]["Id"]}"));
+        var id = db.MercuryImage.Single(e => e.Filename == name).Id;
+        Assert.Single(db.MercuryImageContent.Where(e => e.Id == id));
     }
 
     [Fact]

@@ -191,7 +191,7 @@ namespace Talrato.Management.Business.Operations
 
                 // Uploads match existing images by filename, so re-uploading a name replaces that
                 // image's content and hash instead of adding a row.
-                var image = db.MercuryImage.FirstOrDefault(e => e.Filename == filename);
+                var image = db.MercuryImage.Include(e => e.MercuryImageContent).FirstOrDefault(e => e.Filename == filename);
 
                 if (image == null)
                 {
