@@ -65,9 +65,10 @@ public sealed class MercuryTests(Programs programs) : IDisposable
         var standIn = StandIn();
         var sign = Sign(standIn);
         var region = Region(admin: "boss:b055");
+        Task<JObject> MoveTo(Guid target) => Send(HttpMethod.Post, $"api1/mercury/edit/{sign}",
+            new { Id = sign, DeviceName = "moved-" + _tag, IpAddress = $"127.0.0.1:{standIn.Port}", RegionId = target });
 
-        var body = await Send(HttpMethod.Post, $"api1/mercury/edit/{sign}",
-            new { Id = sign, DeviceName = "moved-" + _tag, IpAddress = $"127.0.0.1:{standIn.Port}", RegionId = region });
+        var body = await MoveTo(region);
 
         Assert.True((bool)body["Success"]);
         TestData.Until(db => db.MercurySign.Any(e => e.Id == sign && e.Name == "moved-" + _tag && e.IsRegistered && e.Username == "boss" && !e.DeviceUpdate.Any()));
@@ -75,8 +76,7 @@ public sealed class MercuryTests(Programs programs) : IDisposable
 
         // A region without Mercury credentials sends an empty pair, which leaves the admin user.
         var bare = Region();
-        body = await Send(HttpMethod.Post, $"api1/mercury/edit/{sign}",
-            new { Id = sign, DeviceName = "moved-" + _tag, IpAddress = $"127.0.0.1:{standIn.Port}", RegionId = bare });
+        body = await MoveTo(bare);
 
         Assert.True((bool)body["Success"]);
         TestData.Until(db => db.MercurySign.Any(e => e.Id == sign && e.RegionId == bare && e.IsRegistered && e.Username == "boss" && !e.DeviceUpdate.Any()));

@@ -271,7 +271,8 @@ public class SccApiTests(Programs programs)
     [Fact]
     public async Task SccEventSendsQueuedSettingsThroughTheUpdateProgram()
     {
-        var region = NewRegion("region-" + Guid.NewGuid().ToString("N")[..8]);
+        var password = "region-" + Guid.NewGuid().ToString("N")[..8];
+        var region = NewRegion(password);
         var scc = Approved(regionId: region.Id, version: 1);
         using (var db = ProgramHost.Db())
         {
@@ -291,14 +292,15 @@ public class SccApiTests(Programs programs)
 
         Assert.Equal("<!--newdata-->", await Text(response));
         TestData.Until(db => db.Scc.Any(e => e.Id == scc.Id && e.Updated && e.Password == region.SccPassword && !e.SccUpdate.Any()));
-        var data = $"data sccpass={Crypto.Decrypt(region.SccPassword)}&";
-        var run = programs.SccApi.Output.Split('\n').Single(e => e.Contains(data));
-        Assert.Contains("&Volume=42&", run.Replace(",", "&"));
-        Assert.Contains("&AdminPassword=Codec-Pass-1&", run.Replace(",", "&"));
+        // The update program prints one line a run; the values end at '&' or at the ", password" that follows.
+        string[] Runs() => programs.SccApi.Output.Split('\n').Where(e => e.Contains($"data sccpass={password}&")).ToArray();
+        var run = Assert.Single(Runs()).Replace(",", "&");
+        Assert.Contains("&Volume=42&", run);
+        Assert.Contains("&AdminPassword=Codec-Pass-1&", run);
 
         Assert.Equal("<!--nodata-->", await Text(await SccEvent(scc.MacAddress, scc.Codec.Type, "enter")));
         Thread.Sleep(500);
-        Assert.Single(programs.SccApi.Output.Split('\n').Where(e => e.Contains(data)));
+        Assert.Single(Runs());
     }
 
     [Fact]
