@@ -41,15 +41,17 @@ public class ManagementTests(Programs programs) : IDisposable
     public async Task TheVersionAndTheSettingsAreReadAndWritten()
     {
         var key = Unique("TestSetting");
+        const string value = "on \"all\"";
         try
         {
-            await Ok(Post, "api1/settings", new[] { new { Key = key, Value = "on", Version = 0 } });
+            await Ok(Post, "api1/settings", new[] { new { Key = key, Value = value, Version = 0 } });
 
             var settings = await Ok(Get, "api1/settings");
-            Assert.Contains(settings, e => (string)e["Key"] == key && (string)e["Value"] == "on");
+            Assert.Contains(settings, e => (string)e["Key"] == key && (string)e["Value"] == value);
             Assert.Contains(settings, e => (string)e["Key"] == "Windows" && (string)e["Value"] == "false");
             Assert.Matches(@"^\d+\.\d+\.\d+\.\d+$", (string)await Ok(Get, "api1/version"));
             Assert.Equal(1, Audit("SCCManagerSettingsUpdate", key).Status);
+            Assert.Equal(value, (string)JObject.Parse(Audit("SCCManagerSettingsUpdate", key).NewValue)[key]);
         }
         finally
         {
@@ -248,6 +250,7 @@ public class ManagementTests(Programs programs) : IDisposable
         var edited = await Ok(Get, $"api1/scc/get/{scc.Id}");
         edited["Name"] = "Room 12";
         edited["FirmwareLicenseKey"] = "1" + Unique("-KEY");
+        edited["AssignedFirmwareVersion"] = null;
 
         await Ok(Post, "api1/scc/edit", edited);
         await Ok(Post, "api1/scc/region", new { sccIds = new[] { scc.Id }, regionId = region.Id });
@@ -299,7 +302,7 @@ public class ManagementTests(Programs programs) : IDisposable
     public async Task SccDataIsListedAndItsCodecUsersAreChanged()
     {
         var scc = NewScc(NewCodec().Id, Guid.Empty);
-        var users = NewSccData(scc, "Users", JsonConvert.SerializeObject(new[] { new { Username = "admin", Password = Crypto.Encrypt("Old-Pass-1") } }));
+        var users = NewSccData(scc, "Users", JsonConvert.SerializeObject(new object[] { new { Username = "admin", Password = Crypto.Encrypt("Old-Pass-1") }, "note" }));
         var value = JsonConvert.SerializeObject(new[] { new { Username = "admin", Password = "New-Pass-2" }, new { Username = "guest", Password = "New-Pass-3" } });
 
         var current = await Ok(Get, $"api1/scc/data/current/{scc.Id}");
@@ -309,6 +312,7 @@ public class ManagementTests(Programs programs) : IDisposable
         var versions = await Ok(Get, $"api1/scc/data/list/{scc.Id}/{users}");
 
         Assert.Equal(users, (int)current.Single()["SettingId"]);
+        Assert.Equal("", (string)JArray.Parse((string)current.Single()["Value"])[0]["Password"]);
         Assert.Equal([3, 2, 1], versions.Select(e => (int)e["VersionNumber"]));
         using var db = ProgramHost.Db();
         var stored = JArray.Parse(db.SccData.Single(e => e.SccId == scc.Id && e.Status == 1).Value);
@@ -407,9 +411,11 @@ public class ManagementTests(Programs programs) : IDisposable
             MercurySignIds = "", CsiIds = "", Status = -1, NumberOfRecordsOnPage = 10, CurrentPageNumber = 1 };
 
         var logs = await Send(Post, "api1/audit/logs", filter);
+        var unlisted = await Send(Post, "api1/audit/logs", new { ActionIds = action.ToString(), SccIds = sccId.ToString(), Status = -1, NumberOfRecordsOnPage = 10, CurrentPageNumber = 1 });
 
         Assert.Equal("edited " + sccId, (string)logs["ReturnObject"].Single()["Message"]);
         Assert.Equal(1, (int)logs["Filter"]["TotalRecords"]);
+        Assert.Equal("edited " + sccId, (string)unlisted["ReturnObject"].Single()["Message"]);
         Assert.Contains(await Ok(Get, "api1/audit/users"), e => (string)e["UserName"] == "administrator");
         Assert.Contains(await Ok(Get, "api1/audit/actions"), e => (int)e["Id"] == action);
         foreach (var devices in new[] { "sccs", "scc5nets", "mercury", "csi" })

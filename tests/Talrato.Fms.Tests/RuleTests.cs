@@ -46,6 +46,7 @@ public class RuleTests
         Assert.True("1.2.3.4".CompareFirmwareVersion("1.3.0.0") < 0);
         Assert.True("1.2.9.1".CompareFirmwareVersion("1.2.3.7") > 0);
         Assert.True("1.2.3.10".CompareFirmwareVersion("1.2.3.9") > 0);
+        Assert.True(@"1\2\3\10".CompareFirmwareVersion("1.2.3.9") > 0);
         Assert.True("x".CompareFirmwareVersion("1.0.0.0") < 0);
         Assert.True("SCC-4.7.0.1".VersionAtLeast(4, 7, 0));
         Assert.False("4.6.9".VersionAtLeast(4, 7, 0));

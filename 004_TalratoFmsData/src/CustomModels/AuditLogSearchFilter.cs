@@ -55,9 +55,9 @@ namespace Talrato.Fms.Data.CustomModels
             }
 
             _UserIds = new List<int>();
-            // An empty string splits into one empty entry, which fails to convert, so the list
-            // ends up empty. For example, "3,x,7" gives 3 and 7.
-            var userIds = UserIds.Split(',');
+            // A missing or empty string splits into one empty entry, which fails to convert, so
+            // the list ends up empty. For example, "3,x,7" gives 3 and 7.
+            var userIds = (UserIds ?? string.Empty).Split(',');
             foreach (var id in userIds)
             {
                 try
@@ -70,7 +70,7 @@ namespace Talrato.Fms.Data.CustomModels
             }
 
             _ActionIds = new List<int>();
-            var actionIds = ActionIds.Split(',');
+            var actionIds = (ActionIds ?? string.Empty).Split(',');
             foreach (var id in actionIds)
             {
                 try
@@ -84,7 +84,7 @@ namespace Talrato.Fms.Data.CustomModels
 
             _SccIds = new List<Guid>();
             // Entries that are not valid GUIDs are dropped. The other entries still parse.
-            var sccIds = SccIds.Split(',');
+            var sccIds = (SccIds ?? string.Empty).Split(',');
             foreach (var id in sccIds)
             {
                 try
@@ -97,7 +97,7 @@ namespace Talrato.Fms.Data.CustomModels
             }
 
             _Scc5NetIds = new List<Guid>();
-            var scc5NetIds = Scc5NetIds.Split(',');
+            var scc5NetIds = (Scc5NetIds ?? string.Empty).Split(',');
             foreach (var id in scc5NetIds)
             {
                 try
@@ -110,7 +110,7 @@ namespace Talrato.Fms.Data.CustomModels
             }
 
             _MercurySignIds = new List<Guid>();
-            var mercurySignIds = MercurySignIds.Split(',');
+            var mercurySignIds = (MercurySignIds ?? string.Empty).Split(',');
             foreach (var id in mercurySignIds)
             {
                 try
@@ -123,7 +123,7 @@ namespace Talrato.Fms.Data.CustomModels
             }
 
             _CsiIds = new List<Guid>();
-            var csiIds = CsiIds.Split(',');
+            var csiIds = (CsiIds ?? string.Empty).Split(',');
             foreach (var id in csiIds)
             {
                 try

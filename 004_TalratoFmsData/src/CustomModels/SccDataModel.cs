@@ -120,9 +120,9 @@ namespace Talrato.Fms.Data.CustomModels
                         // Look for Password properties in the JSON and encrypt them.
                         bool customizedNeeded = false;
                         JArray array = JArray.Parse(value);
-                        // The foreach casts each element to JObject. A non-object element throws,
-                        // the catch below swallows it, and the whole original value is returned.
-                        foreach (JObject o in array)
+                        // Only object elements can carry a Password; other elements are kept as
+                        // they are.
+                        foreach (JObject o in array.OfType<JObject>())
                         {
                             string? p = o["Password"]?.ToString();
                             if (!string.IsNullOrEmpty(p))
@@ -171,7 +171,7 @@ namespace Talrato.Fms.Data.CustomModels
                         // Look for Password properties in the JSON and decrypt them.
                         bool customizedNeeded = false;
                         JArray array = JArray.Parse(value);
-                        foreach (JObject o in array)
+                        foreach (JObject o in array.OfType<JObject>())
                         {
                             string? p = o["Password"]?.ToString();
                             if (!string.IsNullOrEmpty(p))
@@ -221,7 +221,7 @@ namespace Talrato.Fms.Data.CustomModels
                         // Look for Password properties in the JSON and replace them with empty strings.
                         bool customizedNeeded = false;
                         JArray array = JArray.Parse(value);
-                        foreach (JObject o in array)
+                        foreach (JObject o in array.OfType<JObject>())
                         {
                             // The test is for the key's presence, not its content. An empty or
                             // JSON-null Password is masked too.

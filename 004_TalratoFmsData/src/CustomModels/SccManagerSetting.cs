@@ -26,12 +26,9 @@ namespace Talrato.Fms.Data.CustomModels
             {
                 if (first) { first = false; }
                 else { json.Append(','); }
-                json.Append('"');
-                json.Append(setting.Key);
-                json.Append("\":");
-                json.Append('"');
-                json.Append(setting.Value);
-                json.Append('"');
+                json.Append(JsonConvert.ToString(setting.Key ?? string.Empty));
+                json.Append(':');
+                json.Append(JsonConvert.ToString(setting.Value ?? string.Empty));
             }
             json.Append('}');
             return json.ToString();

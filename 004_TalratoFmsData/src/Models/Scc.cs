@@ -113,14 +113,14 @@ namespace Talrato.Fms.Data.Models
 
     /// <summary>
     /// Queues a firmware update when an assigned version is set and its extracted form differs from
-    /// the running one. Otherwise it drops any pending firmware update. Both version strings must
-    /// be non-null, because Trim is called on them.
+    /// the running one. Otherwise it drops any pending firmware update. A null version counts as
+    /// none.
     /// </summary>
     public void HandleFirmwareUpdates()
     {
-      string assignedFirmware = Fms.Data.Utils.SccUtils.ExtractFirmwareVersion(AssignedFirmwareVersion.Trim()).ReturnObject;
-      string firmware = Fms.Data.Utils.SccUtils.ExtractFirmwareVersion(FirmwareVersion.Trim()).ReturnObject;
-      if (!string.IsNullOrEmpty(AssignedFirmwareVersion.Trim()) && !assignedFirmware.Equals(firmware))
+      string assignedFirmware = Fms.Data.Utils.SccUtils.ExtractFirmwareVersion((AssignedFirmwareVersion ?? "").Trim()).ReturnObject;
+      string firmware = Fms.Data.Utils.SccUtils.ExtractFirmwareVersion((FirmwareVersion ?? "").Trim()).ReturnObject;
+      if (!string.IsNullOrEmpty(AssignedFirmwareVersion?.Trim()) && !assignedFirmware.Equals(firmware))
       {
         AddUpdate(Enums.UpdateType.Firmware);
       }

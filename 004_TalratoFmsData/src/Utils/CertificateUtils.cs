@@ -64,15 +64,15 @@ namespace Talrato.Fms.Data.Utils
         }
 
         /// <summary>
-        /// Sets Name, Issuer and Text from the PEM held in "Certificate", then drops PrivateKey. If
-        /// reading "Certificate" throws, the object is left unchanged.
+        /// Sets Name, Issuer and Text from the PEM held in "Certificate", then drops PrivateKey. A
+        /// missing or unreadable "Certificate" gives empty fields.
         /// </summary>
         internal static void AddCertificateFields(JObject certificate)
         {
             try
             {
                 string name, issuer, text, fingerprint;
-                GetCertificateFields(certificate["Certificate"].ToString(), out name, out issuer, out text, out fingerprint);
+                GetCertificateFields(certificate["Certificate"]?.ToString(), out name, out issuer, out text, out fingerprint);
                 certificate["Name"] = name;
                 certificate["Issuer"] = issuer;
                 certificate["Text"] = text;

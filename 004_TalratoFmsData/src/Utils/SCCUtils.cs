@@ -81,8 +81,8 @@ namespace Talrato.Fms.Data.Utils
             if (!string.IsNullOrEmpty(testString) && string.IsNullOrEmpty(baseString))
                 return 1;
 
-            List<string> testList = testString.Split('.').ToList();
-            List<string> baseList = baseString.Split('.').ToList();
+            List<string> testList = testString.Split('.', '\\').ToList();
+            List<string> baseList = baseString.Split('.', '\\').ToList();
             int testMajor = int.Parse(testList[0]);
             int testMinor = int.Parse(testList[1]);
             int testPatch = int.Parse(testList[2]);
@@ -134,7 +134,7 @@ namespace Talrato.Fms.Data.Utils
                 string formatedString = ExtractFirmwareVersion(strFirmwareVersion).ReturnObject;
                 if (String.IsNullOrEmpty(formatedString))
                     return false;
-                var parts = formatedString.Split('.');
+                var parts = formatedString.Split('.', '\\');
                 int major = int.Parse(parts[0]);
                 int minor = int.Parse(parts[1]);
                 int patch = int.Parse(parts[2]);
