@@ -135,6 +135,7 @@ public class ManagementTests(Programs programs) : IDisposable
         var scc = NewScc(codec.Id, id);
         await Ok(Delete, $"api1/region/delete/{id}");
 
+        Assert.False((bool)(await Send(Get, $"api1/region/get/{id}"))["Success"]);
         Assert.Equal("second", (string)region["Description"]);
         Assert.Contains(list, e => (Guid)e["Id"] == id);
         using var db = ProgramHost.Db();
@@ -229,6 +230,7 @@ public class ManagementTests(Programs programs) : IDisposable
         var states = await Ok(Get, $"api1/scc/statechange/{scc.Id}");
         var keys = await Ok(Get, $"api1/scc/licensekey/{scc.Id}");
         var logs = await Ok(Post, $"api1/scc/logfiles/{scc.Id}", new { StartDate = today, EndDate = "" });
+        var missing = Guid.NewGuid();
 
         Assert.Contains(all, e => (Guid)e["Id"] == scc.Id);
         Assert.Contains(gen4, e => (Guid)e["Id"] == scc.Id);
@@ -238,6 +240,8 @@ public class ManagementTests(Programs programs) : IDisposable
         Assert.Equal(2, (int)states.Single()["ToState"]);
         Assert.Equal(key, (string)keys.Single()["LicenseKey"]);
         Assert.Equal("log", (string)logs.Single()["Content"]);
+        Assert.False((bool)(await Send(Get, $"api1/scc/get/{missing}"))["Success"]);
+        Assert.False((bool)(await Send(Get, $"api1/scc/get-cert/{missing}"))["Success"]);
     }
 
     [Fact]
@@ -433,9 +437,15 @@ public class ManagementTests(Programs programs) : IDisposable
         var valid = await Ok(Post, "api1/logs/validate", new { FromDate = today, ToDate = today, IncludeApiLogs = true, IncludeManagerLogs = true });
         var none = await Send(Post, "api1/logs/validate", new { FromDate = today, ToDate = today });
         using var zip = new ZipArchive(await _admin.GetStreamAsync("api1/logs/download?" + query));
+        // A day with a log of 002 only: the SCC API's logs alone find nothing.
+        var managementOnly = "/home/app/var/log/management/fms-management-own-1999-01-02.log";
+        File.WriteAllText(managementOnly, "");
+        var apiOnly = await Send(Post, "api1/logs/validate", new { FromDate = "01/02/1999", ToDate = "01/02/1999", IncludeApiLogs = true });
+        File.Delete(managementOnly);
 
         Assert.True((bool)valid);
         Assert.False((bool)none["Success"]);
+        Assert.Equal("No log files matching the filter criteria found", (string)apiOnly["MessageList"].Single());
         var date = DateTime.Now.ToString("yyyy-MM-dd");
         Assert.Subset(zip.Entries.Select(e => e.Name).ToHashSet(), new[] { "sccapi-all", "sccapi-own", "management-all", "management-own" }
             .Select(e => $"fms-{e}-{date}.log").ToHashSet());
@@ -447,11 +457,15 @@ public class ManagementTests(Programs programs) : IDisposable
         var anonymous = await programs.Management.Client.GetAsync("api1/region/list");
         var user = programs.SignedIn("user-session");
         var read = await user.GetAsync("api1/region/list");
+        var browser = new HttpClient { BaseAddress = programs.Management.Client.BaseAddress };
+        browser.DefaultRequestHeaders.Add("Cookie", "theme=dark; OpisSession=admin-session");
+        var amongOthers = await browser.GetAsync("api1/current-user");
         var write = await user.PostAsync("api1/region/add", Json(new { Name = Unique("Region") }));
 
         Assert.Equal((HttpStatusCode.Forbidden, HttpStatusCode.OK, HttpStatusCode.Forbidden), (anonymous.StatusCode, read.StatusCode, write.StatusCode));
         Assert.Contains("Login required.", await anonymous.Content.ReadAsStringAsync());
         Assert.Contains("Not authorized.", await write.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.OK, amongOthers.StatusCode);
     }
 
     private async Task<JToken> Send(HttpMethod method, string path, object body = null, HttpClient client = null)

@@ -126,20 +126,9 @@ namespace Talrato.Management.Filters
                             {
                                 UserWithRights user = null;
 
-                                string cookie = null;
-
-                                // Matches a Cookie header value only if it starts with the name.
-                                // Everything after the first '=' is taken: "OpisSession=abc" gives
-                                // "abc".
-                                foreach (var cook in context.HttpContext.Request.Headers.Cookie)
-                                {
-                                    if (cook.StartsWith("OpisSession"))
-                                    {
-                                        cookie = cook.Substring(cook.IndexOf('=') + 1);
-
-                                        break;
-                                    }
-                                }
+                                // The session cookie among the request's cookies:
+                                // "theme=dark; OpisSession=abc" gives "abc".
+                                string cookie = context.HttpContext.Request.Cookies["OpisSession"];
 
                                 if (cookie != null)
                                 {

@@ -1,6 +1,6 @@
 using Talrato.Fms.Data.Utils;
 using Talrato.Management.Business.Operations;
-using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -28,7 +28,7 @@ namespace Talrato.Management.Filters
         /// subclasses of these two, gives 500 with its own message. The body is a Result&lt;int&gt;
         /// whose ReturnObject holds that status.
         /// </summary>
-        public async void OnException(ExceptionContext context)
+        public void OnException(ExceptionContext context)
         {
             var result = new Result<int>();
 
@@ -55,13 +55,11 @@ namespace Talrato.Management.Filters
 
             _logger.LogError(context.Exception, "Talrato Management Suite Exception: ");        
             _logger.LogError(JsonConvert.SerializeObject(result));
-            HttpResponse response = context.HttpContext.Response;
-            response.StatusCode = (int)httpStatus;
-            response.ContentType = "application/json";
-            // Marked handled so the framework does not rethrow the exception or write its own
-            // error response.
+            // The body is the request's result, which the framework writes before the request
+            // ends. Marked handled so the framework does not rethrow the exception or write its
+            // own error response.
+            context.Result = new ContentResult { StatusCode = (int)httpStatus, ContentType = "application/json", Content = JsonConvert.SerializeObject(result) };
             context.ExceptionHandled = true;
-            await response.WriteAsync(JsonConvert.SerializeObject(result));
         }
                 
     }

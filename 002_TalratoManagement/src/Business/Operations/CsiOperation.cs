@@ -205,26 +205,32 @@ namespace Talrato.Management.Business.Operations
                     {
                         // Waits for at least 15 bytes and reads at most 100. With
                         // throwOnEndOfStream false, the end of the stream gives fewer bytes
-                        // instead of an exception.
+                        // instead of an exception, and none once the device has closed it.
                         int received = await sse.ReadAtLeastAsync(eventDataSpan, 15, false, token);
+                        if (received == 0)
+                        {
+                            break;
+                        }
                         int parsedLength = received;
                         string newEvent = Encoding.UTF8.GetString(eventData, 0, parsedLength);
 
                         int eventStart = newEvent.IndexOf("event:");
-                        int eventEnd = newEvent.IndexOf('\n');
+                        // The event line ends at the first newline after "event:"; text before it
+                        // may be the rest of an earlier event.
+                        int eventEnd = newEvent.IndexOf('\n', eventStart + 1);
                         if (eventStart != -1 && eventEnd != -1)
                         {
-                            // The +7 skips "event:" (6 characters) plus one space; Trim removes
-                            // any further whitespace.
-                            string eventName = newEvent.Substring(eventStart + 7, eventEnd - eventStart - 7).Trim();
+                            // The +6 skips "event:" (6 characters); Trim removes the whitespace
+                            // after it.
+                            string eventName = newEvent.Substring(eventStart + 6, eventEnd - eventStart - 6).Trim();
                             if (eventName.Contains("upgradeProgress"))
                             {
-                                int jsonStart = newEvent.IndexOf('{');
-                                int jsonEnd = newEvent.IndexOf('}');
+                                int jsonStart = newEvent.IndexOf('{', eventEnd);
+                                int jsonEnd = newEvent.IndexOf('}', jsonStart + 1);
                                 if (jsonStart != -1 && jsonEnd != -1)
                                 {
-                                    // Keeps only the text between the first '{' and the first '}',
-                                    // without the braces.
+                                    // Keeps only the text between the first '{' after the event
+                                    // line and the next '}', without the braces.
                                     string json = newEvent.Substring(jsonStart + 1, jsonEnd - jsonStart - 1);
                                     _logger.LogDebug($"CSI {_csi.Name}:  {json}");
 
@@ -277,18 +283,26 @@ namespace Talrato.Management.Business.Operations
         private void KeepSessionAlive(CancellationToken token)
         {
             // The timer first fires 9 minutes after start and then every 9 minutes. Once the token
-            // is cancelled, its ticks send nothing.
+            // is cancelled, its ticks send nothing and the timer is disposed.
             Task.Factory.StartNew(() => {
                 System.Threading.Timer timer = new System.Threading.Timer(x => {
                     if (!token.IsCancellationRequested)
                     {
-                        // Uses the same path as FirmwareUri. A cheap authenticated request is
-                        // enough to keep the session open.
-                        HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "firmware/version");
-                        HttpResponseMessage response = _client.Send(request);
-                        _logger.LogDebug($"CSI {request.Method} to '{request.RequestUri}' returned {response.StatusCode}");
+                        try
+                        {
+                            // Uses the same path as FirmwareUri. A cheap authenticated request is
+                            // enough to keep the session open.
+                            using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "firmware/version");
+                            using HttpResponseMessage response = _client.Send(request);
+                            _logger.LogDebug($"CSI {request.Method} to '{request.RequestUri}' returned {response.StatusCode}");
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogError(ex, $"CSI {_csi.Name} keep-alive failed");
+                        }
                     }
                 }, null, TimeSpan.FromMinutes(9), TimeSpan.FromMinutes(9));
+                token.Register(() => timer.Dispose());
             }, token);
         }
         #endregion

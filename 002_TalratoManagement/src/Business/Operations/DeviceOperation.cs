@@ -391,6 +391,7 @@ namespace Talrato.Management.Business.Operations
                             {
                                 if (Device.DeviceUpdate.Any(e => e.UpdateType == (int)UpdateType.RegionApiCredentials))
                                 {
+                                    _errorMessages.Clear();
                                     bool result = DoSetCredentials(db, false, false);
                                     success &= result;
                                     errors.AddRange(_errorMessages);
@@ -954,7 +955,7 @@ namespace Talrato.Management.Business.Operations
         /// </summary>
         protected virtual string ParseMacAddress(string networkJson)
         {
-            var doc = JsonDocument.Parse(networkJson);
+            using var doc = JsonDocument.Parse(networkJson);
             foreach (JsonElement e in doc.RootElement.GetProperty("interfaces").EnumerateArray())
             {
                 if (e.GetProperty("enabled").GetBoolean())
@@ -970,13 +971,13 @@ namespace Talrato.Management.Business.Operations
         /// </summary>
         protected virtual string ParseFirmwareVersion(string firmwareJson)
         {
-            var doc = JsonDocument.Parse(firmwareJson);
+            using var doc = JsonDocument.Parse(firmwareJson);
             return doc.RootElement.GetProperty("currentVersion").GetString();
         }
 
         protected virtual string ParseSerialNumber(string serialNumber)
         {
-            var doc = JsonDocument.Parse(serialNumber);
+            using var doc = JsonDocument.Parse(serialNumber);
             return doc.RootElement.GetProperty("serialNumber").GetString();
         }
 

@@ -157,7 +157,8 @@ namespace Talrato.Management.Business.Operations
                 else
                 {
                     // Both lists are enumerated whatever is selected. Only a failure for a
-                    // selected type rejects the filter, but warnings from both are logged.
+                    // selected type rejects the filter, but warnings from both are logged. Only
+                    // the files of a selected type count as found.
                     var fileListInService = ZipUtils.GetFilenames(model, settings, LogFileType.SCCApiLog);
                     var fileListUX = ZipUtils.GetFilenames(model, settings, LogFileType.SCCManagerLog);
 
@@ -174,7 +175,7 @@ namespace Talrato.Management.Business.Operations
                         }
                         ret.ReturnObject = false;
                     }
-                    else if (fileListInService.ReturnObject.Count + fileListUX.ReturnObject.Count == 0)
+                    else if ((model.IncludeApiLogs ? fileListInService.ReturnObject.Count : 0) + (model.IncludeManagerLogs ? fileListUX.ReturnObject.Count : 0) == 0)
                     {
                         ret.MessageList.Add("No log files matching the filter criteria found");
                         ret.ReturnObject = false;

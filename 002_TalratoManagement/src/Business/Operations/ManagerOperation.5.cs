@@ -283,6 +283,7 @@ namespace Talrato.Management.Business.Operations
                     // One bad or missing id throws, and then none of the devices are deleted.
                     var scc5Net = db.Scc5Net.Include(e => e.DeviceUpdate).Include(e => e.Region).First(e => e.Id == id);
                     scc5Net.Deleted = true;
+                    scc5Net.RemoveAllUpdates(db);
 
                     scc5NetModels.Add(new Scc5NetModel(scc5Net));
                 }

@@ -241,6 +241,8 @@ namespace Talrato.Management.Business.Operations
                 db.SaveChanges();
                 result.ReturnObject = new MercuryImageModel(toRemove);
                 result.Success = true;
+                // Signs are notified only after the change is saved.
+                MercurySign.AddUpdateToAll(db, Enums.UpdateType.MercuryImageList);
             }
             catch (Exception e)
             {
@@ -487,6 +489,7 @@ namespace Talrato.Management.Business.Operations
                             Id = Guid.NewGuid(),
                             RegionId = csi.RegionId,
                             IpAddress = csi.IpAddress,
+                            MacAddress = csi.MacAddress,
                             Name = csi.Name,
                             Trusted = csi.Trusted,
                         };

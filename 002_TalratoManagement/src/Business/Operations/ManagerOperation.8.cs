@@ -221,6 +221,7 @@ namespace Talrato.Management.Business.Operations
                     var csiId = Guid.Parse(strId);
                     var csi = db.Csi.Include(e => e.Region).Include(e => e.DeviceUpdate).First(e => e.Id == csiId);
                     csi.Deleted = true;
+                    csi.RemoveAllUpdates(db);
                     csis.Add(new CsiModel(csi));
                 }
                 db.SaveChanges();

@@ -83,9 +83,9 @@ namespace Talrato.Management.Business.Operations
             try
             {
 				var scc = db.Scc.Include(e => e.Region).Include(e => e.Codec).Include(e => e.SccUpdate).Include(e => e.SccKey).Include(e => e.SccAlert).FirstOrDefault(e => e.Id == id && !e.Deleted);
-                result.Success = true;
                 // Loads the full CodecSetting, SccSetting and Setting tables for the model to use.
                 result.ReturnObject = new SccModel(scc, db.CodecSetting.ToList(), db.SccSetting.ToList(), db.Setting.ToList());
+                result.Success = true;
             }
             catch (Exception e)
             {
@@ -100,8 +100,8 @@ namespace Talrato.Management.Business.Operations
             try
             {
                 var scc = db.Scc.Include(e => e.Region).Include(e => e.Codec).Include(e => e.Certificate).FirstOrDefault(e => e.Id == id && !e.Deleted);
-                result.Success = true;
                 result.ReturnObject = new SccModel(scc);
+                result.Success = true;
             }
             catch (Exception e)
             {

@@ -65,8 +65,8 @@ namespace Talrato.Management.Business.Operations
                 // A missing id passes null to RegionModel. Any exception that causes ends up as a
                 // failed result.
                 Region region = db.Region.FirstOrDefault(e => e.Id == id)!;
-                result.Success = true;
                 result.ReturnObject = new RegionModel(region);
+                result.Success = true;
             }
             catch (Exception ex)
             {

@@ -130,6 +130,7 @@ namespace Talrato.Management.Business.Operations
                         .First(e => e.Id == signId);
 
                     sign.Deleted = true;
+                    sign.RemoveAllUpdates(db);
                     modelList.Add(new MercurySignModel(sign));
                 }
 

@@ -212,18 +212,19 @@ namespace Talrato.Management.Business.Operations
 
         protected override string ParseFirmwareVersion(string firmwareJson)
         {
-            var json = JsonDocument.Parse(firmwareJson);
+            using var json = JsonDocument.Parse(firmwareJson);
             return $"SCC5Net-{json.RootElement.GetProperty("Major").GetInt32()}.{json.RootElement.GetProperty("Minor").GetInt32()}.{json.RootElement.GetProperty("Patch").GetInt32()}.{json.RootElement.GetProperty("Build").GetInt32()}";
         }
         protected override string ParseMacAddress(string networkJson)
         {
-            JsonElement json = JsonDocument.Parse(networkJson).RootElement;
+            using JsonDocument doc = JsonDocument.Parse(networkJson);
+            JsonElement json = doc.RootElement;
             return json.GetProperty("mac").ToString();
         }
 
         protected override string ParseSerialNumber(string serialNumber)
         {
-            JsonDocument doc = JsonDocument.Parse(serialNumber);
+            using JsonDocument doc = JsonDocument.Parse(serialNumber);
             return doc.RootElement.GetProperty("SerialNumber").GetString();
         }
 
