@@ -119,6 +119,16 @@ public class SccApiTests(Programs programs)
         var region = NewRegion("region-" + Guid.NewGuid().ToString("N")[..8]);
         var scc = Approved(regionId: region.Id);
         var password = Crypto.Decrypt(region.SccPassword);
+        var pin = "Pin-" + Guid.NewGuid().ToString("N")[..8];
+        using (var db = ProgramHost.Db())
+        {
+            // The unit holds a setting named as a password of its codec that the region sets.
+            db.CodecData.Add(new CodecData { RegionId = region.Id, Value = Crypto.Encrypt("Codec-Pass-1"), UpdateTime = DateTime.UtcNow,
+                CodecSetting = new CodecSetting { CodecId = scc.Codec.Id, Name = pin, Description = pin, IsPassword = true } });
+            db.SccData.Add(new SccData { SccId = scc.Id, Setting = new SccSetting { Name = pin, Description = pin, ValueType = "string" }, Value = "1234",
+                VersionNumber = 1, Status = (short)SccSettingStatus.Current, CodecId = scc.Codec.Id, FirmwareVersion = scc.FirmwareVersion, DateCreated = DateTime.UtcNow });
+            db.SaveChanges();
+        }
 
         var hashes = await Json(await Send(HttpMethod.Get, $"api1/data/{scc.MacAddress}", scc));
         var values = await Json(await Send(HttpMethod.Get, $"api1/data/{scc.MacAddress}/SccPassword,SccName,SccUsername", scc));
@@ -126,6 +136,7 @@ public class SccApiTests(Programs programs)
         Assert.Equal(Crypto.Hash(password), (string)hashes["SccPassword"]["Hash"]);
         Assert.Equal(Crypto.Hash(scc.Name), (string)hashes["SccName"]["Hash"]);
         Assert.Equal("Merge", (string)hashes["LicenseKeys"]["Master"]);
+        Assert.Equal((Crypto.Hash("Codec-Pass-1"), "Manager"), ((string)hashes[pin]["Hash"], (string)hashes[pin]["Master"]));
         Assert.Equal(new Dictionary<string, string> { ["SccPassword"] = password, ["SccName"] = scc.Name, ["SccUsername"] = "operator" },
             values.ToObject<Dictionary<string, string>>());
         await Json(await Send(HttpMethod.Get, $"api1/data/{scc.MacAddress}", scc, password: password));
@@ -220,7 +231,7 @@ public class SccApiTests(Programs programs)
 
         var body = await Json(await Send(HttpMethod.Get, "api1/firmware/packages/4/2/1/none", scc), HttpStatusCode.NotFound);
 
-        Assert.Equal(404, (int)body["ReturnObject"]);
+        Assert.Equal("Firmware not found.", (string)body["MessageList"].Single());
         Assert.Contains(scc.Label + " could not download the firmware SCC-4.2.1.none.", Audited(scc.Id, "SccDownloadFirmware"));
     }
 
@@ -280,7 +291,7 @@ public class SccApiTests(Programs programs)
             // queues for a region's new SCC credentials.
             db.CodecData.Add(new CodecData { RegionId = region.Id, Value = "42", UpdateTime = DateTime.UtcNow,
                 CodecSetting = new CodecSetting { CodecId = scc.Codec.Id, Name = "Volume", Description = "Volume", ValueType = "int" } });
-            db.CodecData.Add(new CodecData { RegionId = region.Id, Value = Crypto.Encrypt("Codec-Pass-1"), UpdateTime = DateTime.UtcNow,
+            db.CodecData.Add(new CodecData { RegionId = region.Id, Value = Crypto.Encrypt("Codec&Pass=1"), UpdateTime = DateTime.UtcNow,
                 CodecSetting = new CodecSetting { CodecId = scc.Codec.Id, Name = "AdminPassword", Description = "Admin Password", IsPassword = true } });
             db.SccUpdate.Add(new SccUpdate(scc.Id, UpdateType.SccPassword));
             db.SccUpdate.Add(new SccUpdate(scc.Id, UpdateType.SccUsername));
@@ -296,7 +307,7 @@ public class SccApiTests(Programs programs)
         string[] Runs() => programs.SccApi.Output.Split('\n').Where(e => e.Contains($"data sccpass={password}&")).ToArray();
         var run = Assert.Single(Runs()).Replace(",", "&");
         Assert.Contains("&Volume=42&", run);
-        Assert.Contains("&AdminPassword=Codec-Pass-1&", run);
+        Assert.Contains("&AdminPassword=Codec%26Pass%3D1&", run);
 
         Assert.Equal("<!--nodata-->", await Text(await SccEvent(scc.MacAddress, scc.Codec.Type, "enter")));
         Thread.Sleep(500);

@@ -221,7 +221,7 @@ public class SccController : Controller
     [HttpGet]
     [Route("api1/firmware/packages/{major}/{minor}/{patch}/{build}")]
     [AuthenticateScc]
-    public FileResult? DownloadFirmware(int major, int minor, int patch, string build)
+    public IActionResult DownloadFirmware(int major, int minor, int patch, string build)
     {
         _logger.LogInformation($"API Call: [HttpGet] api1/firmware/packages/{major}/{minor}/{patch}/{build}");
 
@@ -251,9 +251,9 @@ public class SccController : Controller
         }
         else
         {
-            // A failed download returns no file. Its messages appear only in the audit entry and
-            // the log.
-            return null;
+            // A failed download answers 404 with its result, as well as the audit entry and the
+            // log.
+            return NotFound(result);
         }
     }
 

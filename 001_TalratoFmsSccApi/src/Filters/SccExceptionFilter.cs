@@ -1,5 +1,5 @@
 using System.Net;
-using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Newtonsoft.Json;
 
@@ -36,10 +36,8 @@ namespace Talrato.Fms.SccApi.Filters
             result.MessageList.Add(exMessage);
             result.ReturnObject = (int)httpStatusCode;
 
-            var response = context.HttpContext.Response;
-            response.StatusCode = (int)httpStatusCode;
-            response.ContentType = "application/json";
-            response.WriteAsync(JsonConvert.SerializeObject(result));
+            // The body is the request's result, which the framework writes before the request ends.
+            context.Result = new ContentResult { StatusCode = (int)httpStatusCode, ContentType = "application/json", Content = JsonConvert.SerializeObject(result) };
             context.ExceptionHandled = true;
         }
     }

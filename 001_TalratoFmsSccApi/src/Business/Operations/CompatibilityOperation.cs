@@ -474,7 +474,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         // The task row is saved with Status 1 as soon as the tool starts, so a
                         // push requested meanwhile sees it as running and is refused by the check
                         // above.
-                        Process process = Process.Start(psi);
+                        using Process process = Process.Start(psi);
                         task.StartTime = process.StartTime;
                         task.Status = 1;
                         context.NetBurnerTask.Add(task);
@@ -491,7 +491,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                             catch { }
                         }
 
-                        if (process.ExitTime > new DateTime(2017, 1, 1))
+                        if (process.HasExited && process.ExitTime > new DateTime(2017, 1, 1))
                         {
                             _logger.LogInformation($"NetBurner auto update returned {process.ExitCode}");
 
@@ -520,8 +520,8 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         }
                         else
                         {
-                            // On this path the task keeps Status 1 and only gets the timeout
-                            // message.
+                            // On this path, a killed tool that has not exited yet, the task keeps
+                            // Status 1 and only gets the timeout message.
                             _logger.LogWarning(NetBurnerSettings.TimeoutMessage);
                             task.Details = NetBurnerSettings.TimeoutMessage;
                         }
@@ -586,10 +586,10 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         .Include(e => e.CodecSetting)
                         .Where(e => e.RegionId.Equals(scc.RegionId) && e.CodecSetting.CodecId == scc.CodecId && !e.Deleted).ToList();
 
-                    // Builds "sccpass=<region password>&Name=value&...". For example, setting A
-                    // with value "5" and a checkbox with an empty value and ClearName "B" give
-                    // "sccpass=…&A=5&B=on". A missing region throws here.
-                    string data = "sccpass=" + Crypto.Decrypt(region.SccPassword);
+                    // Builds "sccpass=<region password>&Name=value&..." with the values form-encoded.
+                    // For example, setting A with value "5" and a checkbox with an empty value and
+                    // ClearName "B" give "sccpass=…&A=5&B=on". A missing region throws here.
+                    string data = "sccpass=" + WebUtility.UrlEncode(Crypto.Decrypt(region.SccPassword));
                     foreach (var setting in settings)
                     {
                         // Handle checkboxes
@@ -599,7 +599,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         }
                         else
                         {
-                            data = data + "&" + setting.CodecSetting.Name + "=" + (setting.CodecSetting.IsPassword ? Crypto.Decrypt(setting.Value) : CodecDataModel.DecryptPasswords(setting.CodecSetting.ValueType, setting.Value));
+                            data = data + "&" + setting.CodecSetting.Name + "=" + WebUtility.UrlEncode(setting.CodecSetting.IsPassword ? Crypto.Decrypt(setting.Value) : CodecDataModel.DecryptPasswords(setting.CodecSetting.ValueType, setting.Value));
                         }
                     }
 
@@ -613,7 +613,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                                 .Replace("<password>", password)
                                 .Replace("<ca>", UpdateSccPythonSettings.CertificateFile));
                     }
-                    Process process = Process.Start(psi);
+                    using Process process = Process.Start(psi);
                     if (!process.WaitForExit(UpdateSccPythonSettings.Timeout))
                     {
                         try

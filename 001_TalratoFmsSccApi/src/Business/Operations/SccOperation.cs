@@ -77,7 +77,8 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     dynamic paramExpObj = new ExpandoObject();
                     paramExpObj.Hash = Crypto.Hash(Crypto.Decrypt(codecData.Value));
                     paramExpObj.Master = "Manager";
-                    paramDic.Add(codecData.CodecSetting.Name, paramExpObj);
+                    // The region's password replaces an SCC setting of the same name.
+                    paramDic[codecData.CodecSetting.Name] = paramExpObj;
                 }
 
                 dynamic paramExpObj4 = new ExpandoObject();
@@ -1038,6 +1039,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         }
                         else
                         {
+                            short fromState = scc.State;
                             scc.State = (short)ParseState(state);
                             scc.IpAddress = ipAddress;
                             scc.FirmwareVersion = firmware;
@@ -1054,7 +1056,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                             StateChange sc = new StateChange();
                             sc.SccId = scc.Id;
                             sc.FirmwareVersion = firmware;
-                            sc.FromState = (int)SccState.None;
+                            sc.FromState = fromState;
                             sc.ToState = (short)ParseState(state);
                             sc.StateChangeTime = DateTime.UtcNow;
                             sc.IpAddress = ipAddress;
@@ -1157,7 +1159,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     dicResult.ReturnObject = null;
                     dicResult.Success = true;
                 }
-                catch
+                catch (KeyNotFoundException)
                 {
                     dicResult.MessageList.Add("Field 'mac' should exist in the input");
                     return dicResult;
