@@ -31,11 +31,11 @@ namespace Talrato.Fms.AuditLogManager.Business
 
                     if (result.Success)
                     {
-                        message = $"{loggedInUser.UserName} successfully set [{result.ReturnObject.SettingName}] of the SCC '{scc.Label}'.";
+                        message = $"{loggedInUser.UserName} successfully set [{result.ReturnObject.SettingName}] of the SCC '{scc?.Label}'.";
                     }
                     else
                     {
-                        message = $"{loggedInUser.UserName} could not set [{result.ReturnObject.SettingName}] of the SCC '{scc.Label}'.";
+                        message = $"{loggedInUser.UserName} could not set [{result.ReturnObject.SettingName}] of the SCC '{scc?.Label}'.";
                     }
                 }
                 else

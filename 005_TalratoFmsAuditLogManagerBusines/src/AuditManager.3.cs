@@ -373,7 +373,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                     IpAddress = ipAddress,
                     Message = message,
                     Status = (result.Success == true) ? 1 : 2,
-                    SccId = loggedInScc.Id,
+                    SccId = loggedInScc?.Id,
                     UserTypeId = 2,
                     NewValue = (result.Success == true) ? JsonConvert.SerializeObject(new StateChangeModel(result.ReturnObject)) : "",
                     OldValue = null

@@ -156,9 +156,7 @@ public partial class AuditManager
                 message = loggedInUser.UserName + " could not update a Mercury sign'";
             }
 
-            // signBeforeChange.Id is read in this initializer, so a null signBeforeChange throws
-            // here and ends in the catch with no entry written. The null test below therefore only
-            // matters once this line has passed.
+            // Without an earlier state, as when the sign was not found, the entry has no sign id.
             var log = new AuditLog
             {
                 ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("UpdateMercurySign")).Id,
@@ -172,7 +170,7 @@ public partial class AuditManager
                 UserId = loggedInUser.Id,
                 UserName = loggedInUser.UserName,
                 UserTypeId = 1,
-                MercurySignId = signBeforeChange.Id
+                MercurySignId = signBeforeChange?.Id
             };
 
             // Update entries keep both sides: NewValue only on success, and OldValue whenever the

@@ -81,6 +81,21 @@ public sealed class MercuryTests(Programs programs) : IDisposable
         Assert.True((bool)body["Success"]);
         TestData.Until(db => db.MercurySign.Any(e => e.Id == sign && e.RegionId == bare && e.IsRegistered && e.Username == "boss" && !e.DeviceUpdate.Any()));
         Assert.NotNull(await Device(standIn, "boss", "b055"));
+
+        // A sign that is not there is not edited, and the failed edit is audited.
+        int mark;
+        using (var db = ProgramHost.Db())
+        {
+            mark = db.AuditLog.Max(e => e.Id);
+        }
+        var missing = Guid.NewGuid();
+        body = await Send(HttpMethod.Post, $"api1/mercury/edit/{missing}", new { Id = missing, DeviceName = "none", RegionId = bare });
+
+        Assert.False((bool)body["Success"]);
+        using (var db = ProgramHost.Db())
+        {
+            Assert.Contains(db.AuditLog.Where(e => e.Id > mark && e.Action.Name == "UpdateMercurySign"), e => e.Status == 2 && e.MercurySignId == null);
+        }
     }
 
     [Fact]
