@@ -21,7 +21,7 @@ CREATE USER IF NOT EXISTS 'app'@'127.0.0.1';
 GRANT ALL ON FMS.* TO 'app'@'localhost';
 GRANT ALL ON FMS.* TO 'app'@'127.0.0.1';
 SQL
-$SUDO mariadb FMS < 004_TalratoFmsData/database/fms.sql
+$SUDO mariadb FMS < Talrato.Fms.Data/database/fms.sql
 
 # Fixed folders of the code, and the log folders that the NLog files and LogFileSettings name.
 $SUDO mkdir -p /home/app/var/keys /home/app/var/fmsfirmware /home/app/var/log/sccapi /home/app/var/log/management
@@ -33,7 +33,7 @@ if [ ! -f $keys/ca.pem ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=FMS Local CA" \
         -keyout $keys/ca.key -out $keys/ca.pem 2>/dev/null
 fi
-cp $keys/ca.pem 001_TalratoFmsSccApi/SCC-CA.pem
+cp $keys/ca.pem Talrato.Fms.SccApi/SCC-CA.pem
 # The certificate of the device stand-in (stubs/DeviceStandIn), issued by that CA for this machine.
 if [ ! -f $keys/device.pem ]; then
     openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout $keys/device.key -out $keys/device.csr 2>/dev/null

@@ -1,4 +1,4 @@
-// Stand-in for the maker's Talrato.Common library, which no registry serves: written from its callers in 003.
+// Stand-in for the maker's Talrato.Common library, which no registry serves: written from its callers in Talrato.Fms.Common.
 using Microsoft.Win32;
 
 namespace Talrato.Common;

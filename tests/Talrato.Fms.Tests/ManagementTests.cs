@@ -15,7 +15,7 @@ namespace Talrato.Fms.Tests;
 
 /// <summary>
 /// The management jobs M1-M9, M14 and M15 as the admin front end runs them: HTTP against the
-/// running 002 program with a session cookie of stubs/session-service/sessions.json. The rows that
+/// running management program with a session cookie of stubs/session-service/sessions.json. The rows that
 /// a job needs behind the licence (SCCs, codecs, settings) are inserted directly.
 /// </summary>
 [Collection("programs")]
@@ -99,7 +99,7 @@ public class ManagementTests(Programs programs) : IDisposable
     {
         // The licence check reads the host's MAC from the environment, as the deployment sets it.
         Environment.SetEnvironmentVariable("MAC", "02:00:00:00:00:05");
-        using var management = new ProgramHost("002_TalratoManagement", "Talrato.Management");
+        using var management = new ProgramHost("Talrato.Management", "Talrato.Management");
         Environment.SetEnvironmentVariable("MAC", null);
         var client = new HttpClient { BaseAddress = management.Client.BaseAddress };
         client.DefaultRequestHeaders.Add("Cookie", "OpisSession=admin-session");
@@ -437,7 +437,7 @@ public class ManagementTests(Programs programs) : IDisposable
         var valid = await Ok(Post, "api1/logs/validate", new { FromDate = today, ToDate = today, IncludeApiLogs = true, IncludeManagerLogs = true });
         var none = await Send(Post, "api1/logs/validate", new { FromDate = today, ToDate = today });
         using var zip = new ZipArchive(await _admin.GetStreamAsync("api1/logs/download?" + query));
-        // A day with a log of 002 only: the SCC API's logs alone find nothing.
+        // A day with a log of the management program only: the SCC API's logs alone find nothing.
         var managementOnly = "/home/app/var/log/management/fms-management-own-1999-01-02.log";
         File.WriteAllText(managementOnly, "");
         var apiOnly = await Send(Post, "api1/logs/validate", new { FromDate = "01/02/1999", ToDate = "01/02/1999", IncludeApiLogs = true });

@@ -122,8 +122,8 @@ public sealed class Programs : IDisposable
         }
     }
 
-    public ProgramHost SccApi { get; } = new("001_TalratoFmsSccApi", "Talrato.Fms.SccApi");
-    public ProgramHost Management { get; } = new("002_TalratoManagement", "Talrato.Management");
+    public ProgramHost SccApi { get; } = new("Talrato.Fms.SccApi", "Talrato.Fms.SccApi");
+    public ProgramHost Management { get; } = new("Talrato.Management", "Talrato.Management");
 
     /// <summary>A management client signed in with a token of stubs/session-service/sessions.json.</summary>
     public HttpClient SignedIn(string token)

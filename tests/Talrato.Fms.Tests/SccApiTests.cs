@@ -287,7 +287,7 @@ public class SccApiTests(Programs programs)
         var scc = Approved(regionId: region.Id, version: 1);
         using (var db = ProgramHost.Db())
         {
-            // A plain value and a password value, as 002 stores them, and the updates that 002
+            // A plain value and a password value, as the management program stores them, and the updates that it
             // queues for a region's new SCC credentials.
             db.CodecData.Add(new CodecData { RegionId = region.Id, Value = "42", UpdateTime = DateTime.UtcNow,
                 CodecSetting = new CodecSetting { CodecId = scc.Codec.Id, Name = "Volume", Description = "Volume", ValueType = "int" } });

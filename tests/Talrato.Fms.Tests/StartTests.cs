@@ -60,7 +60,7 @@ public class StartTests(Programs programs)
         ProgramHost sccApi;
         try
         {
-            sccApi = new ProgramHost("001_TalratoFmsSccApi", "Talrato.Fms.SccApi");
+            sccApi = new ProgramHost("Talrato.Fms.SccApi", "Talrato.Fms.SccApi");
         }
         finally
         {
