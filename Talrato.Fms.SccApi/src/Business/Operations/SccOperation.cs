@@ -66,13 +66,13 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     {
                         dynamic paramExpObj = new ExpandoObject();
                         paramExpObj.Hash = sccData.Hash;
-                        paramExpObj.Master = sccData.MasterType == 0 ? "SCC" : "Manager";
+                        paramExpObj.Master = sccData.MasterType == (short)MasterType.SCC ? "SCC" : "Manager";
                         paramDic.Add(sccData.Setting.Name, paramExpObj);
                     }
                 }
 
-                var codecDatas2 = db.CodecData.Include(e => e.CodecSetting).Where(e => !e.Deleted && e.RegionId == scc.RegionId && !e.CodecSetting.Deleted && e.CodecSetting.IsPassword && e.CodecSetting.CodecId == scc.CodecId).ToList();
-                foreach (var codecData in codecDatas2)
+                var passwordCodecDatas = db.CodecData.Include(e => e.CodecSetting).Where(e => !e.Deleted && e.RegionId == scc.RegionId && !e.CodecSetting.Deleted && e.CodecSetting.IsPassword && e.CodecSetting.CodecId == scc.CodecId).ToList();
+                foreach (var codecData in passwordCodecDatas)
                 {
                     dynamic paramExpObj = new ExpandoObject();
                     paramExpObj.Hash = Crypto.Hash(Crypto.Decrypt(codecData.Value));
@@ -81,15 +81,15 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     paramDic[codecData.CodecSetting.Name] = paramExpObj;
                 }
 
-                dynamic paramExpObj4 = new ExpandoObject();
-                paramExpObj4.Hash = Crypto.Hash(Crypto.Decrypt(region.SccPassword));
-                paramExpObj4.Master = "Manager";
-                paramDic.Add("SccPassword", paramExpObj4);
+                dynamic sccPasswordParam = new ExpandoObject();
+                sccPasswordParam.Hash = Crypto.Hash(Crypto.Decrypt(region.SccPassword));
+                sccPasswordParam.Master = "Manager";
+                paramDic.Add("SccPassword", sccPasswordParam);
 
-                dynamic paramExpObj2 = new ExpandoObject();
-                paramExpObj2.Hash = Crypto.Hash(scc.Certificate != null ? scc.Certificate.ToJsonDecrypted : string.Empty);
-                paramExpObj2.Master = scc.SccUpdate.FirstOrDefault(e => e.UpdateType == (short)UpdateType.ServerCert) != null ? "Manager" : "SCC";
-                paramDic.Add("SccCertificate", paramExpObj2);
+                dynamic sccCertificateParam = new ExpandoObject();
+                sccCertificateParam.Hash = Crypto.Hash(scc.Certificate != null ? scc.Certificate.ToJsonDecrypted : string.Empty);
+                sccCertificateParam.Master = scc.SccUpdate.FirstOrDefault(e => e.UpdateType == (short)UpdateType.ServerCert) != null ? "Manager" : "SCC";
+                paramDic.Add("SccCertificate", sccCertificateParam);
 
                 var sccSettings = db.Setting.Where(e => e.Version == 2).ToList();
                 foreach (var setting in sccSettings)
@@ -100,31 +100,31 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     paramDic.Add(setting.Key, paramExpObj);
                 }
 
-                dynamic paramExpObj3 = new ExpandoObject();
-                paramExpObj3.Hash = Crypto.Hash(scc.Name);
-                paramExpObj3.Master = "Manager";
-                paramDic.Add("SccName", paramExpObj3);
+                dynamic sccNameParam = new ExpandoObject();
+                sccNameParam.Hash = Crypto.Hash(scc.Name);
+                sccNameParam.Master = "Manager";
+                paramDic.Add("SccName", sccNameParam);
 
                 var sccKeys = db.SccKey.Where(e => e.SccId == scc.Id).OrderBy(e => e.LicenseKey).ToList();
-                dynamic paramExpObj5 = new ExpandoObject();
-                paramExpObj5.Hash = Crypto.Hash(SccKeyModel.LicenseKeyStr(sccKeys));
-                paramExpObj5.Master = "Merge";
-                paramDic.Add("LicenseKeys", paramExpObj5);
+                dynamic licenseKeysParam = new ExpandoObject();
+                licenseKeysParam.Hash = Crypto.Hash(SccKeyModel.LicenseKeyStr(sccKeys));
+                licenseKeysParam.Master = "Merge";
+                paramDic.Add("LicenseKeys", licenseKeysParam);
 
-                dynamic paramExpObj6 = new ExpandoObject();
-                paramExpObj6.Hash = Crypto.Hash(scc.CodecSystemName);
-                paramExpObj6.Master = "SCC";
-                paramDic.Add("CodecSystemName", paramExpObj6);
+                dynamic codecSystemNameParam = new ExpandoObject();
+                codecSystemNameParam.Hash = Crypto.Hash(scc.CodecSystemName);
+                codecSystemNameParam.Master = "SCC";
+                paramDic.Add("CodecSystemName", codecSystemNameParam);
 
-                dynamic paramExpObj7 = new ExpandoObject();
-                paramExpObj7.Hash = Crypto.Hash(scc.SerialNumber);
-                paramExpObj7.Master = "SCC";
-                paramDic.Add("SerialNumber", paramExpObj7);
+                dynamic serialNumberParam = new ExpandoObject();
+                serialNumberParam.Hash = Crypto.Hash(scc.SerialNumber);
+                serialNumberParam.Master = "SCC";
+                paramDic.Add("SerialNumber", serialNumberParam);
 
-                dynamic paramExpObj8 = new ExpandoObject();
-                paramExpObj8.Hash = Crypto.Hash(Crypto.Decrypt(region.SccUsername));
-                paramExpObj8.Master = "Manager";
-                paramDic.Add("SccUsername", paramExpObj8);
+                dynamic sccUsernameParam = new ExpandoObject();
+                sccUsernameParam.Hash = Crypto.Hash(Crypto.Decrypt(region.SccUsername));
+                sccUsernameParam.Master = "Manager";
+                paramDic.Add("SccUsername", sccUsernameParam);
 
                 dicResult.Success = true;
                 dicResult.ReturnObject = paramDic;
@@ -161,9 +161,9 @@ namespace Talrato.Fms.SccApi.Business.Operations
                 var codecDatas = db.CodecData.Include(e => e.CodecSetting).Where(e => !e.Deleted && !e.CodecSetting.Deleted && e.RegionId == scc.RegionId && e.CodecSetting.CodecId == scc.CodecId && e.Value != "").ToList();
                 var settings = db.Setting.ToList();
 
-                var paramList2 = paramList.Split(',').ToList();
+                var paramNames = paramList.Split(',').ToList();
 
-                foreach (var param in paramList2)
+                foreach (var param in paramNames)
                 {
                     if (param.ToLower().Equals("sccpassword"))
                     {
@@ -218,7 +218,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     else if (sccDatas.Any(e => e.Setting.Name.Equals(param)))
                     {
                         var sccData = sccDatas.FirstOrDefault(e => e.Setting.Name.Equals(param));
-                        sccData.MasterType = 0;
+                        sccData.MasterType = (short)MasterType.SCC;
                         scc.RemoveUpdate(UpdateType.SccSetting, sccData.SettingId);
                         paramDic.Add(sccData.Setting.Name, SccDataModel.DecryptPasswords(sccData.Setting.Name, sccData.Value));
                     }
@@ -230,10 +230,10 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     }
                 }
 
-                var sccUp = scc.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.SccUsername || e.UpdateType == (short)UpdateType.SccPassword ||
+                var sccUpdates = scc.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.SccUsername || e.UpdateType == (short)UpdateType.SccPassword ||
                     e.UpdateType == (short)UpdateType.CodecSetting || e.UpdateType == (short)UpdateType.SccSetting || e.UpdateType == (short)UpdateType.ManagerSetting).ToList();
 
-                foreach (var u in sccUp)
+                foreach (var u in sccUpdates)
                 {
                     scc.SccUpdate.Remove(u);
                 }
@@ -690,12 +690,12 @@ namespace Talrato.Fms.SccApi.Business.Operations
                 {
                     var values = SccUtils.ExtractFirmwareVersion(scc.AssignedFirmwareVersion).ReturnObject.Split('.').ToList();
 
-                    Dictionary<string, int> paramExpObj = new Dictionary<string, int>();
-                    paramExpObj.Add("Major", int.Parse(values[0]));
-                    paramExpObj.Add("Minor", int.Parse(values[1]));
-                    paramExpObj.Add("Patch", int.Parse(values[2]));
-                    paramExpObj.Add("Build", int.Parse(values[3]));
-                    paramDic.Add("AssignedFirmware", paramExpObj);
+                    Dictionary<string, int> assignedFirmware = new Dictionary<string, int>();
+                    assignedFirmware.Add("Major", int.Parse(values[0]));
+                    assignedFirmware.Add("Minor", int.Parse(values[1]));
+                    assignedFirmware.Add("Patch", int.Parse(values[2]));
+                    assignedFirmware.Add("Build", int.Parse(values[3]));
+                    paramDic.Add("AssignedFirmware", assignedFirmware);
 
                     paramDic.Add("Assigned", true);
                 }
@@ -729,9 +729,9 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     return dicResult;
                 }
 
-                var fc = firmware.GetFirmwareContent(db);
+                var firmwareContent = firmware.GetFirmwareContent(db);
 
-                dicResult.ReturnObject = fc.Content;
+                dicResult.ReturnObject = firmwareContent.Content;
                 dicResult.Success = true;
                 filename = firmware.FileName;
             }
@@ -848,7 +848,6 @@ namespace Talrato.Fms.SccApi.Business.Operations
                 {
                     scc = db.Scc.Include(e => e.SccUpdate).FirstOrDefault(e => e.MacAddress.Equals(mac) && e.Password.Equals(encryptedPwd) && e.IsRegistered && !e.Deleted);
 
-                    var oldCodecId = scc.CodecId;
                     bool codecChange = (scc.CodecId != codec.Id);
 
                     if (Enums.ParseState(state).Equals(SccState.UploadDone))
@@ -895,8 +894,8 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     if (codecChange)
                     {
                         //delete stale SCC data updates
-                        var staleStates = db.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.SccSetting && !e.Deleted && e.SccId == scc.Id).ToList();
-                        db.SccUpdate.RemoveRange(staleStates);
+                        var staleUpdates = db.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.SccSetting && !e.Deleted && e.SccId == scc.Id).ToList();
+                        db.SccUpdate.RemoveRange(staleUpdates);
 
                         //Set scc data obsolete
                         var sccDatas = db.SccData.Where(e => e.SccId == scc.Id && e.Status == (short)SccSettingStatus.Current).ToList();
@@ -992,7 +991,6 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     }
                     else
                     {
-                        var oldCodecId = scc.CodecId;
                         bool codecChange = (scc.CodecId != codec.Id);
 
                         if (!scc.Password.Equals(encryptedPwd))
@@ -1068,8 +1066,8 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         if (codecChange)
                         {
                             //delete stale SCC data updates
-                            var staleStates = db.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.SccSetting && !e.Deleted && e.SccId == scc.Id).ToList();
-                            db.SccUpdate.RemoveRange(staleStates);
+                            var staleUpdates = db.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.SccSetting && !e.Deleted && e.SccId == scc.Id).ToList();
+                            db.SccUpdate.RemoveRange(staleUpdates);
 
                             //Set scc data obsolete
                             var sccDatas = db.SccData.Where(e => e.SccId == scc.Id && e.Status == (short)SccSettingStatus.Current).ToList();
