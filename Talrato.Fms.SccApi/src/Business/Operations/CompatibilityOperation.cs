@@ -210,12 +210,12 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     stateChange.SccId = scc.Id;
                     stateChange.FirmwareVersion = scc.FirmwareVersion;
                     stateChange.FromState = scc.State;
-                    stateChange.ToState = 2;
+                    stateChange.ToState = (short)Enums.SccState.OnNetwork;
                     stateChange.StateChangeTime = DateTime.UtcNow;
                     stateChange.IpAddress = ip;
                     stateChange.MacAddress = mac;
                     db.StateChange.Add(stateChange);
-                    scc.State = 2;
+                    scc.State = (short)Enums.SccState.OnNetwork;
                     scc.LastStateChangeTime = DateTime.UtcNow;
                 }
                 else if (mode == "exit")
@@ -225,12 +225,12 @@ namespace Talrato.Fms.SccApi.Business.Operations
                     stateChange.SccId = scc.Id;
                     stateChange.FirmwareVersion = scc.FirmwareVersion;
                     stateChange.FromState = scc.State;
-                    stateChange.ToState = 0;
+                    stateChange.ToState = (short)Enums.SccState.OffNetwork;
                     stateChange.StateChangeTime = DateTime.UtcNow;
                     stateChange.IpAddress = ip;
                     stateChange.MacAddress = mac;
                     db.StateChange.Add(stateChange);
-                    scc.State = 0;
+                    scc.State = (short)Enums.SccState.OffNetwork;
                     scc.LastStateChangeTime = DateTime.UtcNow;
                 }
 
@@ -505,17 +505,17 @@ namespace Talrato.Fms.SccApi.Business.Operations
                             {
                                 // The SCC is loaded again in this context, because the scc passed
                                 // in belongs to the request's context and is not saved here.
-                                var scc2 = context.Scc.Include(e => e.SccUpdate).FirstOrDefault(e => e.Id == task.SccId);
-                                scc2.AssignedFirmwareVersion = "";
-                                if (scc2.SccUpdate.Any(e => e.UpdateType == 4))
+                                var reloadedScc = context.Scc.Include(e => e.SccUpdate).FirstOrDefault(e => e.Id == task.SccId);
+                                reloadedScc.AssignedFirmwareVersion = "";
+                                if (reloadedScc.SccUpdate.Any(e => e.UpdateType == (short)UpdateType.Firmware))
                                 {
-                                    List<SccUpdate> updatestoRemove = scc2.SccUpdate.Where(e => e.UpdateType == 4).ToList();
+                                    List<SccUpdate> updatestoRemove = reloadedScc.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.Firmware).ToList();
                                     foreach (SccUpdate sup in updatestoRemove)
                                     {
-                                        scc2.SccUpdate.Remove(sup);
+                                        reloadedScc.SccUpdate.Remove(sup);
                                     }
                                 }
-                                scc2.Updated = scc2.SccUpdate.Count == 0;
+                                reloadedScc.Updated = reloadedScc.SccUpdate.Count == 0;
                             }
                         }
                         else
@@ -642,7 +642,7 @@ namespace Talrato.Fms.SccApi.Business.Operations
                         scc.Password = region.SccPassword;
 
                         // Remove associated scc updates
-                        var updatestoRemove = scc.SccUpdate.Where(e => e.UpdateType == 1 | e.UpdateType == 2 | e.UpdateType == 10).ToList();
+                        var updatestoRemove = scc.SccUpdate.Where(e => e.UpdateType == (short)UpdateType.SccPassword | e.UpdateType == (short)UpdateType.CodecSetting | e.UpdateType == (short)UpdateType.SccUsername).ToList();
                         foreach (var sup in updatestoRemove)
                         {
                             scc.SccUpdate.Remove(sup);
