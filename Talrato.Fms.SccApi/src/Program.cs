@@ -82,21 +82,21 @@ namespace Talrato.Fms.SccApi
                     var db = services.GetRequiredService<SccContext>();
                     var settings = db.Setting.Where(s => s.Key.StartsWith("Syslog")).ToList();
 
-                    foreach (var to in settings)
+                    foreach (var setting in settings)
                     {
-                        switch (to.Key)
+                        switch (setting.Key)
                         {
                             case "SyslogIp":
-                                ip = to.Value;
+                                ip = setting.Value;
                                 break;
                             case "SyslogPort":
-                                int.TryParse(to.Value, out port);
+                                int.TryParse(setting.Value, out port);
                                 break;
                             case "SyslogTcp":
-                                tcpEnabled = to.Value == "True" ? true : false;
+                                tcpEnabled = setting.Value == "True" ? true : false;
                                 break;
                             case "SyslogEncrypted":
-                                encrypted = to.Value == "True" ? true : false;
+                                encrypted = setting.Value == "True" ? true : false;
                                 break;
                         }
                     }

@@ -94,12 +94,12 @@ public class SccController : Controller
 
         // This copy keeps Success and MessageList but replaces the parameter values with a mask,
         // so they stay out of the log.
-        var temp = new Result<String>();
-        temp.Success = result.Success;
-        temp.MessageList = result.MessageList;
-        temp.ReturnObject = "*****";
+        var maskedResult = new Result<String>();
+        maskedResult.Success = result.Success;
+        maskedResult.MessageList = result.MessageList;
+        maskedResult.ReturnObject = "*****";
 
-        _logger.LogInformation($"API Call Result: api1/data/{mac}/{paramList}\n{JsonConvert.SerializeObject(temp)}");
+        _logger.LogInformation($"API Call Result: api1/data/{mac}/{paramList}\n{JsonConvert.SerializeObject(maskedResult)}");
 
         if (result.Success)
         {
@@ -230,14 +230,14 @@ public class SccController : Controller
 
         // The copy has its byte payload cleared, so the firmware bytes stay out of the audit entry
         // and the log.
-        Result<Byte[]> temp = new Result<byte[]>(result);
-        temp.ReturnObject = null;
+        Result<Byte[]> resultWithoutContent = new Result<byte[]>(result);
+        resultWithoutContent.ReturnObject = null;
 
         string version = $"SCC-{major}.{minor}.{patch}.{build}";
 
-        auditManager.LogSccDownloadFirmware(loggedInScc, temp, version, ipAddress);
+        auditManager.LogSccDownloadFirmware(loggedInScc, resultWithoutContent, version, ipAddress);
 
-        _logger.LogInformation($"API Call Result: api1/firmware/packages/{major}/{minor}/{patch}/{build}\n{JsonConvert.SerializeObject(temp)}");
+        _logger.LogInformation($"API Call Result: api1/firmware/packages/{major}/{minor}/{patch}/{build}\n{JsonConvert.SerializeObject(resultWithoutContent)}");
 
         if (result.Success)
         {
@@ -265,19 +265,19 @@ public class SccController : Controller
         _logger.LogInformation($"API Call: [HttpPost] api1/state");
         _logger.LogInformation(input.ToString());
 
-        StateChange? valueChange = new StateChange();
+        StateChange? stateChange = new StateChange();
         // The raw Authorization header goes to the operation along with the body.
-        var result = _operation.UpdateState(input, HttpContext.Request.Headers["Authorization"], out valueChange);
+        var result = _operation.UpdateState(input, HttpContext.Request.Headers["Authorization"], out stateChange);
 
         // The audit entry is written only when the operation reports a state change. Calls that
         // yield none leave no audit record.
-        if (valueChange != null)
+        if (stateChange != null)
         {
-            Result<StateChange> arg4 = new Result<StateChange>();
-            arg4.Success = result.Success;
-            arg4.MessageList = result.MessageList;
-            arg4.ReturnObject = valueChange;
-            auditManager.LogSccUpdateState(loggedInScc, arg4, ipAddress);
+            Result<StateChange> stateChangeResult = new Result<StateChange>();
+            stateChangeResult.Success = result.Success;
+            stateChangeResult.MessageList = result.MessageList;
+            stateChangeResult.ReturnObject = stateChange;
+            auditManager.LogSccUpdateState(loggedInScc, stateChangeResult, ipAddress);
         }
 
         _logger.LogInformation($"API Call Result: api1/state\n{JsonConvert.SerializeObject(result)}");
@@ -299,8 +299,8 @@ public class SccController : Controller
     {
         _logger.LogInformation($"API Call: [HttpPost] api1/logs");
         // Only this partial copy is logged. SetLogFile still receives the full input.
-        var input1 = LogFileModel.PartialCopy(input);
-        _logger.LogInformation(input1.ToString());
+        var partialInput = LogFileModel.PartialCopy(input);
+        _logger.LogInformation(partialInput.ToString());
 
         var result = _operation.SetLogFile(input);
 
@@ -324,14 +324,14 @@ public class SccController : Controller
         _logger.LogInformation($"API Call: [HttpPost] api1/audit");
         _logger.LogInformation(input.ToString());
 
-        string hash;
-        // The hash from the operation goes into the audit entry. Here the result is logged before
+        string message;
+        // The message from the operation goes into the audit entry. Here the result is logged before
         // the audit is written.
-        var result = _operation.Audit(input, out hash);
+        var result = _operation.Audit(input, out message);
 
         _logger.LogInformation($"API Call Result: api1/audit\n{JsonConvert.SerializeObject(result)}");
 
-        auditManager.LogSccAudit(loggedInScc, result, hash, ipAddress);
+        auditManager.LogSccAudit(loggedInScc, result, message, ipAddress);
 
         if (result.Success)
         {

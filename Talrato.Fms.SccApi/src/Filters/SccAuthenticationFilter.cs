@@ -29,8 +29,8 @@ namespace Talrato.Fms.SccApi.Filters
         {
             if (null != context.ActionDescriptor as ControllerActionDescriptor)
             {
-                var data = ((ControllerActionDescriptor)context.ActionDescriptor).MethodInfo.GetCustomAttributes(typeof(AuthenticateSccAttribute));
-                if (data != null && data.Count() > 0 && !((AuthenticateSccAttribute)data.ToList()[0]).RegisterScc)
+                var attributes = ((ControllerActionDescriptor)context.ActionDescriptor).MethodInfo.GetCustomAttributes(typeof(AuthenticateSccAttribute));
+                if (attributes != null && attributes.Count() > 0 && !((AuthenticateSccAttribute)attributes.ToList()[0]).RegisterScc)
                 {
                     try
                     {
