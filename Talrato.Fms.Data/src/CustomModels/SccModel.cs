@@ -1,4 +1,5 @@
 using Talrato.Fms.Data.Models;
+using Talrato.Fms.Data.Utils;
 
 namespace Talrato.Fms.Data.CustomModels
 {
@@ -120,39 +121,39 @@ namespace Talrato.Fms.Data.CustomModels
                 foreach (SccUpdate update in scc.SccUpdate)
                 {
                     string updateStr = "";
-                    // Each update type code maps to a label. Types 2, 3 and 5 look a setting up by
+                    // Each update type code maps to a label. The three setting types look a setting up by
                     // UpdatedParamId. An unmatched type or id still adds an empty string.
-                    if (update.UpdateType == 1)
+                    if (update.UpdateType == (short)Enums.UpdateType.SccPassword)
                     {
                         updateStr = "SCC Password";
                     }
-                    else if (update.UpdateType == 10)
+                    else if (update.UpdateType == (short)Enums.UpdateType.SccUsername)
                     {
                         updateStr = "SCC Admin Username";
                     }
-                    else if (update.UpdateType == 4)
+                    else if (update.UpdateType == (short)Enums.UpdateType.Firmware)
                     {
                         updateStr = "Firmware";
                     }
-                    else if (update.UpdateType == 6)
+                    else if (update.UpdateType == (short)Enums.UpdateType.LicenseKey)
                     {
                         updateStr = "License Keys";
                     }
-                    else if (update.UpdateType == 9)
+                    else if (update.UpdateType == (short)Enums.UpdateType.ServerCert)
                     {
                         updateStr = "Web Server Certificate";
                     }
-                    else if (update.UpdateType == 2 && codecSettings.Any(e => e.Id == update.UpdatedParamId))
+                    else if (update.UpdateType == (short)Enums.UpdateType.CodecSetting && codecSettings.Any(e => e.Id == update.UpdatedParamId))
                     {
                         // FirstOrDefault cannot return null here, because Any has just checked the
                         // same predicate.
                         updateStr = codecSettings.FirstOrDefault(e => e.Id == update.UpdatedParamId).Description;
                     }
-                    else if (update.UpdateType == 3 && sccSettings.Any(e => e.Id == update.UpdatedParamId))
+                    else if (update.UpdateType == (short)Enums.UpdateType.SccSetting && sccSettings.Any(e => e.Id == update.UpdatedParamId))
                     {
                         updateStr = sccSettings.FirstOrDefault(e => e.Id == update.UpdatedParamId).Description;
                     }
-                    else if (update.UpdateType == 5)
+                    else if (update.UpdateType == (short)Enums.UpdateType.ManagerSetting)
                     {
                         if (sccManagerSettings.Any(e => e.Id == update.UpdatedParamId))
                         {

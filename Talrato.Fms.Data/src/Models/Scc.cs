@@ -144,7 +144,7 @@ namespace Talrato.Fms.Data.Models
       foreach (Scc scc in db.Scc.Include(e => e.SccUpdate).Where(e => e.RegionId == regionId && e.CodecId == codecId && !e.Deleted).ToList())
       {
         // When gen2 is false, units with Version 1 are skipped.
-        if (gen2 || scc.Version != 1)
+        if (gen2 || scc.Version != (short)Enums.HardwareVersion.SccGen2)
         {
           scc.AddUpdate(updateType, updateParamId);
         }
