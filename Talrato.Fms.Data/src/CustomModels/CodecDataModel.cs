@@ -158,15 +158,13 @@ namespace Talrato.Fms.Data.CustomModels
                 {
                     if (this.CodecSettingValueType == "Users")
                     {
-                        var passwordStore = new PasswordStore();
-
                         bool hasChanged = false;
                         // Any parse error or non-object element throws and is caught, leaving
                         // Value exactly as it was.
                         var jsonArray = JArray.Parse(this.Value);
                         foreach (JObject jsonObj in jsonArray)
                         {
-                            string value = ((Object)jsonObj["Password"])?.ToString();
+                            string value = jsonObj["Password"]?.ToString();
                             if (!string.IsNullOrEmpty(value))
                             {
                                 string encrypted = Crypto.Encrypt(value);
@@ -213,7 +211,7 @@ namespace Talrato.Fms.Data.CustomModels
                         var jsonArray = JArray.Parse(value);
                         foreach (JObject jsonObj in jsonArray)
                         {
-                            string password = ((Object)jsonObj["Password"])?.ToString();
+                            string password = jsonObj["Password"]?.ToString();
                             if (!string.IsNullOrEmpty(password))
                             {
                                 string decrypted = Crypto.Decrypt(password);
@@ -248,8 +246,7 @@ namespace Talrato.Fms.Data.CustomModels
         /// </summary>
         public void DecryptPasswords() 
         {
-            var json = CodecDataModel.DecryptPasswords(this.CodecSettingValueType, this.Value);
-            this.Value = json;
+            this.Value = CodecDataModel.DecryptPasswords(this.CodecSettingValueType, this.Value);
         }
 
         /// <summary>
