@@ -124,15 +124,15 @@ namespace Talrato.Fms.Data.CustomModels
                         // they are.
                         foreach (JObject o in array.OfType<JObject>())
                         {
-                            string? p = o["Password"]?.ToString();
-                            if (!string.IsNullOrEmpty(p))
+                            string? password = o["Password"]?.ToString();
+                            if (!string.IsNullOrEmpty(password))
                             {
-                                string e = Crypto.Encrypt(p);
+                                string encrypted = Crypto.Encrypt(password);
                                 // An empty encryption result leaves that entry's password as it
                                 // was.
-                                if (!string.IsNullOrEmpty(e))
+                                if (!string.IsNullOrEmpty(encrypted))
                                 {
-                                    o["Password"] = e;
+                                    o["Password"] = encrypted;
                                     customizedNeeded = true;
                                 }
                             }
@@ -173,13 +173,13 @@ namespace Talrato.Fms.Data.CustomModels
                         JArray array = JArray.Parse(value);
                         foreach (JObject o in array.OfType<JObject>())
                         {
-                            string? p = o["Password"]?.ToString();
-                            if (!string.IsNullOrEmpty(p))
+                            string? password = o["Password"]?.ToString();
+                            if (!string.IsNullOrEmpty(password))
                             {
-                                string e = Crypto.Decrypt(p);
-                                if (!string.IsNullOrEmpty(e))
+                                string decrypted = Crypto.Decrypt(password);
+                                if (!string.IsNullOrEmpty(decrypted))
                                 {
-                                    o["Password"] = e;
+                                    o["Password"] = decrypted;
                                     customizedNeeded = true;
                                 }
                             }

@@ -39,10 +39,10 @@ namespace Talrato.Fms.Data.Models
                     // missing password keeps the stored one.
                     if (!string.IsNullOrEmpty(password))
                     {
-                        var pass = Crypto.Encrypt(password);
-                        if (!string.IsNullOrEmpty(pass))
+                        var encrypted = Crypto.Encrypt(password);
+                        if (!string.IsNullOrEmpty(encrypted))
                         {
-                            Password = pass;
+                            Password = encrypted;
                         }
                     }
                 }

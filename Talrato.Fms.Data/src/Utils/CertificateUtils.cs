@@ -29,11 +29,11 @@ namespace Talrato.Fms.Data.Utils
                 // Issuing CA".
                 string[] parts = input.Replace(", ", ",").Split(',');
                 string partCN = parts.FirstOrDefault(e => e.StartsWith("CN="));
-                string partOU = parts.FirstOrDefault(e => e.StartsWith("O="));
+                string partO = parts.FirstOrDefault(e => e.StartsWith("O="));
                 // O= wins over CN=. "OU=" parts do not match the "O=" prefix.
-                if (partOU != null)
+                if (partO != null)
                 {
-                    name = partOU.Replace("O=", "");
+                    name = partO.Replace("O=", "");
                 }
                 else if (partCN != null)
                 {
