@@ -65,11 +65,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                     audit.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                     audit.IpAddress = ipAddress;
                     audit.Message = message;
-                    audit.Status = 2;
+                    audit.Status = (int)Enums.AuditLogStatus.Error;
                     audit.UserFullName = loggedInUser.UserName;
                     audit.UserId = loggedInUser.Id;
                     audit.UserName = loggedInUser.UserName;
-                    audit.UserTypeId = 1;
+                    audit.UserTypeId = (int)Enums.AuditUserType.User;
 
                     db.AuditLog.Add(audit);
                     db.SaveChanges();
@@ -113,14 +113,14 @@ namespace Talrato.Fms.AuditLogManager.Business
                 audit.IpAddress = ipAddress;
                 audit.Message = message;
                 // Status is 1 for success and 2 for failure throughout this class.
-                audit.Status = result.Success ? 1 : 2;
+                audit.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 audit.UserFullName = loggedInUser.UserName;
                 audit.UserId = loggedInUser.Id;
                 audit.UserName = loggedInUser.UserName;
                 // Entries tied to a logged-in user set UserTypeId 1. Entries raised without a user
                 // (push end, PIN and credential results) set 0 and leave the user and IP fields
                 // empty.
-                audit.UserTypeId = 1;
+                audit.UserTypeId = (int)Enums.AuditUserType.User;
                 audit.CsiId = result.ReturnObject?.Id;
                 if (result.Success)
                 {
@@ -178,11 +178,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 audit.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 audit.IpAddress = ipAddress;
                 audit.Message = message;
-                audit.Status = result.Success ? 1 : 2;
+                audit.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 audit.UserFullName = loggedInUser.UserName;
                 audit.UserId = loggedInUser.Id;
                 audit.UserName = loggedInUser.UserName;
-                audit.UserTypeId = 1;
+                audit.UserTypeId = (int)Enums.AuditUserType.User;
                 audit.CsiId = result.ReturnObject?.Id;
                 if (result.Success)
                 {
@@ -230,11 +230,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                     audit.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                     audit.IpAddress = ipAddress;
                     audit.Message = message;
-                    audit.Status = 2;
+                    audit.Status = (int)Enums.AuditLogStatus.Error;
                     audit.UserFullName = loggedInUser.UserName;
                     audit.UserId = loggedInUser.Id;
                     audit.UserName = loggedInUser.UserName;
-                    audit.UserTypeId = 1;
+                    audit.UserTypeId = (int)Enums.AuditUserType.User;
 
                     db.AuditLog.Add(audit);
                     db.SaveChanges();
@@ -272,11 +272,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 audit.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 audit.IpAddress = ipAddress;
                 audit.Message = message;
-                audit.Status = result.Success ? 1 : 2;
+                audit.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 audit.UserFullName = loggedInUser.UserName;
                 audit.UserId = loggedInUser.Id;
                 audit.UserName = loggedInUser.UserName;
-                audit.UserTypeId = 1;
+                audit.UserTypeId = (int)Enums.AuditUserType.User;
                 audit.CsiId = result.ReturnObject?.Id;
                 if (result.Success)
                 {
@@ -318,11 +318,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 audit.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 audit.IpAddress = ipAddress;
                 audit.Message = message;
-                audit.Status = result.Success ? 1 : 2;
+                audit.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 audit.UserFullName = loggedInUser.UserName;
                 audit.UserId = loggedInUser.Id;
                 audit.UserName = loggedInUser.UserName;
-                audit.UserTypeId = 1;
+                audit.UserTypeId = (int)Enums.AuditUserType.User;
                 audit.CsiId = result.ReturnObject?.Id;
                 if (result.Success)
                 {
@@ -370,11 +370,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 audit.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 audit.IpAddress = ipAddress;
                 audit.Message = message;
-                audit.Status = result.Success ? 1 : 2;
+                audit.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 audit.UserFullName = loggedInUser.UserName;
                 audit.UserId = loggedInUser.Id;
                 audit.UserName = loggedInUser.UserName;
-                audit.UserTypeId = 1;
+                audit.UserTypeId = (int)Enums.AuditUserType.User;
                 audit.CsiId = result.ReturnObject?.Csi?.Id;
                 if (result.Success)
                 {
@@ -415,8 +415,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 audit.Deleted = false;
                 audit.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 audit.Message = message;
-                audit.Status = result.Success ? 1 : 2;
-                audit.UserTypeId = 0;
+                audit.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                audit.UserTypeId = (int)Enums.AuditUserType.System;
                 audit.NewValue = JsonConvert.SerializeObject(result.ReturnObject);
                 audit.CsiId = result.ReturnObject?.Csi?.Id;
                 db.AuditLog.Add(audit);
@@ -453,11 +453,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 audit.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 audit.IpAddress = ipAddress;
                 audit.Message = message;
-                audit.Status = result.Success ? 1 : 2;
+                audit.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 audit.UserFullName = loggedInUser.UserName;
                 audit.UserId = loggedInUser.Id;
                 audit.UserName = loggedInUser.UserName;
-                audit.UserTypeId = 1;
+                audit.UserTypeId = (int)Enums.AuditUserType.User;
                 audit.CsiId = result.ReturnObject?.Id;
                 if (result.Success)
                 {
@@ -499,11 +499,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 audit.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 audit.IpAddress = ipAddress;
                 audit.Message = message;
-                audit.Status = result.Success ? 1 : 2;
+                audit.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 audit.UserFullName = loggedInUser.UserName;
                 audit.UserId = loggedInUser.Id;
                 audit.UserName = loggedInUser.UserName;
-                audit.UserTypeId = 1;
+                audit.UserTypeId = (int)Enums.AuditUserType.User;
                 audit.CsiId = result.ReturnObject?.Csi?.Id;
                 if (result.Success)
                 {
@@ -545,11 +545,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 audit.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 audit.IpAddress = ipAddress;
                 audit.Message = message;
-                audit.Status = result.Success ? 1 : 2;
+                audit.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 audit.UserFullName = loggedInUser.UserName;
                 audit.UserId = loggedInUser.Id;
                 audit.UserName = loggedInUser.UserName;
-                audit.UserTypeId = 1;
+                audit.UserTypeId = (int)Enums.AuditUserType.User;
                 audit.CsiId = result.ReturnObject?.Csi?.Id;
                 if (result.Success)
                 {
@@ -591,9 +591,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                 audit.Deleted = false;
                 audit.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 audit.Message = message;
-                audit.Status = result.Success ? 1 : 2;
+                audit.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 audit.CsiId = result.ReturnObject?.Id;
-                audit.UserTypeId = 0;
+                audit.UserTypeId = (int)Enums.AuditUserType.System;
                 db.AuditLog.Add(audit);
                 db.SaveChanges();
                 Syslog(audit);
@@ -628,8 +628,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 audit.Deleted = false;
                 audit.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 audit.Message = message;
-                audit.Status = result.Success ? 1 : 2;
-                audit.UserTypeId = 0;
+                audit.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                audit.UserTypeId = (int)Enums.AuditUserType.System;
                 audit.CsiId = result.ReturnObject?.Id;
                 db.AuditLog.Add(audit);
                 db.SaveChanges();
@@ -665,8 +665,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 audit.Deleted = false;
                 audit.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 audit.Message = message;
-                audit.Status = result.Success ? 1 : 2;
-                audit.UserTypeId = 0;
+                audit.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                audit.UserTypeId = (int)Enums.AuditUserType.System;
                 audit.CsiId = result.ReturnObject?.Id;
                 db.AuditLog.Add(audit);
                 db.SaveChanges();

@@ -41,11 +41,11 @@ public partial class AuditManager
                 Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                 IpAddress = ipAddress,
                 Message = message,
-                Status = (result.Success) ? 1 : 2,
+                Status = (result.Success) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                 UserFullName = loggedInUser.UserName,
                 UserId = loggedInUser.Id,
                 UserName = loggedInUser.UserName,
-                UserTypeId = 1
+                UserTypeId = (int)Enums.AuditUserType.User
             };
 
             // Delete entries snapshot the removed item as OldValue, and only on success. On
@@ -118,11 +118,11 @@ public partial class AuditManager
                 Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                 IpAddress = ipAddress,
                 Message = message,
-                Status = (result.Success) ? 1 : 2,
+                Status = (result.Success) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                 UserFullName = loggedInUser.UserName,
                 UserId = loggedInUser.Id,
                 UserName = loggedInUser.UserName,
-                UserTypeId = 1,
+                UserTypeId = (int)Enums.AuditUserType.User,
                 Scc5NetId = result.ReturnObject?.Scc5Net?.Id,
             };
 
@@ -165,11 +165,11 @@ public partial class AuditManager
                 Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                 IpAddress = ipAddress,
                 Message = message,
-                Status = (result.Success) ? 1 : 2,
+                Status = (result.Success) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                 UserFullName = loggedInUser.UserName,
                 UserId = loggedInUser.Id,
                 UserName = loggedInUser.UserName,
-                UserTypeId = 1,
+                UserTypeId = (int)Enums.AuditUserType.User,
                 MercurySignId = signBeforeChange?.Id
             };
 
@@ -218,11 +218,11 @@ public partial class AuditManager
                 Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                 IpAddress = ipAddress,
                 Message = message,
-                Status = (result.Success) ? 1 : 2,
+                Status = (result.Success) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                 UserFullName = loggedInUser.UserName,
                 UserId = loggedInUser.Id,
                 UserName = loggedInUser.UserName,
-                UserTypeId = 1,
+                UserTypeId = (int)Enums.AuditUserType.User,
                 MercurySignId = result.ReturnObject?.Id
             };
 
@@ -278,11 +278,11 @@ public partial class AuditManager
                     Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                     IpAddress = ipAddress,
                     Message = message,
-                    Status = 2,
+                    Status = (int)Enums.AuditLogStatus.Error,
                     UserFullName = loggedInUser.UserName,
                     UserId = loggedInUser.Id,
                     UserName = loggedInUser.UserName,
-                    UserTypeId = 1
+                    UserTypeId = (int)Enums.AuditUserType.User
                 };
 
                 db.AuditLog.Add(log);
@@ -320,11 +320,11 @@ public partial class AuditManager
                 Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                 IpAddress = ipAddress,
                 Message = message,
-                Status = (result.Success) ? 1 : 2,
+                Status = (result.Success) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                 UserFullName = loggedInUser.UserName,
                 UserId = loggedInUser.Id,
                 UserName = loggedInUser.UserName,
-                UserTypeId = 1,
+                UserTypeId = (int)Enums.AuditUserType.User,
                 MercurySignId = result.ReturnObject?.Id
             };
 
@@ -369,11 +369,11 @@ public partial class AuditManager
                 Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                 IpAddress = ipAddress,
                 Message = message,
-                Status = (result.Success) ? 1 : 2,
+                Status = (result.Success) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                 UserFullName = loggedInUser.UserName,
                 UserId = loggedInUser.Id,
                 UserName = loggedInUser.UserName,
-                UserTypeId = 1,
+                UserTypeId = (int)Enums.AuditUserType.User,
                 MercurySignId = result.ReturnObject?.MercurySign?.Id
             };
 
@@ -418,8 +418,8 @@ public partial class AuditManager
                 Deleted = false,
                 Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                 Message = message,
-                Status = (result.Success) ? 1 : 2,
-                UserTypeId = 0,
+                Status = (result.Success) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
+                UserTypeId = (int)Enums.AuditUserType.System,
                 NewValue = JsonConvert.SerializeObject(result.ReturnObject),
                 MercurySignId = result.ReturnObject?.MercurySign?.Id
             };
@@ -461,11 +461,11 @@ public partial class AuditManager
                 Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                 IpAddress = ipAddress,
                 Message = message,
-                Status = (result.Success) ? 1 : 2,
+                Status = (result.Success) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                 UserFullName = loggedInUser.UserName,
                 UserId = loggedInUser.Id,
                 UserName = loggedInUser.UserName,
-                UserTypeId = 1,
+                UserTypeId = (int)Enums.AuditUserType.User,
                 MercurySignId = result.ReturnObject?.MercurySign?.Id
             };
 
@@ -509,11 +509,11 @@ public partial class AuditManager
                 Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                 IpAddress = ipAddress,
                 Message = message,
-                Status = (result.Success) ? 1 : 2,
+                Status = (result.Success) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                 UserFullName = loggedInUser.UserName,
                 UserId = loggedInUser.Id,
                 UserName = loggedInUser.UserName,
-                UserTypeId = 1,
+                UserTypeId = (int)Enums.AuditUserType.User,
                 MercurySignId = result.ReturnObject?.MercurySign?.Id
             };
 
@@ -562,11 +562,11 @@ public partial class AuditManager
                 Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                 IpAddress = ipAddress,
                 Message = message,
-                Status = (result.Success) ? 1 : 2,
+                Status = (result.Success) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                 UserFullName = loggedInUser.UserName,
                 UserId = loggedInUser.Id,
                 UserName = loggedInUser.UserName,
-                UserTypeId = 1,
+                UserTypeId = (int)Enums.AuditUserType.User,
                 MercurySignId = result.ReturnObject?.MercurySignId
             };
 
@@ -616,11 +616,11 @@ public partial class AuditManager
                 Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                 IpAddress = ipAddress,
                 Message = message,
-                Status = (result.Success) ? 1 : 2,
+                Status = (result.Success) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                 UserFullName = loggedInUser.UserName,
                 UserId = loggedInUser.Id,
                 UserName = loggedInUser.UserName,
-                UserTypeId = 1,
+                UserTypeId = (int)Enums.AuditUserType.User,
                 MercurySignId = result.ReturnObject?.MercurySignId
             };
 
@@ -662,11 +662,11 @@ public partial class AuditManager
                 Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                 IpAddress = ipAddress,
                 Message = message,
-                Status = (result.Success) ? 1 : 2,
+                Status = (result.Success) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                 UserFullName = loggedInUser.UserName,
                 UserId = loggedInUser.Id,
                 UserName = loggedInUser.UserName,
-                UserTypeId = 1,
+                UserTypeId = (int)Enums.AuditUserType.User,
                 MercurySignId = result.ReturnObject?.MercurySignId
             };
 
@@ -711,11 +711,11 @@ public partial class AuditManager
                 Details = (result.MessageList.Count > 0) ? result.MessageList[0] : "",
                 IpAddress = ipAddress,
                 Message = message,
-                Status = (result.Success) ? 1 : 2,
+                Status = (result.Success) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                 UserFullName = loggedInUser.UserName,
                 UserId = loggedInUser.Id,
                 UserName = loggedInUser.UserName,
-                UserTypeId = 1
+                UserTypeId = (int)Enums.AuditUserType.User
             };
 
             if (result.Success)

@@ -52,13 +52,13 @@ namespace Talrato.Fms.AuditLogManager.Business
                     auditLog.Message = message;
                     // This branch always records a failure, even if result.Success is true,
                     // because there are no items to attribute the delete to.
-                    auditLog.Status = 2;
+                    auditLog.Status = (int)Enums.AuditLogStatus.Error;
                     auditLog.UserFullName = loggedInUser.UserName;
                     auditLog.UserId = loggedInUser.Id;
                     auditLog.UserName = loggedInUser.UserName;
                     // UserTypeId 1 marks entries made by a signed-in user, with user and address
                     // filled in. The system-driven methods below use 0 and leave them empty.
-                    auditLog.UserTypeId = 1;
+                    auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                     db.AuditLog.Add(auditLog);
                     // The save runs before Syslog, so the system log only ever receives entries
                     // that were stored. A failed save skips the syslog line.
@@ -90,11 +90,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Details = ((result.MessageList.Count > 0) ? result.MessageList[0] : "");
                 auditLog.IpAddress = ipAddress;
                 auditLog.Message = text;
-                auditLog.Status = (result.Success ? 1 : 2);
+                auditLog.Status = (result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error);
                 auditLog.UserFullName = loggedInUser.UserName;
                 auditLog.UserId = loggedInUser.Id;
                 auditLog.UserName = loggedInUser.UserName;
-                auditLog.UserTypeId = 1;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 // Null-conditional, so a failed create with no object stores a null Scc5NetId.
                 auditLog.Scc5NetId = result.ReturnObject?.Id;
                 // A failed create stores no snapshot. A successful one keeps the created model as
@@ -129,11 +129,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Details = ((result.MessageList.Count > 0) ? result.MessageList[0] : "");
                 auditLog.IpAddress = ipAddress;
                 auditLog.Message = text;
-                auditLog.Status = (result.Success ? 1 : 2);
+                auditLog.Status = (result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error);
                 auditLog.UserFullName = loggedInUser.UserName;
                 auditLog.UserId = loggedInUser.Id;
                 auditLog.UserName = loggedInUser.UserName;
-                auditLog.UserTypeId = 1;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 auditLog.Scc5NetId = result.ReturnObject?.Id;
                 if (result.Success)
                 {
@@ -174,11 +174,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Details = ((result.MessageList.Count > 0) ? result.MessageList[0] : "");
                 auditLog.IpAddress = ipAddress;
                 auditLog.Message = text;
-                auditLog.Status = (result.Success ? 1 : 2);
+                auditLog.Status = (result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error);
                 auditLog.UserFullName = loggedInUser.UserName;
                 auditLog.UserId = loggedInUser.Id;
                 auditLog.UserName = loggedInUser.UserName;
-                auditLog.UserTypeId = 1;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 if (result.Success)
                 {
                     auditLog.NewValue = JsonConvert.SerializeObject(result.ReturnObject);
@@ -241,11 +241,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Details = ((result.MessageList.Count > 0) ? result.MessageList[0] : "");
                 auditLog.IpAddress = ipAddress;
                 auditLog.Message = text;
-                auditLog.Status = (result.Success ? 1 : 2);
+                auditLog.Status = (result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error);
                 auditLog.UserFullName = loggedInUser.UserName;
                 auditLog.UserId = loggedInUser.Id;
                 auditLog.UserName = loggedInUser.UserName;
-                auditLog.UserTypeId = 1;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 auditLog.Scc5NetId = result.ReturnObject?.Scc5Net?.Id;
                 if (result.Success)
                 {
@@ -280,8 +280,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Deleted = false;
                 auditLog.Details = ((result.MessageList.Count > 0) ? result.MessageList[0] : "");
                 auditLog.Message = text;
-                auditLog.Status = (result.Success ? 1 : 2);
-                auditLog.UserTypeId = 0;
+                auditLog.Status = (result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error);
+                auditLog.UserTypeId = (int)Enums.AuditUserType.System;
                 if (result.Success)
                 {
                     auditLog.NewValue = JsonConvert.SerializeObject(result.ReturnObject);
@@ -304,7 +304,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                     // A task counts as successful only when its own Status is 2, whatever the
                     // batch result says. So task Status 2 gives audit Status 1, and any other
                     // value gives audit Status 2.
-                    result2.Success = firmwareTask.Status == 2;
+                    result2.Success = firmwareTask.Status == (short)Enums.AsyncTaskStatus.Complete;
                     result2.MessageList = result.MessageList;
                     result2.ReturnObject = firmwareTask;
                     if (firmwareTask.Scc5Net != null)
@@ -347,8 +347,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Deleted = false;
                 auditLog.Details = ((result.MessageList.Count > 0) ? result.MessageList[0] : "");
                 auditLog.Message = text;
-                auditLog.Status = (result.Success ? 1 : 2);
-                auditLog.UserTypeId = 0;
+                auditLog.Status = (result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error);
+                auditLog.UserTypeId = (int)Enums.AuditUserType.System;
                 // Unlike start and retry, the task snapshot is stored on failure too, so the final
                 // task state is always recorded.
                 auditLog.NewValue = JsonConvert.SerializeObject(result.ReturnObject);
@@ -389,8 +389,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Deleted = false;
                 auditLog.Details = ((result.MessageList.Count > 0) ? result.MessageList[0] : "");
                 auditLog.Message = text;
-                auditLog.Status = (result.Success ? 1 : 2);
-                auditLog.UserTypeId = 0;
+                auditLog.Status = (result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error);
+                auditLog.UserTypeId = (int)Enums.AuditUserType.System;
                 auditLog.Scc5NetId = result.ReturnObject?.Id;
                 db.AuditLog.Add(auditLog);
                 db.SaveChanges();
@@ -427,8 +427,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Deleted = false;
                 auditLog.Details = ((result.MessageList.Count > 0) ? result.MessageList[0] : "");
                 auditLog.Message = text;
-                auditLog.Status = (result.Success ? 1 : 2);
-                auditLog.UserTypeId = 0;
+                auditLog.Status = (result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error);
+                auditLog.UserTypeId = (int)Enums.AuditUserType.System;
                 auditLog.Scc5NetId = result.ReturnObject?.Id;
                 db.AuditLog.Add(auditLog);
                 db.SaveChanges();
@@ -464,8 +464,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Deleted = false;
                 auditLog.Details = ((result.MessageList.Count > 0) ? result.MessageList[0] : "");
                 auditLog.Message = text;
-                auditLog.Status = (result.Success ? 1 : 2);
-                auditLog.UserTypeId = 0;
+                auditLog.Status = (result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error);
+                auditLog.UserTypeId = (int)Enums.AuditUserType.System;
                 auditLog.Scc5NetId = result.ReturnObject?.Id;
                 db.AuditLog.Add(auditLog);
                 db.SaveChanges();
@@ -494,11 +494,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Details = ((result.MessageList.Count > 0) ? result.MessageList[0] : "");
                 auditLog.IpAddress = ipAddress;
                 auditLog.Message = text;
-                auditLog.Status = (result.Success ? 1 : 2);
+                auditLog.Status = (result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error);
                 auditLog.UserFullName = loggedInUser.UserName;
                 auditLog.UserId = loggedInUser.Id;
                 auditLog.UserName = loggedInUser.UserName;
-                auditLog.UserTypeId = 1;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 auditLog.Scc5NetId = result.ReturnObject?.Id;
                 if (result.Success)
                 {
@@ -540,8 +540,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Deleted = false;
                 auditLog.Details = ((result.MessageList.Count > 0) ? result.MessageList[0] : "");
                 auditLog.Message = text;
-                auditLog.Status = (result.Success ? 1 : 2);
-                auditLog.UserTypeId = 0;
+                auditLog.Status = (result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error);
+                auditLog.UserTypeId = (int)Enums.AuditUserType.System;
                 auditLog.Scc5NetId = result.ReturnObject?.Id;
                 db.AuditLog.Add(auditLog);
                 db.SaveChanges();
@@ -570,11 +570,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Details = ((result.MessageList.Count > 0) ? result.MessageList[0] : "");
                 auditLog.IpAddress = ipAddress;
                 auditLog.Message = text;
-                auditLog.Status = (result.Success ? 1 : 2);
+                auditLog.Status = (result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error);
                 auditLog.UserFullName = loggedInUser.UserName;
                 auditLog.UserId = loggedInUser.Id;
                 auditLog.UserName = loggedInUser.UserName;
-                auditLog.UserTypeId = 1;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 if (result.Success)
                 {
                     auditLog.NewValue = JsonConvert.SerializeObject(result.ReturnObject);
@@ -595,7 +595,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 {
                     // Tasks already at Status 2, which LogFirmwareBatchEnd treats as succeeded,
                     // get no retry entry. Only the remaining tasks are logged as retried.
-                    if (firmwareTask.Status != 2)
+                    if (firmwareTask.Status != (short)Enums.AsyncTaskStatus.Complete)
                     {
                         Result<FirmwareTaskModel> result2 = new Result<FirmwareTaskModel>();
                         // Retry entries take the batch's Success, not the task's Status.
@@ -637,11 +637,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Details = ((result.MessageList.Count > 0) ? result.MessageList[0] : "");
                 auditLog.IpAddress = ipAddress;
                 auditLog.Message = text;
-                auditLog.Status = (result.Success ? 1 : 2);
+                auditLog.Status = (result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error);
                 auditLog.UserFullName = loggedInUser.UserName;
                 auditLog.UserId = loggedInUser.Id;
                 auditLog.UserName = loggedInUser.UserName;
-                auditLog.UserTypeId = 1;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 auditLog.Scc5NetId = result.ReturnObject?.Scc5Net?.Id;
                 if (result.Success)
                 {

@@ -44,7 +44,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Message = message;
                 // Status is 1 for success and 2 for failure; the bulk-failure branches always
                 // write 2.
-                log.Status = result.Success ? (short)1 : (short)2;
+                log.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 // UserFullName gets the same value as UserName.
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
@@ -110,7 +110,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                     log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                     log.IpAddress = ipAddress;
                     log.Message = message;
-                    log.Status = (short)2;
+                    log.Status = (int)Enums.AuditLogStatus.Error;
                     log.UserFullName = loggedInUser.UserName;
                     log.UserId = loggedInUser.Id;
                     log.UserName = loggedInUser.UserName;
@@ -153,7 +153,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (short)1 : (short)2;
+                log.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
@@ -215,7 +215,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                     log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                     log.IpAddress = ipAddress;
                     log.Message = message;
-                    log.Status = (short)2;
+                    log.Status = (int)Enums.AuditLogStatus.Error;
                     log.UserFullName = loggedInUser.UserName;
                     log.UserId = loggedInUser.Id;
                     log.UserName = loggedInUser.UserName;
@@ -276,7 +276,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                     log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                     log.IpAddress = ipAddress;
                     log.Message = message;
-                    log.Status = (short)2;
+                    log.Status = (int)Enums.AuditLogStatus.Error;
                     log.UserFullName = loggedInUser.UserName;
                     log.UserId = loggedInUser.Id;
                     log.UserName = loggedInUser.UserName;
@@ -316,7 +316,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (short)1 : (short)2;
+                log.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
@@ -395,7 +395,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                     log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                     log.IpAddress = ipAddress;
                     log.Message = message;
-                    log.Status = (short)2;
+                    log.Status = (int)Enums.AuditLogStatus.Error;
                     log.UserFullName = loggedInUser.UserName;
                     log.UserId = loggedInUser.Id;
                     log.UserName = loggedInUser.UserName;
@@ -434,7 +434,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (short)1 : (short)2;
+                log.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
@@ -491,7 +491,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (short)1 : (short)2;
+                log.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
@@ -558,7 +558,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                     log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                     log.IpAddress = ipAddress;
                     log.Message = message;
-                    log.Status = (short)2;
+                    log.Status = (int)Enums.AuditLogStatus.Error;
                     log.UserFullName = loggedInUser.UserName;
                     log.UserId = loggedInUser.Id;
                     log.UserName = loggedInUser.UserName;
@@ -598,7 +598,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (short)1 : (short)2;
+                log.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;
@@ -651,7 +651,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 log.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 log.IpAddress = ipAddress;
                 log.Message = message;
-                log.Status = result.Success ? (short)1 : (short)2;
+                log.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 log.UserFullName = loggedInUser.UserName;
                 log.UserId = loggedInUser.Id;
                 log.UserName = loggedInUser.UserName;

@@ -42,9 +42,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                             Details = result.MessageList.Count > 0 ? result.MessageList[0] : "",
                             IpAddress = ipAddress,
                             Message = message,
-                            Status = (result.Success == true) ? 1 : 2,
+                            Status = (result.Success == true) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                             SccId = loggedInScc.Id,
-                            UserTypeId = 2
+                            UserTypeId = (int)Enums.AuditUserType.Scc
                         };
                         // Each value needs its setting row and its codec row to exist. If either
                         // is missing, the property access throws and the whole call is dropped by
@@ -92,9 +92,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                         Details = result.MessageList.Count > 0 ? result.MessageList[0] : "",
                         IpAddress = ipAddress,
                         Message = message,
-                        Status = (result.Success == true) ? 1 : 2,
+                        Status = (result.Success == true) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                         SccId = loggedInScc.Id,
-                        UserTypeId = 2,
+                        UserTypeId = (int)Enums.AuditUserType.Scc,
                         NewValue = null,
                         OldValue = null
                     };
@@ -141,9 +141,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                             Details = result.MessageList.Count > 0 ? result.MessageList[0] : "",
                             IpAddress = ipAddress,
                             Message = message,
-                            Status = (result.Success == true) ? 1 : 2,
+                            Status = (result.Success == true) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                             SccId = loggedInScc.Id,
-                            UserTypeId = 2
+                            UserTypeId = (int)Enums.AuditUserType.Scc
                         };
                         if (sccSettingData != null && sccSettingData.Length > 0 && sccSettingData[0] != null)
                         {
@@ -186,9 +186,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                         Details = result.MessageList.Count > 0 ? result.MessageList[0] : "",
                         IpAddress = ipAddress,
                         Message = message,
-                        Status = (result.Success == true) ? 1 : 2,
+                        Status = (result.Success == true) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                         SccId = loggedInScc.Id,
-                        UserTypeId = 2,
+                        UserTypeId = (int)Enums.AuditUserType.Scc,
                         NewValue = null,
                         OldValue = null
                     };
@@ -232,9 +232,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                             Details = result.MessageList.Count > 0 ? result.MessageList[0] : "",
                             IpAddress = ipAddress,
                             Message = message,
-                            Status = 1,
+                            Status = (int)Enums.AuditLogStatus.Success,
                             SccId = loggedInScc.Id,
-                            UserTypeId = 2,
+                            UserTypeId = (int)Enums.AuditUserType.Scc,
                             NewValue = null
                         };
                         if (sccSettingData != null && sccSettingData.Length > 0 && sccSettingData[0] != null)
@@ -265,9 +265,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                         Details = result.MessageList.Count > 0 ? result.MessageList[0] : "",
                         IpAddress = ipAddress,
                         Message = message,
-                        Status = 2,
+                        Status = (int)Enums.AuditLogStatus.Error,
                         SccId = loggedInScc.Id,
-                        UserTypeId = 2,
+                        UserTypeId = (int)Enums.AuditUserType.Scc,
                         NewValue = null,
                         OldValue = null
                     };
@@ -321,9 +321,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                     Details = result.MessageList.Count > 0 ? result.MessageList[0] : "",
                     IpAddress = ipAddress,
                     Message = message,
-                    Status = (result.Success == true) ? 1 : 2,
+                    Status = (result.Success == true) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                     SccId = loggedInScc.Id,
-                    UserTypeId = 2,
+                    UserTypeId = (int)Enums.AuditUserType.Scc,
                     NewValue = null,
                     OldValue = null
                 };
@@ -372,9 +372,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                     Details = result.MessageList.Count > 0 ? result.MessageList[0] : "",
                     IpAddress = ipAddress,
                     Message = message,
-                    Status = (result.Success == true) ? 1 : 2,
+                    Status = (result.Success == true) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                     SccId = loggedInScc?.Id,
-                    UserTypeId = 2,
+                    UserTypeId = (int)Enums.AuditUserType.Scc,
                     NewValue = (result.Success == true) ? JsonConvert.SerializeObject(new StateChangeModel(result.ReturnObject)) : "",
                     OldValue = null
                 };
@@ -415,9 +415,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                     Details = result.MessageList.Count > 0 ? result.MessageList[0] : "",
                     IpAddress = ipAddress,
                     Message = message,
-                    Status = (result.Success == true) ? 1 : 2,
+                    Status = (result.Success == true) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                     SccId = loggedInScc.Id,
-                    UserTypeId = 2,
+                    UserTypeId = (int)Enums.AuditUserType.Scc,
                     NewValue = (result.Success == true) ? JsonConvert.SerializeObject(result.ReturnObject) : "",
                     OldValue = null
                 };
@@ -457,9 +457,9 @@ namespace Talrato.Fms.AuditLogManager.Business
                 Details = result.MessageList.Count > 0 ? result.MessageList[0] : "",
                 IpAddress = ipAddress,
                 Message = message,
-                Status = (result.Success == true) ? 1 : 2,
+                Status = (result.Success == true) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                 SccId = loggedInScc.Id,
-                UserTypeId = 2,
+                UserTypeId = (int)Enums.AuditUserType.Scc,
                 NewValue = null,
                 OldValue = null
             };
@@ -493,11 +493,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                     Details = result.MessageList.Count > 0 ? result.MessageList[0] : "",
                     IpAddress = ipAddress,
                     Message = message,
-                    Status = (result.Success == true) ? 1 : 2,
+                    Status = (result.Success == true) ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                     UserFullName = loggedInUser.UserName,
                     UserId = loggedInUser.Id,
                     UserName = loggedInUser.UserName,
-                    UserTypeId = 1,
+                    UserTypeId = (int)Enums.AuditUserType.User,
                     SccId = sccBeforeChange.Id,
                     NewValue = (result.Success == true) ? JsonConvert.SerializeObject(result.ReturnObject) : "",
                     OldValue = JsonConvert.SerializeObject(sccBeforeChange)

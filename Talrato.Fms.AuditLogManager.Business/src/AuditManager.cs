@@ -42,7 +42,7 @@ namespace Talrato.Fms.AuditLogManager.Business
         /// </summary>
         private void Syslog(AuditLog auditLog)
         {
-            if (auditLog.Status == 1)
+            if (auditLog.Status == (int)Enums.AuditLogStatus.Success)
                 _logger.LogInformation(auditLog.Message);
             else
                 _logger.LogError(auditLog.Message);
@@ -69,11 +69,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 am.Details = details;
                 am.IpAddress = ip;
                 am.Message = success ? userName + " logged in successfully as sysop" : userName + " could not login  as sysop";
-                am.Status = success ? 1 : 2;
+                am.Status = success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 am.UserFullName = userFullName;
                 am.UserId = userId;
                 am.UserName = userName;
-                am.UserTypeId = 1;
+                am.UserTypeId = (int)Enums.AuditUserType.User;
                 db.AuditLog.Add(am);
                 // SaveChanges persists everything the context is tracking, not only this row. Any
                 // pending changes the caller left on the same SccContext are committed here as
@@ -103,11 +103,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 am.Details = details;
                 am.IpAddress = ip;
                 am.Message = success ? userName + " logged in successfully" : userName + " could not login";
-                am.Status = success ? 1 : 2;
+                am.Status = success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 am.UserFullName = userFullName;
                 am.UserId = userId;
                 am.UserName = userName;
-                am.UserTypeId = 1;
+                am.UserTypeId = (int)Enums.AuditUserType.User;
                 db.AuditLog.Add(am);
                 db.SaveChanges();
                 Syslog(am);
@@ -145,12 +145,12 @@ namespace Talrato.Fms.AuditLogManager.Business
                 am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 am.IpAddress = ipAddress;
                 am.Message = message;
-                am.Status = result.Success ? 1 : 2;
+                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 // Admin entries carry the user name in UserFullName as well as in UserName.
                 am.UserFullName = loggedInUser.UserName;
                 am.UserId = loggedInUser.Id;
                 am.UserName = loggedInUser.UserName;
-                am.UserTypeId = 1;
+                am.UserTypeId = (int)Enums.AuditUserType.User;
                 // On success the new region is stored as JSON. On failure NewValue is "", and
                 // OldValue is always "" because an add has no prior state.
                 am.NewValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
@@ -191,11 +191,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 am.IpAddress = ipAddress;
                 am.Message = message;
-                am.Status = result.Success ? 1 : 2;
+                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 am.UserFullName = loggedInUser.UserName;
                 am.UserId = loggedInUser.Id;
                 am.UserName = loggedInUser.UserName;
-                am.UserTypeId = 1;
+                am.UserTypeId = (int)Enums.AuditUserType.User;
                 am.NewValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
                 // The pre-change region is recorded even when the update fails, so a failed entry
                 // still shows the state the admin started from.
@@ -234,11 +234,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 am.IpAddress = ipAddress;
                 am.Message = message;
-                am.Status = result.Success ? 1 : 2;
+                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 am.UserFullName = loggedInUser.UserName;
                 am.UserId = loggedInUser.Id;
                 am.UserName = loggedInUser.UserName;
-                am.UserTypeId = 1;
+                am.UserTypeId = (int)Enums.AuditUserType.User;
                 am.NewValue = "";
                 // For a delete the removed region goes into OldValue and NewValue stays "", which
                 // mirrors the add.
@@ -282,11 +282,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 am.IpAddress = ipAddress;
                 am.Message = message;
-                am.Status = result.Success ? 1 : 2;
+                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 am.UserFullName = loggedInUser.UserName;
                 am.UserId = loggedInUser.Id;
                 am.UserName = loggedInUser.UserName;
-                am.UserTypeId = 1;
+                am.UserTypeId = (int)Enums.AuditUserType.User;
                 // Both values stay "" whatever the outcome, so password contents never enter the
                 // audit trail or the application log.
                 am.NewValue = "";
@@ -328,11 +328,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 am.IpAddress = ipAddress;
                 am.Message = message;
-                am.Status = result.Success ? 1 : 2;
+                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 am.UserFullName = loggedInUser.UserName;
                 am.UserId = loggedInUser.Id;
                 am.UserName = loggedInUser.UserName;
-                am.UserTypeId = 1;
+                am.UserTypeId = (int)Enums.AuditUserType.User;
                 // No before or after values are stored when clearing a password.
                 am.NewValue = "";
                 am.OldValue = "";
@@ -376,11 +376,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 am.IpAddress = ipAddress;
                 am.Message = message;
-                am.Status = result.Success ? 1 : 2;
+                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 am.UserFullName = loggedInUser.UserName;
                 am.UserId = loggedInUser.Id;
                 am.UserName = loggedInUser.UserName;
-                am.UserTypeId = 1;
+                am.UserTypeId = (int)Enums.AuditUserType.User;
                 // Values are recorded only for settings that are not passwords. Password settings,
                 // or a missing ReturnObject, get "" for both values, which keeps secrets out of
                 // the trail.
@@ -426,11 +426,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 am.IpAddress = ipAddress;
                 am.Message = message;
-                am.Status = result.Success ? 1 : 2;
+                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 am.UserFullName = loggedInUser.UserName;
                 am.UserId = loggedInUser.Id;
                 am.UserName = loggedInUser.UserName;
-                am.UserTypeId = 1;
+                am.UserTypeId = (int)Enums.AuditUserType.User;
                 // On success the new firmware record is stored as JSON. Nothing is stored on
                 // failure.
                 am.NewValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
@@ -468,11 +468,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 am.IpAddress = ipAddress;
                 am.Message = message;
-                am.Status = result.Success ? 1 : 2;
+                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 am.UserFullName = loggedInUser.UserName;
                 am.UserId = loggedInUser.Id;
                 am.UserName = loggedInUser.UserName;
-                am.UserTypeId = 1;
+                am.UserTypeId = (int)Enums.AuditUserType.User;
                 am.NewValue = "";
                 // The deleted firmware record is kept in OldValue on success.
                 am.OldValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
@@ -507,11 +507,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 am.IpAddress = ipAddress;
                 am.Message = message;
-                am.Status = result.Success ? 1 : 2;
+                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 am.UserFullName = loggedInUser.UserName;
                 am.UserId = loggedInUser.Id;
                 am.UserName = loggedInUser.UserName;
-                am.UserTypeId = 1;
+                am.UserTypeId = (int)Enums.AuditUserType.User;
                 // No password material is recorded, whether the change succeeds or fails.
                 am.NewValue = "";
                 am.OldValue = "";
@@ -548,11 +548,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 am.IpAddress = ipAddress;
                 am.Message = message;
-                am.Status = result.Success ? 1 : 2;
+                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 am.UserFullName = loggedInUser.UserName;
                 am.UserId = loggedInUser.Id;
                 am.UserName = loggedInUser.UserName;
-                am.UserTypeId = 1;
+                am.UserTypeId = (int)Enums.AuditUserType.User;
                 am.NewValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
                 // The settings before the change are recorded even on failure. NewValue holds the
                 // result's settings only on success.
@@ -589,11 +589,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
                 am.IpAddress = ipAddress;
                 am.Message = message;
-                am.Status = result.Success ? 1 : 2;
+                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 am.UserFullName = loggedInUser.UserName;
                 am.UserId = loggedInUser.Id;
                 am.UserName = loggedInUser.UserName;
-                am.UserTypeId = 1;
+                am.UserTypeId = (int)Enums.AuditUserType.User;
                 // Old and new values go through the same SccManagerSettings.ToJson helper, so the
                 // two sides of an entry are in the same format.
                 am.NewValue = result.Success ? SccManagerSettings.ToJson(result.ReturnObject) : "";
@@ -630,11 +630,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                     Details = result.MessageList.Count > 0 ? result.MessageList[0] : "",
                     IpAddress = ipAddress,
                     Message = message,
-                    Status = result.Success ? 1 : 2,
+                    Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error,
                     UserFullName = loggedInUser.UserName,
                     UserId = loggedInUser.Id,
                     UserName = loggedInUser.UserName,
-                    UserTypeId = 1,
+                    UserTypeId = (int)Enums.AuditUserType.User,
                 };
 
                 if (result.Success) 
