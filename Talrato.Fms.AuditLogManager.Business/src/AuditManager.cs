@@ -57,31 +57,31 @@ namespace Talrato.Fms.AuditLogManager.Business
         {
             try
             {
-                var am = new AuditLog();
+                var auditLog = new AuditLog();
                 // The Action row is looked up by name on every call. If no "Login" row exists,
                 // FirstOrDefault returns null, reading Id throws, and the catch below swallows it,
                 // so no entry is written and nothing is echoed.
-                am.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("Login")).Id;
+                auditLog.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("Login")).Id;
                 // Local time with its UTC offset, so entries written on servers in different zones
                 // still order correctly.
-                am.ActionTime = System.DateTimeOffset.Now;
-                am.Deleted = false;
-                am.Details = details;
-                am.IpAddress = ip;
-                am.Message = success ? userName + " logged in successfully as sysop" : userName + " could not login  as sysop";
-                am.Status = success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
-                am.UserFullName = userFullName;
-                am.UserId = userId;
-                am.UserName = userName;
-                am.UserTypeId = (int)Enums.AuditUserType.User;
-                db.AuditLog.Add(am);
+                auditLog.ActionTime = System.DateTimeOffset.Now;
+                auditLog.Deleted = false;
+                auditLog.Details = details;
+                auditLog.IpAddress = ip;
+                auditLog.Message = success ? userName + " logged in successfully as sysop" : userName + " could not login  as sysop";
+                auditLog.Status = success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.UserFullName = userFullName;
+                auditLog.UserId = userId;
+                auditLog.UserName = userName;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
+                db.AuditLog.Add(auditLog);
                 // SaveChanges persists everything the context is tracking, not only this row. Any
                 // pending changes the caller left on the same SccContext are committed here as
                 // well.
                 db.SaveChanges();
                 // Echoed only after the save succeeds, so the application log never reports an
                 // entry that the database does not hold.
-                Syslog(am);
+                Syslog(auditLog);
             }
             catch (System.Exception e)
             {
@@ -96,21 +96,21 @@ namespace Talrato.Fms.AuditLogManager.Business
         {
             try
             {
-                var am = new AuditLog();
-                am.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("Login")).Id;
-                am.ActionTime = System.DateTimeOffset.Now;
-                am.Deleted = false;
-                am.Details = details;
-                am.IpAddress = ip;
-                am.Message = success ? userName + " logged in successfully" : userName + " could not login";
-                am.Status = success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
-                am.UserFullName = userFullName;
-                am.UserId = userId;
-                am.UserName = userName;
-                am.UserTypeId = (int)Enums.AuditUserType.User;
-                db.AuditLog.Add(am);
+                var auditLog = new AuditLog();
+                auditLog.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("Login")).Id;
+                auditLog.ActionTime = System.DateTimeOffset.Now;
+                auditLog.Deleted = false;
+                auditLog.Details = details;
+                auditLog.IpAddress = ip;
+                auditLog.Message = success ? userName + " logged in successfully" : userName + " could not login";
+                auditLog.Status = success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.UserFullName = userFullName;
+                auditLog.UserId = userId;
+                auditLog.UserName = userName;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
+                db.AuditLog.Add(auditLog);
                 db.SaveChanges();
-                Syslog(am);
+                Syslog(auditLog);
             }
             catch (System.Exception e)
             {
@@ -136,28 +136,28 @@ namespace Talrato.Fms.AuditLogManager.Business
                     message = loggedInUser.UserName + " could not add region";
                 }
 
-                var am = new AuditLog();
-                am.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("AddRegion")).Id;
-                am.ActionTime = System.DateTimeOffset.Now;
-                am.Deleted = false;
+                var auditLog = new AuditLog();
+                auditLog.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("AddRegion")).Id;
+                auditLog.ActionTime = System.DateTimeOffset.Now;
+                auditLog.Deleted = false;
                 // Only the first message of the result is kept, and an empty list gives "". A null
                 // MessageList throws and is swallowed, and then no entry is written.
-                am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
-                am.IpAddress = ipAddress;
-                am.Message = message;
-                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
+                auditLog.IpAddress = ipAddress;
+                auditLog.Message = message;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 // Admin entries carry the user name in UserFullName as well as in UserName.
-                am.UserFullName = loggedInUser.UserName;
-                am.UserId = loggedInUser.Id;
-                am.UserName = loggedInUser.UserName;
-                am.UserTypeId = (int)Enums.AuditUserType.User;
+                auditLog.UserFullName = loggedInUser.UserName;
+                auditLog.UserId = loggedInUser.Id;
+                auditLog.UserName = loggedInUser.UserName;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 // On success the new region is stored as JSON. On failure NewValue is "", and
                 // OldValue is always "" because an add has no prior state.
-                am.NewValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
-                am.OldValue = "";
-                db.AuditLog.Add(am);
+                auditLog.NewValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
+                auditLog.OldValue = "";
+                db.AuditLog.Add(auditLog);
                 db.SaveChanges();
-                Syslog(am);
+                Syslog(auditLog);
             }
             catch (System.Exception e)
             {
@@ -184,25 +184,25 @@ namespace Talrato.Fms.AuditLogManager.Business
                     message = loggedInUser.UserName + " could not update region " + result.ReturnObject.Name;
                 }
 
-                var am = new AuditLog();
-                am.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("UpdateRegion")).Id;
-                am.ActionTime = System.DateTimeOffset.Now;
-                am.Deleted = false;
-                am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
-                am.IpAddress = ipAddress;
-                am.Message = message;
-                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
-                am.UserFullName = loggedInUser.UserName;
-                am.UserId = loggedInUser.Id;
-                am.UserName = loggedInUser.UserName;
-                am.UserTypeId = (int)Enums.AuditUserType.User;
-                am.NewValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
+                var auditLog = new AuditLog();
+                auditLog.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("UpdateRegion")).Id;
+                auditLog.ActionTime = System.DateTimeOffset.Now;
+                auditLog.Deleted = false;
+                auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
+                auditLog.IpAddress = ipAddress;
+                auditLog.Message = message;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.UserFullName = loggedInUser.UserName;
+                auditLog.UserId = loggedInUser.Id;
+                auditLog.UserName = loggedInUser.UserName;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
+                auditLog.NewValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
                 // The pre-change region is recorded even when the update fails, so a failed entry
                 // still shows the state the admin started from.
-                am.OldValue = JsonConvert.SerializeObject(regionBeforeChange);
-                db.AuditLog.Add(am);
+                auditLog.OldValue = JsonConvert.SerializeObject(regionBeforeChange);
+                db.AuditLog.Add(auditLog);
                 db.SaveChanges();
-                Syslog(am);
+                Syslog(auditLog);
             }
             catch (System.Exception e)
             {
@@ -227,25 +227,25 @@ namespace Talrato.Fms.AuditLogManager.Business
                     message = loggedInUser.UserName + " could not delete region " + result.ReturnObject.Name;
                 }
 
-                var am = new AuditLog();
-                am.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("DeleteRegion")).Id;
-                am.ActionTime = System.DateTimeOffset.Now;
-                am.Deleted = false;
-                am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
-                am.IpAddress = ipAddress;
-                am.Message = message;
-                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
-                am.UserFullName = loggedInUser.UserName;
-                am.UserId = loggedInUser.Id;
-                am.UserName = loggedInUser.UserName;
-                am.UserTypeId = (int)Enums.AuditUserType.User;
-                am.NewValue = "";
+                var auditLog = new AuditLog();
+                auditLog.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("DeleteRegion")).Id;
+                auditLog.ActionTime = System.DateTimeOffset.Now;
+                auditLog.Deleted = false;
+                auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
+                auditLog.IpAddress = ipAddress;
+                auditLog.Message = message;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.UserFullName = loggedInUser.UserName;
+                auditLog.UserId = loggedInUser.Id;
+                auditLog.UserName = loggedInUser.UserName;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
+                auditLog.NewValue = "";
                 // For a delete the removed region goes into OldValue and NewValue stays "", which
                 // mirrors the add.
-                am.OldValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
-                db.AuditLog.Add(am);
+                auditLog.OldValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
+                db.AuditLog.Add(auditLog);
                 db.SaveChanges();
-                Syslog(am);
+                Syslog(auditLog);
             }
             catch (System.Exception e)
             {
@@ -275,25 +275,25 @@ namespace Talrato.Fms.AuditLogManager.Business
                 else
                     message = loggedInUser.UserName + " could not change a region password";
 
-                var am = new AuditLog();
-                am.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("ChangeRegionPassword")).Id;
-                am.ActionTime = System.DateTimeOffset.Now;
-                am.Deleted = false;
-                am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
-                am.IpAddress = ipAddress;
-                am.Message = message;
-                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
-                am.UserFullName = loggedInUser.UserName;
-                am.UserId = loggedInUser.Id;
-                am.UserName = loggedInUser.UserName;
-                am.UserTypeId = (int)Enums.AuditUserType.User;
+                var auditLog = new AuditLog();
+                auditLog.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("ChangeRegionPassword")).Id;
+                auditLog.ActionTime = System.DateTimeOffset.Now;
+                auditLog.Deleted = false;
+                auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
+                auditLog.IpAddress = ipAddress;
+                auditLog.Message = message;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.UserFullName = loggedInUser.UserName;
+                auditLog.UserId = loggedInUser.Id;
+                auditLog.UserName = loggedInUser.UserName;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 // Both values stay "" whatever the outcome, so password contents never enter the
                 // audit trail or the application log.
-                am.NewValue = "";
-                am.OldValue = "";
-                db.AuditLog.Add(am);
+                auditLog.NewValue = "";
+                auditLog.OldValue = "";
+                db.AuditLog.Add(auditLog);
                 db.SaveChanges();
-                Syslog(am);
+                Syslog(auditLog);
             }
             catch (System.Exception e)
             {
@@ -321,24 +321,24 @@ namespace Talrato.Fms.AuditLogManager.Business
                         $"{loggedInUser.UserName} could not clear {result.ReturnObject.Description} for region [{result.ReturnObject.RegionName}] ";
                 }
 
-                var am = new AuditLog();
-                am.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("ClearRegionPassword")).Id;
-                am.ActionTime = System.DateTimeOffset.Now;
-                am.Deleted = false;
-                am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
-                am.IpAddress = ipAddress;
-                am.Message = message;
-                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
-                am.UserFullName = loggedInUser.UserName;
-                am.UserId = loggedInUser.Id;
-                am.UserName = loggedInUser.UserName;
-                am.UserTypeId = (int)Enums.AuditUserType.User;
+                var auditLog = new AuditLog();
+                auditLog.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("ClearRegionPassword")).Id;
+                auditLog.ActionTime = System.DateTimeOffset.Now;
+                auditLog.Deleted = false;
+                auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
+                auditLog.IpAddress = ipAddress;
+                auditLog.Message = message;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.UserFullName = loggedInUser.UserName;
+                auditLog.UserId = loggedInUser.Id;
+                auditLog.UserName = loggedInUser.UserName;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 // No before or after values are stored when clearing a password.
-                am.NewValue = "";
-                am.OldValue = "";
-                db.AuditLog.Add(am);
+                auditLog.NewValue = "";
+                auditLog.OldValue = "";
+                db.AuditLog.Add(auditLog);
                 db.SaveChanges();
-                Syslog(am);
+                Syslog(auditLog);
             }
             catch (System.Exception e)
             {
@@ -369,35 +369,35 @@ namespace Talrato.Fms.AuditLogManager.Business
                 else
                     message = loggedInUser.UserName + " could not change a region setting";
 
-                var am = new AuditLog();
-                am.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("ChangeRegionSetting")).Id;
-                am.ActionTime = System.DateTimeOffset.Now;
-                am.Deleted = false;
-                am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
-                am.IpAddress = ipAddress;
-                am.Message = message;
-                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
-                am.UserFullName = loggedInUser.UserName;
-                am.UserId = loggedInUser.Id;
-                am.UserName = loggedInUser.UserName;
-                am.UserTypeId = (int)Enums.AuditUserType.User;
+                var auditLog = new AuditLog();
+                auditLog.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("ChangeRegionSetting")).Id;
+                auditLog.ActionTime = System.DateTimeOffset.Now;
+                auditLog.Deleted = false;
+                auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
+                auditLog.IpAddress = ipAddress;
+                auditLog.Message = message;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.UserFullName = loggedInUser.UserName;
+                auditLog.UserId = loggedInUser.Id;
+                auditLog.UserName = loggedInUser.UserName;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 // Values are recorded only for settings that are not passwords. Password settings,
                 // or a missing ReturnObject, get "" for both values, which keeps secrets out of
                 // the trail.
                 if (result.ReturnObject != null && !result.ReturnObject.IsPassword)
                 {
-                    am.NewValue = result.ReturnObject.Value;
-                    am.OldValue = oldValue;
+                    auditLog.NewValue = result.ReturnObject.Value;
+                    auditLog.OldValue = oldValue;
                 }
                 else
                 {
-                    am.NewValue = "";
-                    am.OldValue = "";
+                    auditLog.NewValue = "";
+                    auditLog.OldValue = "";
                 }
 
-                db.AuditLog.Add(am);
+                db.AuditLog.Add(auditLog);
                 db.SaveChanges();
-                Syslog(am);
+                Syslog(auditLog);
             }
             catch (System.Exception e)
             {
@@ -419,25 +419,25 @@ namespace Talrato.Fms.AuditLogManager.Business
                     message = loggedInUser.UserName + " could not add firmware";
                 }
 
-                var am = new AuditLog();
-                am.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("AddFirmware")).Id;
-                am.ActionTime = System.DateTimeOffset.Now;
-                am.Deleted = false;
-                am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
-                am.IpAddress = ipAddress;
-                am.Message = message;
-                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
-                am.UserFullName = loggedInUser.UserName;
-                am.UserId = loggedInUser.Id;
-                am.UserName = loggedInUser.UserName;
-                am.UserTypeId = (int)Enums.AuditUserType.User;
+                var auditLog = new AuditLog();
+                auditLog.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("AddFirmware")).Id;
+                auditLog.ActionTime = System.DateTimeOffset.Now;
+                auditLog.Deleted = false;
+                auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
+                auditLog.IpAddress = ipAddress;
+                auditLog.Message = message;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.UserFullName = loggedInUser.UserName;
+                auditLog.UserId = loggedInUser.Id;
+                auditLog.UserName = loggedInUser.UserName;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 // On success the new firmware record is stored as JSON. Nothing is stored on
                 // failure.
-                am.NewValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
-                am.OldValue = "";
-                db.AuditLog.Add(am);
+                auditLog.NewValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
+                auditLog.OldValue = "";
+                db.AuditLog.Add(auditLog);
                 db.SaveChanges();
-                Syslog(am);
+                Syslog(auditLog);
             }
             catch (System.Exception e)
             {
@@ -461,24 +461,24 @@ namespace Talrato.Fms.AuditLogManager.Business
                     message = loggedInUser.UserName + " could not delete firmware " + result.ReturnObject.Display;
                 }
 
-                var am = new AuditLog();
-                am.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("DeleteFirmware")).Id;
-                am.ActionTime = System.DateTimeOffset.Now;
-                am.Deleted = false;
-                am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
-                am.IpAddress = ipAddress;
-                am.Message = message;
-                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
-                am.UserFullName = loggedInUser.UserName;
-                am.UserId = loggedInUser.Id;
-                am.UserName = loggedInUser.UserName;
-                am.UserTypeId = (int)Enums.AuditUserType.User;
-                am.NewValue = "";
+                var auditLog = new AuditLog();
+                auditLog.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("DeleteFirmware")).Id;
+                auditLog.ActionTime = System.DateTimeOffset.Now;
+                auditLog.Deleted = false;
+                auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
+                auditLog.IpAddress = ipAddress;
+                auditLog.Message = message;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.UserFullName = loggedInUser.UserName;
+                auditLog.UserId = loggedInUser.Id;
+                auditLog.UserName = loggedInUser.UserName;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
+                auditLog.NewValue = "";
                 // The deleted firmware record is kept in OldValue on success.
-                am.OldValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
-                db.AuditLog.Add(am);
+                auditLog.OldValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
+                db.AuditLog.Add(auditLog);
                 db.SaveChanges();
-                Syslog(am);
+                Syslog(auditLog);
             }
             catch (System.Exception e)
             {
@@ -500,24 +500,24 @@ namespace Talrato.Fms.AuditLogManager.Business
                     message = loggedInUser.UserName + " could not change Talrato Management Suite admin password";
                 }
 
-                var am = new AuditLog();
-                am.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("AdminPasswordChange")).Id;
-                am.ActionTime = System.DateTimeOffset.Now;
-                am.Deleted = false;
-                am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
-                am.IpAddress = ipAddress;
-                am.Message = message;
-                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
-                am.UserFullName = loggedInUser.UserName;
-                am.UserId = loggedInUser.Id;
-                am.UserName = loggedInUser.UserName;
-                am.UserTypeId = (int)Enums.AuditUserType.User;
+                var auditLog = new AuditLog();
+                auditLog.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("AdminPasswordChange")).Id;
+                auditLog.ActionTime = System.DateTimeOffset.Now;
+                auditLog.Deleted = false;
+                auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
+                auditLog.IpAddress = ipAddress;
+                auditLog.Message = message;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.UserFullName = loggedInUser.UserName;
+                auditLog.UserId = loggedInUser.Id;
+                auditLog.UserName = loggedInUser.UserName;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 // No password material is recorded, whether the change succeeds or fails.
-                am.NewValue = "";
-                am.OldValue = "";
-                db.AuditLog.Add(am);
+                auditLog.NewValue = "";
+                auditLog.OldValue = "";
+                db.AuditLog.Add(auditLog);
                 db.SaveChanges();
-                Syslog(am);
+                Syslog(auditLog);
             }
             catch (System.Exception e)
             {
@@ -541,25 +541,25 @@ namespace Talrato.Fms.AuditLogManager.Business
                               " could not update Talrato Management Suite user groups and users";
                 }
 
-                var am = new AuditLog();
-                am.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("AdminGroupUpdate")).Id;
-                am.ActionTime = System.DateTimeOffset.Now;
-                am.Deleted = false;
-                am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
-                am.IpAddress = ipAddress;
-                am.Message = message;
-                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
-                am.UserFullName = loggedInUser.UserName;
-                am.UserId = loggedInUser.Id;
-                am.UserName = loggedInUser.UserName;
-                am.UserTypeId = (int)Enums.AuditUserType.User;
-                am.NewValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
+                var auditLog = new AuditLog();
+                auditLog.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("AdminGroupUpdate")).Id;
+                auditLog.ActionTime = System.DateTimeOffset.Now;
+                auditLog.Deleted = false;
+                auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
+                auditLog.IpAddress = ipAddress;
+                auditLog.Message = message;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.UserFullName = loggedInUser.UserName;
+                auditLog.UserId = loggedInUser.Id;
+                auditLog.UserName = loggedInUser.UserName;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
+                auditLog.NewValue = result.Success ? JsonConvert.SerializeObject(result.ReturnObject) : "";
                 // The settings before the change are recorded even on failure. NewValue holds the
                 // result's settings only on success.
-                am.OldValue = JsonConvert.SerializeObject(currentSettings);
-                db.AuditLog.Add(am);
+                auditLog.OldValue = JsonConvert.SerializeObject(currentSettings);
+                db.AuditLog.Add(auditLog);
                 db.SaveChanges();
-                Syslog(am);
+                Syslog(auditLog);
             }
             catch (System.Exception e)
             {
@@ -582,25 +582,25 @@ namespace Talrato.Fms.AuditLogManager.Business
                     message = loggedInUser.UserName + " could not update Talrato Management Suite settings";
                 }
 
-                var am = new AuditLog();
-                am.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("SCCManagerSettingsUpdate")).Id;
-                am.ActionTime = System.DateTimeOffset.Now;
-                am.Deleted = false;
-                am.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
-                am.IpAddress = ipAddress;
-                am.Message = message;
-                am.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
-                am.UserFullName = loggedInUser.UserName;
-                am.UserId = loggedInUser.Id;
-                am.UserName = loggedInUser.UserName;
-                am.UserTypeId = (int)Enums.AuditUserType.User;
+                var auditLog = new AuditLog();
+                auditLog.ActionId = db.Action.FirstOrDefault(e => e.Name.Equals("SCCManagerSettingsUpdate")).Id;
+                auditLog.ActionTime = System.DateTimeOffset.Now;
+                auditLog.Deleted = false;
+                auditLog.Details = result.MessageList.Count > 0 ? result.MessageList[0] : "";
+                auditLog.IpAddress = ipAddress;
+                auditLog.Message = message;
+                auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
+                auditLog.UserFullName = loggedInUser.UserName;
+                auditLog.UserId = loggedInUser.Id;
+                auditLog.UserName = loggedInUser.UserName;
+                auditLog.UserTypeId = (int)Enums.AuditUserType.User;
                 // Old and new values go through the same SccManagerSettings.ToJson helper, so the
                 // two sides of an entry are in the same format.
-                am.NewValue = result.Success ? SccManagerSettings.ToJson(result.ReturnObject) : "";
-                am.OldValue = SccManagerSettings.ToJson(currentSettings);
-                db.AuditLog.Add(am);
+                auditLog.NewValue = result.Success ? SccManagerSettings.ToJson(result.ReturnObject) : "";
+                auditLog.OldValue = SccManagerSettings.ToJson(currentSettings);
+                db.AuditLog.Add(auditLog);
                 db.SaveChanges();
-                Syslog(am);
+                Syslog(auditLog);
             }
             catch (System.Exception e)
             {
