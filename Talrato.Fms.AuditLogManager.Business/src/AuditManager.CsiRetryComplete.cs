@@ -20,11 +20,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                 string message = "";
                 if (result.Success)
                 {
-                    message = "CSI '" + (result.ReturnObject as DeviceModel).Name + "' is up to date.";
+                    message = "CSI '" + result.ReturnObject.Name + "' is up to date.";
                 }
                 else
                 {
-                    string csiName = result.ReturnObject != null ? (result.ReturnObject as DeviceModel).Name : "";
+                    string csiName = result.ReturnObject != null ? result.ReturnObject.Name : "";
                     message = "CSI '" + csiName + "' retry updates failed.";
                 }
                 AuditLog auditLog = new AuditLog();
@@ -47,8 +47,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 auditLog.Message = message;
                 auditLog.Status = result.Success ? (int)Enums.AuditLogStatus.Success : (int)Enums.AuditLogStatus.Error;
                 auditLog.UserTypeId = (int)Enums.AuditUserType.System;
-                // Null when ReturnObject is null or not a DeviceModel.
-                auditLog.CsiId = (result.ReturnObject as DeviceModel)?.Id;
+                // Null when ReturnObject is null.
+                auditLog.CsiId = result.ReturnObject?.Id;
                 db.AuditLog.Add(auditLog);
                 db.SaveChanges();
                 // Forwarded only after the save succeeds.
