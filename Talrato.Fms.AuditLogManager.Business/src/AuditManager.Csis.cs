@@ -124,8 +124,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 audit.CsiId = result.ReturnObject?.Id;
                 if (result.Success)
                 {
-                    Guid oldRegionId = result.ReturnObject.RegionId;
-                    String oldRegionName = result.ReturnObject.RegionName;
+                    Guid currentRegionId = result.ReturnObject.RegionId;
+                    String currentRegionName = result.ReturnObject.RegionName;
 
                     // The returned model already carries the new region, so its region fields are
                     // set back to the pre-change values just long enough to serialize OldValue.
@@ -138,8 +138,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                     // The restore must run before NewValue is serialized. It also hands the caller
                     // back the model with its new region. Moving it below the next line would
                     // record the old region as the new value.
-                    result.ReturnObject.RegionId = oldRegionId;
-                    result.ReturnObject.RegionName = oldRegionName;
+                    result.ReturnObject.RegionId = currentRegionId;
+                    result.ReturnObject.RegionName = currentRegionName;
                     audit.NewValue = JsonConvert.SerializeObject(result.ReturnObject);
                 }
 

@@ -379,8 +379,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 }
                 else
                 {
-                    string text2 = ((result.ReturnObject != null) ? result.ReturnObject.Name : "");
-                    text = "SCC5Net '" + text2 + "' credential update failed.";
+                    string scc5NetName = ((result.ReturnObject != null) ? result.ReturnObject.Name : "");
+                    text = "SCC5Net '" + scc5NetName + "' credential update failed.";
                 }
 
                 AuditLog auditLog = new AuditLog();
@@ -417,8 +417,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 }
                 else
                 {
-                    string text2 = ((result.ReturnObject != null) ? result.ReturnObject.Name : "");
-                    text = "SCC5Net '" + text2 + "' In-Room PIN update failed.";
+                    string scc5NetName = ((result.ReturnObject != null) ? result.ReturnObject.Name : "");
+                    text = "SCC5Net '" + scc5NetName + "' In-Room PIN update failed.";
                 }
 
                 AuditLog auditLog = new AuditLog();
@@ -454,8 +454,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 }
                 else
                 {
-                    string text2 = ((result.ReturnObject != null) ? result.ReturnObject.Name : "");
-                    text = "SCC5Net '" + text2 + "' failed to apply In-Room PIN.";
+                    string scc5NetName = ((result.ReturnObject != null) ? result.ReturnObject.Name : "");
+                    text = "SCC5Net '" + scc5NetName + "' failed to apply In-Room PIN.";
                 }
 
                 AuditLog auditLog = new AuditLog();
@@ -530,8 +530,8 @@ namespace Talrato.Fms.AuditLogManager.Business
                 }
                 else
                 {
-                    string text2 = ((result.ReturnObject != null) ? result.ReturnObject.Name : "");
-                    text = "SCC5Net '" + text2 + "' retry updates failed.";
+                    string scc5NetName = ((result.ReturnObject != null) ? result.ReturnObject.Name : "");
+                    text = "SCC5Net '" + scc5NetName + "' retry updates failed.";
                 }
 
                 AuditLog auditLog = new AuditLog();
