@@ -125,7 +125,7 @@ namespace Talrato.Fms.AuditLogManager.Business
                 }
                 else
                 {
-                    // This overload has no user, so it is recorded as an HttpRequest entry with no
+                    // This overload has no user, so it is recorded as a System entry with no
                     // IP address. ReturnObject is read in both branches, so it must be non-null
                     // even on failure. Otherwise the message build throws and the entry is
                     // dropped.
