@@ -312,7 +312,7 @@ namespace Talrato.Management.Business.Operations
             {
                 var sccs = db.SccData.Include(e => e.Scc)
                                         .Where(e => !e.Deleted && !e.Setting.Deleted
-                                                                && e.Status == 1
+                                                                && e.Status == (short)SccSettingStatus.Current
                                                                 && e.Scc.RegionId == regionId 
                                                                 && e.Scc.CodecId == codecId
                                                                 && e.Setting.Name == "Users").ToList();

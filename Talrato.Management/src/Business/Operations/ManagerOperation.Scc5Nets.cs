@@ -323,8 +323,8 @@ namespace Talrato.Management.Business.Operations
                     return rslt;
                 }
 
-                // Only firmware whose Version is 4 is accepted for SCC5Net.
-                if (firmware.Version != 4)
+                // Only firmware whose Version is Scc5Net is accepted for SCC5Net.
+                if (firmware.Version != (short)HardwareVersion.Scc5Net)
                 {
                     rslt.MessageList.Add("Can't assign this firmware to product SCC5Net.");
                     return rslt;

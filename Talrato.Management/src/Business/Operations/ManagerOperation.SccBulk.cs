@@ -46,10 +46,10 @@ namespace Talrato.Management.Business.Operations
                     // rows are reset.
                     scc.Add(new SccModel(res));
 
-                    // Only rows with Status 1 are reset to 0.
-                    foreach (SccData data in res.SccData.Where(e => e.Status == 1))
+                    // Only Current rows are reset to Passive.
+                    foreach (SccData data in res.SccData.Where(e => e.Status == (short)SccSettingStatus.Current))
                     {
-                        data.Status = 0;
+                        data.Status = (short)SccSettingStatus.Passive;
                     }
                 }
 
@@ -246,8 +246,8 @@ namespace Talrato.Management.Business.Operations
                             if (db.CodecData.Any(e => e.CodecSettingId == setting.Id && e.RegionId == scc.RegionId && !e.Deleted))
                             {
                                 // Password settings are always queued, and other settings only
-                                // when the device's Version is not 1.
-                                if (setting.IsPassword || scc.Version != 1)
+                                // when the device is not SccGen2.
+                                if (setting.IsPassword || scc.Version != (short)HardwareVersion.SccGen2)
                                 {
                                     scc.SccUpdate.Add(new SccUpdate(UpdateType.CodecSetting, setting.Id));
                                 }
@@ -367,7 +367,7 @@ namespace Talrato.Management.Business.Operations
 
                 // Several rows for one setting are all kept, grouped by SettingId with the newest
                 // first.
-                List<SccData> sccDataList = db.SccData.Include(e => e.Setting).Where(e => e.SccId == id && !e.Deleted && e.Status == 1 && e.CodecId == scc.CodecId).OrderBy(e => e.SettingId).ThenByDescending(e => e.DateCreated).ToList();
+                List<SccData> sccDataList = db.SccData.Include(e => e.Setting).Where(e => e.SccId == id && !e.Deleted && e.Status == (short)SccSettingStatus.Current && e.CodecId == scc.CodecId).OrderBy(e => e.SettingId).ThenByDescending(e => e.DateCreated).ToList();
 
                 // First throws if the codec is deleted or missing; the catch then leaves the list
                 // empty.

@@ -70,7 +70,7 @@ namespace Talrato.Management.Business.Operations
                 var scc = db.Scc.Include(e => e.SccUpdate).FirstOrDefault(e => e.Id == data.SccId);
                 // A setting without an active version leaves existing null. The call then ends in
                 // the catch with Success false.
-                var existing = db.SccData.FirstOrDefault(e => e.SccId == scc.Id && e.SettingId == data.SettingId && e.Status == 1);
+                var existing = db.SccData.FirstOrDefault(e => e.SccId == scc.Id && e.SettingId == data.SettingId && e.Status == (short)SccSettingStatus.Current);
                 // Values that differ only in leading or trailing spaces count as unchanged. Then
                 // no version is written, no update is queued, and the input comes back as the
                 // result.
@@ -93,15 +93,15 @@ namespace Talrato.Management.Business.Operations
                         MasterType = (short)MasterType.Manager,
                         SccId = scc.Id,
                         SettingId = data.SettingId,
-                        Status = 1,
+                        Status = (short)SccSettingStatus.Current,
                         Value = SccDataModel.EncryptPasswords(setting.Name, data.Value),
                         VersionNumber = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == data.SettingId).Max(e => e.VersionNumber) + 1,
                     };
 
                     // The old active row is switched off before the single save, so the new row
-                    // and the queued device update commit together and only one Status 1 row
+                    // and the queued device update commit together and only one Current row
                     // remains for this setting.
-                    existing.Status = 0;
+                    existing.Status = (short)SccSettingStatus.Passive;
                     // SccUpdate was loaded with the SCC above, so the queued change is saved along
                     // with it.
                     scc.AddUpdate(UpdateType.SccSetting, sccData.SettingId);
@@ -145,7 +145,7 @@ namespace Talrato.Management.Business.Operations
                 }
                 var scc = db.Scc.Include(e => e.SccUpdate).FirstOrDefault(e => e.Id == sccId);
 
-                var existing = db.SccData.FirstOrDefault(e => e.SccId == scc.Id && e.SettingId == settingId && e.Status == 1);
+                var existing = db.SccData.FirstOrDefault(e => e.SccId == scc.Id && e.SettingId == settingId && e.Status == (short)SccSettingStatus.Current);
                 var jarray = SafeParse(existing.Value);
                 for (int i = 0; i < fingerprints.Count; i++)
                 {
@@ -188,14 +188,14 @@ namespace Talrato.Management.Business.Operations
                     MasterType = (short)MasterType.Manager,
                     SccId = scc.Id,
                     SettingId = settingId,
-                    Status = 1,
+                    Status = (short)SccSettingStatus.Current,
                     VersionNumber = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == settingId).Max(e => e.VersionNumber) + 1,
                 };
                 // The hash is taken over the value with passwords decrypted, so it matches the
                 // hash UpdateSccData takes of the plain value.
                 sccData.Hash = Crypto.Hash(SccDataModel.DecryptPasswords(setting.Name, sccData.Value));
 
-                existing.Status = 0;
+                existing.Status = (short)SccSettingStatus.Passive;
                 scc.AddUpdate(UpdateType.SccSetting, sccData.SettingId);
                 db.SccData.Add(sccData);
 
@@ -235,7 +235,7 @@ namespace Talrato.Management.Business.Operations
                 }
                 var scc = db.Scc.Include(e => e.SccUpdate).FirstOrDefault(e => e.Id == sccId);
 
-                var existing = db.SccData.FirstOrDefault(e => e.SccId == scc.Id && e.SettingId == settingId && e.Status == 1);
+                var existing = db.SccData.FirstOrDefault(e => e.SccId == scc.Id && e.SettingId == settingId && e.Status == (short)SccSettingStatus.Current);
                 var jarray = SafeParse(existing.Value);
                 for (int i = 0; i < usernames.Count; i++)
                 {
@@ -282,12 +282,12 @@ namespace Talrato.Management.Business.Operations
                     MasterType = (short)MasterType.Manager,
                     SccId = scc.Id,
                     SettingId = settingId,
-                    Status = 1,
+                    Status = (short)SccSettingStatus.Current,
                     VersionNumber = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == settingId).Max(e => e.VersionNumber) + 1,
                 };
                 sccData.Hash = Crypto.Hash(SccDataModel.DecryptPasswords(setting.Name, sccData.Value));
 
-                existing.Status = 0;
+                existing.Status = (short)SccSettingStatus.Passive;
                 scc.AddUpdate(UpdateType.SccSetting, sccData.SettingId);
                 db.SccData.Add(sccData);
 
@@ -322,7 +322,7 @@ namespace Talrato.Management.Business.Operations
             {
                 var scc = db.Scc.Include(e => e.SccUpdate).FirstOrDefault(e => e.Id == sccId);
 
-                var existing = db.SccData.FirstOrDefault(e => e.SccId == scc.Id && e.SettingId == settingId && e.Status == 1);
+                var existing = db.SccData.FirstOrDefault(e => e.SccId == scc.Id && e.SettingId == settingId && e.Status == (short)SccSettingStatus.Current);
                 var jarray = SafeParse(existing.Value);
                 bool removed = false;
                 // The scan runs from the end and stops at the first hit, so only the last entry
@@ -351,12 +351,12 @@ namespace Talrato.Management.Business.Operations
                         MasterType = (short)MasterType.Manager,
                         SccId = scc.Id,
                         SettingId = settingId,
-                        Status = 1,
+                        Status = (short)SccSettingStatus.Current,
                         VersionNumber = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == settingId).Max(e => e.VersionNumber) + 1,
                     };
                     sccData.Hash = Crypto.Hash(SccDataModel.DecryptPasswords(setting.Name, sccData.Value));
 
-                    existing.Status = 0;
+                    existing.Status = (short)SccSettingStatus.Passive;
                     scc.AddUpdate(UpdateType.SccSetting, sccData.SettingId);
                     db.SccData.Add(sccData);
 

@@ -240,9 +240,9 @@ namespace Talrato.Management.Business.Operations
                     data.CodecSettingId = codecSetting.Id;
                     data.RegionId = region.Id;
                     data.Deleted = false;
-                    // An empty default gives ActionType 0 and any other value gives 1. For
-                    // example, a null DefaultValue becomes "" and so gets 0.
-                    data.ActionType = (short)(string.IsNullOrEmpty(data.Value) ? 0 : 1);
+                    // An empty default gives NotSet and any other value gives Add. For
+                    // example, a null DefaultValue becomes "" and so gets NotSet.
+                    data.ActionType = (short)(string.IsNullOrEmpty(data.Value) ? ActionType.NotSet : ActionType.Add);
                     data.UpdateTime = DateTime.UtcNow;
                     data.UpdatedBy = userId;
                     region.CodecData.Add(data);
@@ -334,7 +334,7 @@ namespace Talrato.Management.Business.Operations
                         // data stored for the default region, not for the region being deleted.
                         if (db.CodecData.Any(e => e.CodecSettingId == setting.Id && e.RegionId == scc.RegionId && !e.Deleted))
                         {
-                            if (setting.IsPassword || scc.Version != 1) //Only CodecV1 adds the local overrides for non passwords.
+                            if (setting.IsPassword || scc.Version != (short)HardwareVersion.SccGen2) //Only CodecV1 adds the local overrides for non passwords.
                             {
                                 scc.SccUpdate.Add(new SccUpdate(UpdateType.CodecSetting, setting.Id));
                             }
