@@ -75,34 +75,34 @@ namespace Talrato.Management.Business.Operations
                 parsed.Add(JObject.FromObject(toAdd));
                 SccSetting setting = db.SccSetting.Where(e => e.Id == settingId)
                     .FirstOrDefault();
-                SccData s = new SccData();
-                s.Value = JsonConvert.SerializeObject(parsed);
-                s.CodecId = scc.CodecId;
-                s.DateCreated = DateTime.UtcNow;
-                s.Deleted = false;
-                s.FirmwareVersion = scc.FirmwareVersion.Trim();
+                SccData sccData = new SccData();
+                sccData.Value = JsonConvert.SerializeObject(parsed);
+                sccData.CodecId = scc.CodecId;
+                sccData.DateCreated = DateTime.UtcNow;
+                sccData.Deleted = false;
+                sccData.FirmwareVersion = scc.FirmwareVersion.Trim();
                 // The hash is taken over the value with its passwords decrypted, not over the
                 // stored encrypted text.
-                s.Hash = Crypto.Hash(SccDataModel.DecryptPasswords(setting.Name, s.Value));
-                s.MasterType = (short)Fms.Data.Utils.Enums.MasterType.Manager;
-                s.SccId = scc.Id;
-                s.SettingId = settingId;
-                s.Status = (short)Fms.Data.Utils.Enums.SccSettingStatus.Current;
+                sccData.Hash = Crypto.Hash(SccDataModel.DecryptPasswords(setting.Name, sccData.Value));
+                sccData.MasterType = (short)Fms.Data.Utils.Enums.MasterType.Manager;
+                sccData.SccId = scc.Id;
+                sccData.SettingId = settingId;
+                sccData.Status = (short)Fms.Data.Utils.Enums.SccSettingStatus.Current;
                 // The next number is the highest version of this setting for this device,
                 // superseded rows included, plus one. Versions 1–4 give 5. The pending row was
                 // found above, so Max always has at least one row to read.
-                s.VersionNumber = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == settingId).Max(e => e.VersionNumber) + 1;
+                sccData.VersionNumber = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == settingId).Max(e => e.VersionNumber) + 1;
                 // The pending row read above is retired here, so the new row takes its place as
                 // the pending version.
                 data.Status = (short)Fms.Data.Utils.Enums.SccSettingStatus.Passive;
-                scc.AddUpdate(Fms.Data.Utils.Enums.UpdateType.SccSetting, s.SettingId);
-                db.SccData.Add(s);
+                scc.AddUpdate(Fms.Data.Utils.Enums.UpdateType.SccSetting, sccData.SettingId);
+                db.SccData.Add(sccData);
                 // One SaveChanges writes the retired row, the new version and the queued update
                 // together.
                 db.SaveChanges();
                 result.Success = true;
-                SccDataModel model = new SccDataModel(setting.Name, s, false);
-                Codec codec = db.Codec.Where(e => e.Id == s.CodecId).FirstOrDefault();
+                SccDataModel model = new SccDataModel(setting.Name, sccData, false);
+                Codec codec = db.Codec.Where(e => e.Id == sccData.CodecId).FirstOrDefault();
                 model.CodecName = codec.Type;
                 model.SettingName = setting.Name;
                 model.SettingDescription = setting.Description;
@@ -186,25 +186,25 @@ namespace Talrato.Management.Business.Operations
                 toAdd["Audit"] = false;
                 toAdd["802.1X"] = false;
                 parsed.Add(JObject.FromObject(toAdd));
-                SccData s = new SccData();
-                s.Value = JsonConvert.SerializeObject(parsed);
-                s.CodecId = scc.CodecId;
-                s.DateCreated = DateTime.UtcNow;
-                s.Deleted = false;
-                s.FirmwareVersion = scc.FirmwareVersion.Trim();
-                s.Hash = Crypto.Hash(SccDataModel.DecryptPasswords(setting.Name, s.Value));
-                s.MasterType = (short)Fms.Data.Utils.Enums.MasterType.Manager;
-                s.SccId = scc.Id;
-                s.SettingId = settingId;
-                s.Status = (short)Fms.Data.Utils.Enums.SccSettingStatus.Current;
-                s.VersionNumber = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == settingId).Max(e => e.VersionNumber) + 1;
+                SccData sccData = new SccData();
+                sccData.Value = JsonConvert.SerializeObject(parsed);
+                sccData.CodecId = scc.CodecId;
+                sccData.DateCreated = DateTime.UtcNow;
+                sccData.Deleted = false;
+                sccData.FirmwareVersion = scc.FirmwareVersion.Trim();
+                sccData.Hash = Crypto.Hash(SccDataModel.DecryptPasswords(setting.Name, sccData.Value));
+                sccData.MasterType = (short)Fms.Data.Utils.Enums.MasterType.Manager;
+                sccData.SccId = scc.Id;
+                sccData.SettingId = settingId;
+                sccData.Status = (short)Fms.Data.Utils.Enums.SccSettingStatus.Current;
+                sccData.VersionNumber = db.SccData.Where(e => e.SccId == scc.Id && e.SettingId == settingId).Max(e => e.VersionNumber) + 1;
                 data.Status = (short)Fms.Data.Utils.Enums.SccSettingStatus.Passive;
-                scc.AddUpdate(Fms.Data.Utils.Enums.UpdateType.SccSetting, s.SettingId);
-                db.SccData.Add(s);
+                scc.AddUpdate(Fms.Data.Utils.Enums.UpdateType.SccSetting, sccData.SettingId);
+                db.SccData.Add(sccData);
                 db.SaveChanges();
                 result.Success = true;
-                SccDataModel model = new SccDataModel(setting.Name, s, false);
-                Codec codec = db.Codec.Where(e => e.Id == s.CodecId).FirstOrDefault();
+                SccDataModel model = new SccDataModel(setting.Name, sccData, false);
+                Codec codec = db.Codec.Where(e => e.Id == sccData.CodecId).FirstOrDefault();
                 model.CodecName = codec.Type;
                 model.SettingName = setting.Name;
                 model.SettingDescription = setting.Description;

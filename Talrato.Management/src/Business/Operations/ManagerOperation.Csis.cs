@@ -15,7 +15,7 @@ namespace Talrato.Management.Business.Operations
         internal Result<CsiModel> RegisterCsi(CsiModel csiModel)
         {
             _logger.LogDebug($"RegisterCsi({csiModel.Username})");
-            var op = new Result<CsiModel>();
+            var result = new Result<CsiModel>();
             try
             {
                 // First throws when the id is unknown or the device is deleted, and the catch
@@ -47,10 +47,10 @@ namespace Talrato.Management.Business.Operations
                 // the device call. If that task throws, the AggregateException is caught below,
                 // and GetBaseException gives the inner message. The cast expects the task's
                 // ReturnObject to be a CsiModel.
-                op.ReturnObject = (CsiModel)opTask.Result.ReturnObject;
+                result.ReturnObject = (CsiModel)opTask.Result.ReturnObject;
                 if (opTask.Result.Success)
                 {
-                    op.Success = true;
+                    result.Success = true;
                     if (csiUpdate.Region.HasCsiInRoomPin)
                     {
                         //Set the CSI to show in-room PIN for devices
@@ -69,23 +69,23 @@ namespace Talrato.Management.Business.Operations
                 }
                 else
                 {
-                    op.MessageList.AddRange(opTask.Result.MessageList);
+                    result.MessageList.AddRange(opTask.Result.MessageList);
                 }
 
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to register CSI.");
-                op.MessageList.Add(ex.GetBaseException().Message);
+                result.MessageList.Add(ex.GetBaseException().Message);
             }
-            return op;
+            return result;
         }
 
         internal Result<CsiModel> EditCsi(CsiModel csi, out CsiModel? csiBeforeChange)
         {
             bool updateRegion = false;       // Changing CSI region may or may not require a CSI update, so set this flag string for verification
             csiBeforeChange = null;
-            var op = new Result<CsiModel>();
+            var result = new Result<CsiModel>();
             try
             {
                 var csiUpdate = db.Csi.Include(e => e.Region).Include(e => e.DeviceUpdate).First(e => e.Id == csi.Id);
@@ -112,8 +112,8 @@ namespace Talrato.Management.Business.Operations
                 csiUpdate.Name = csi.Name;
                 csiUpdate.Trusted = csi.Trusted;
                 db.SaveChanges();
-                op.ReturnObject = new CsiModel(csiUpdate);
-                op.Success = true;
+                result.ReturnObject = new CsiModel(csiUpdate);
+                result.Success = true;
 
                 //Update CSI respond to change in Region asynchronously 
                 if (updateRegion)
@@ -122,14 +122,14 @@ namespace Talrato.Management.Business.Operations
             catch (Exception ex)
             {
                 _logger.LogError(ex.GetBaseException(), "Failed to edit CSI.");
-                op.MessageList.Add(ex.GetBaseException().Message);
+                result.MessageList.Add(ex.GetBaseException().Message);
             }
-            return op;
+            return result;
         }
 
         internal Result<CsiModel> DeleteCsi(Guid id)
         {
-            var op = new Result<CsiModel>();
+            var result = new Result<CsiModel>();
             try
             {
                 var csi = db.Csi.Include(e => e.Region).Include(e => e.DeviceUpdate).First(e => e.Id == id);
@@ -138,20 +138,20 @@ namespace Talrato.Management.Business.Operations
 
                 csi.RemoveAllUpdates(db);
                 db.SaveChanges();
-                op.Success = true;
-                op.ReturnObject = new CsiModel(csi);
+                result.Success = true;
+                result.ReturnObject = new CsiModel(csi);
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex.GetBaseException(), "Failed to delete CSI.");
-                op.MessageList.Add(ex.GetBaseException().Message);
+                result.MessageList.Add(ex.GetBaseException().Message);
             }
-            return op;
+            return result;
         }
 
         internal Result<List<CsiModel>> BulkUpdateCsiRegion(JObject input, out Dictionary<Guid, RegionModel> regionsBeforeChange)
         {
-            var op = new Result<List<CsiModel>>();
+            var result = new Result<List<CsiModel>>();
             var csis = new List<CsiModel>();
             regionsBeforeChange = new Dictionary<Guid, RegionModel>();
             try
@@ -163,9 +163,9 @@ namespace Talrato.Management.Business.Operations
                 var region = db.Region.FirstOrDefault(e => e.Id == regionId);
                 if (region is null)
                 {
-                    op.MessageList.Add("Region not found");
-                    op.ReturnObject = csis;
-                    return op;
+                    result.MessageList.Add("Region not found");
+                    result.ReturnObject = csis;
+                    return result;
                 }
                 var refreshRequired = new List<Guid>();
                 foreach (var strId in csiIds)
@@ -190,8 +190,8 @@ namespace Talrato.Management.Business.Operations
                     csis.Add(csiModel);
                 }
                 db.SaveChanges();
-                op.Success = true;
-                op.ReturnObject = csis;
+                result.Success = true;
+                result.ReturnObject = csis;
                 // Background refreshes start only after SaveChanges, so each ApplyRegionUpdates
                 // call runs after the new region and queued updates are saved. Each iteration gets
                 // its own id for the lambda.
@@ -204,14 +204,14 @@ namespace Talrato.Management.Business.Operations
             catch (Exception ex)
             {
                 _logger.LogError(ex.GetBaseException(), "Failed to bulk update CSI region.");
-                op.MessageList.Add(ex.GetBaseException().Message);
+                result.MessageList.Add(ex.GetBaseException().Message);
             }
-            return op;
+            return result;
         }
 
         internal Result<List<CsiModel>> BulkDeleteCsis(JArray input)
         {
-            var op = new Result<List<CsiModel>>();
+            var result = new Result<List<CsiModel>>();
             var csis = new List<CsiModel>();
             try
             {
@@ -225,20 +225,20 @@ namespace Talrato.Management.Business.Operations
                     csis.Add(new CsiModel(csi));
                 }
                 db.SaveChanges();
-                op.Success = true;
-                op.ReturnObject = csis;
+                result.Success = true;
+                result.ReturnObject = csis;
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex.GetBaseException(), "Failed to bulk delete CSI's.");
-                op.MessageList.Add(ex.GetBaseException().Message);
+                result.MessageList.Add(ex.GetBaseException().Message);
             }
-            return op;
+            return result;
         }
 
         internal Result<FirmwareBatchModel> BulkPushCsiFirmware(JObject input)
         {
-            var op = new Result<FirmwareBatchModel>();
+            var result = new Result<FirmwareBatchModel>();
             var csis = new List<Csi>();
             try
             {
@@ -248,11 +248,11 @@ namespace Talrato.Management.Business.Operations
                 var firmware = db.Firmware.FirstOrDefault(e => e.Id == firmwareId);
                 if (firmware is null)
                 {
-                    op.MessageList.Add("Firmware not found.");
+                    result.MessageList.Add("Firmware not found.");
                 }
                 else if (firmware.Version != (int)HardwareVersion.Csi)
                 {
-                    op.MessageList.Add("Can't assign this firmware to product CSI.");
+                    result.MessageList.Add("Can't assign this firmware to product CSI.");
                 }
                 else
                 {
@@ -269,13 +269,13 @@ namespace Talrato.Management.Business.Operations
                         }
                         else
                         {
-                            op.MessageList.Add($"Can't find CSI with Id={csiId}");
+                            result.MessageList.Add($"Can't find CSI with Id={csiId}");
                         }
                     }
                     if (csis.Count == 0)
                     {
                         // Put first so the summary comes before the per-id messages.
-                        op.MessageList.Insert(0, "Can't find any CSI's to update.");
+                        result.MessageList.Insert(0, "Can't find any CSI's to update.");
                     }
                     else
                     {
@@ -308,46 +308,46 @@ namespace Talrato.Management.Business.Operations
                         db.SaveChanges();
                         var opCsi = new CsiBatchOperation(_logger);
                         Task.Run(() => { opCsi.RunFirmwareBatch(batch.Id); });
-                        op.ReturnObject = new FirmwareBatchModel(batch);
-                        op.Success = true;
+                        result.ReturnObject = new FirmwareBatchModel(batch);
+                        result.Success = true;
                     }
                 }
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex.GetBaseException(), "Failed to bulk push CSI firmware.");
-                op.MessageList.Add(ex.GetBaseException().Message);
+                result.MessageList.Add(ex.GetBaseException().Message);
             }
-            return op;
+            return result;
         }
 
         internal Result<CsiModel> UpdateCsi(Guid id)
         {
-            var op = new Result<CsiModel>();
+            var result = new Result<CsiModel>();
             try
             {
                 var csi = db.Csi.Include(e => e.Region).Include(e => e.DeviceUpdate).First(e => e.Id == id && e.Deleted == false);
                 if (csi.DeviceUpdate.Count == 0) //If no updates are pending, then show message and return the CSI unchanged
                 {
-                    op.MessageList.Add("There are no pending updates.");
-                    op.ReturnObject = new CsiModel(csi);
-                    op.Success = true;
+                    result.MessageList.Add("There are no pending updates.");
+                    result.ReturnObject = new CsiModel(csi);
+                    result.Success = true;
                 }
                 else
                 {
                     // The retry runs in the background, so the returned model shows the device as
                     // it was before the retry.
                     Task.Run(() => { var csiOp = new CsiOperation(_logger); csiOp.RetryUpdates(id); });
-                    op.ReturnObject = new CsiModel(csi);
-                    op.Success = true;
+                    result.ReturnObject = new CsiModel(csi);
+                    result.Success = true;
                 }
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex.GetBaseException(), "Failed to retry CSI updates.");
-                op.MessageList.Add(ex.GetBaseException().Message);
+                result.MessageList.Add(ex.GetBaseException().Message);
             }
-            return op;
+            return result;
         }
 
         #endregion

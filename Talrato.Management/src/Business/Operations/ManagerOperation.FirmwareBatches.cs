@@ -20,7 +20,7 @@ namespace Talrato.Management.Business.Operations
             {
                 // First throws when no undeleted batch has this id. The catch then returns the
                 // exception message with Success left unset.
-                var query = db.FirmwareBatch
+                var batch = db.FirmwareBatch
                     .Include(e => e.Firmware)
                     .Include(e => e.FirmwareTask).ThenInclude(e => e.Scc5Net).ThenInclude(e => e.Region)
                     .Include(e => e.FirmwareTask).ThenInclude(e => e.Scc5Net).ThenInclude(e => e.DeviceUpdate)
@@ -30,7 +30,7 @@ namespace Talrato.Management.Business.Operations
                     .Include(e => e.FirmwareTask).ThenInclude(e => e.Csi).ThenInclude(e => e.DeviceUpdate)
                     .First(e => e.Id == id && !e.Deleted);
 
-                returnValue.ReturnObject = new FirmwareBatchModel(query);
+                returnValue.ReturnObject = new FirmwareBatchModel(batch);
                 returnValue.Success = true;
             }
             catch (Exception ex)
@@ -49,7 +49,7 @@ namespace Talrato.Management.Business.Operations
             {
                 // These are the same includes as in GetFirmwareBatch, so the returned model
                 // carries regions and device updates for every task.
-                var query = db.FirmwareBatch
+                var batch = db.FirmwareBatch
                     .Include(e => e.Firmware)
                     .Include(e => e.FirmwareTask).ThenInclude(e => e.Scc5Net).ThenInclude(e => e.DeviceUpdate)
                     .Include(e => e.FirmwareTask).ThenInclude(e => e.Scc5Net).ThenInclude(e => e.Region)
@@ -64,7 +64,7 @@ namespace Talrato.Management.Business.Operations
                 // Only the last non-successful task in the loop decides hw. In a batch that mixes
                 // device families, the earlier families are not picked. A task with none of the
                 // three device ids is counted but leaves hw unchanged.
-                foreach (var task in query.FirmwareTask)
+                foreach (var task in batch.FirmwareTask)
                 {
                     if (task.Status != (short)AsyncTaskStatus.Complete)
                     {
@@ -116,7 +116,7 @@ namespace Talrato.Management.Business.Operations
 
                     // The returned model is edited to show the state the restart is expected to
                     // set; it is not reread from the database.
-                    returnValue.ReturnObject = new FirmwareBatchModel(query);
+                    returnValue.ReturnObject = new FirmwareBatchModel(batch);
                     returnValue.ReturnObject.DateCompleted = null;
                     returnValue.ReturnObject.Status = (short)AsyncTaskStatus.InProgress;
 

@@ -54,7 +54,7 @@ public partial class ManagerOperation
                     {
                         reader = SharpCompress.Readers.ReaderFactory.Open(stream);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         result.MessageList.Add("Invalid firmware file format.");
                         // The rethrow reaches the outer catch, which adds the exception message
@@ -74,33 +74,33 @@ public partial class ManagerOperation
                                  // The entry was just written into memS, so memS is rewound before
                                  // it is opened as an archive.
                                  memS.Position = 0;
-                                 SharpCompress.Readers.IReader reader2;
+                                 SharpCompress.Readers.IReader innerReader;
                                  try
                                  {
-                                     reader2 = SharpCompress.Readers.ReaderFactory.Open(memS);
+                                     innerReader = SharpCompress.Readers.ReaderFactory.Open(memS);
                                  }
-                                 catch (Exception ex)
+                                 catch (Exception)
                                  {
                                      result.MessageList.Add("Invalid firmware file format (2).");
                                      throw;
                                  }
 
                                  //move through the content of this .bin file
-                                 while (reader2.MoveToNextEntry())
+                                 while (innerReader.MoveToNextEntry())
                                  {
-                                     if (!reader2.Entry.IsDirectory && reader2.Entry.Key.EndsWith(".data"))
+                                     if (!innerReader.Entry.IsDirectory && innerReader.Entry.Key.EndsWith(".data"))
                                      {
                                          // This is set before parsing, so a .data file with bad
                                          // content is reported through its parse error and not as
                                          // "metadata not found".
                                          foundMetadata = true;
 
-                                         using (MemoryStream memS3 = new MemoryStream())
+                                         using (MemoryStream metadataStream = new MemoryStream())
                                          {
                                              //get the content of the metadata file
-                                             reader2.WriteEntryTo(memS3);
-                                             memS3.Position = 0;
-                                             using (StreamReader streamReader = new StreamReader(memS3, System.Text.Encoding.UTF8))
+                                             innerReader.WriteEntryTo(metadataStream);
+                                             metadataStream.Position = 0;
+                                             using (StreamReader streamReader = new StreamReader(metadataStream, System.Text.Encoding.UTF8))
                                              {
                                                  string content = streamReader.ReadToEnd();
                                                  // Invalid JSON is not caught by the field-level
@@ -147,8 +147,8 @@ public partial class ManagerOperation
                                                      // Display prefix, while DataVersion 2 carries an
                                                      // explicit ProductCode. Any other DataVersion is
                                                      // rejected.
-                                                     var firmwareVersionVersion = (JValue)data["DataVersion"];
-                                                     if (firmwareVersionVersion == null)
+                                                     var dataVersion = (JValue)data["DataVersion"];
+                                                     if (dataVersion == null)
                                                      {
                                                          firmware.Display = data["FirmwareVersion"]["Display"].ToString();
 
@@ -182,7 +182,7 @@ public partial class ManagerOperation
                                                      else
                                                      {
 
-                                                         var firmwareDataVersion = int.Parse(firmwareVersionVersion.ToString());
+                                                         var firmwareDataVersion = int.Parse(dataVersion.ToString());
                                                          if (firmwareDataVersion == 2)
                                                          {
                                                              // The display text is taken from the first key
@@ -273,7 +273,7 @@ public partial class ManagerOperation
                                      }
                                  }
 
-                                 reader2.Dispose();
+                                 innerReader.Dispose();
                              }
                              //done dealing with the content of the firmware version, stop looping through the .bin file      
                              break;
@@ -364,14 +364,14 @@ public partial class ManagerOperation
             else
             {
                 //if this is an .s19 (i.e. not a .bin, metadata will be missing, we'll upload it with some default data and commit all changes
-                var result2 = Talrato.Fms.Data.Utils.SccUtils.ExtractFirmwareVersion(fileNameWithExt.Replace(ext, ""));
-                if (!result2.Success)
+                var versionResult = Talrato.Fms.Data.Utils.SccUtils.ExtractFirmwareVersion(fileNameWithExt.Replace(ext, ""));
+                if (!versionResult.Success)
                 {
-                    result2.MessageList.ForEach( e => result.MessageList.Add(e));
+                    versionResult.MessageList.ForEach( e => result.MessageList.Add(e));
                 }
                 // The extracted version must split into at least four dot-separated parts. Fewer
                 // parts, or non-numeric leading parts, throw and are reported by the outer catch.
-                var parts = result2.ReturnObject.Split('.');
+                var parts = versionResult.ReturnObject.Split('.');
 
                 Firmware firmware = new Firmware();
                 firmware.DateCreated = DateTime.UtcNow;

@@ -29,7 +29,7 @@ namespace Talrato.Management.Business.Operations
         public Result<List<AuditLogModel>> GetAuditLogs(List<AdminUserModel> users, AuditLogSearchFilter filter)
         {
             var ret = new Result<List<AuditLogModel>>();
-            var result = new List<AuditLogModel>();
+            var auditLogs = new List<AuditLogModel>();
             try
             {
                 // Init must run first because the query reads the underscored lists and times it
@@ -91,7 +91,7 @@ namespace Talrato.Management.Business.Operations
 
                 foreach (var log in logs)
                 {
-                    result.Add(new AuditLogModel(log, users, sccs, scc5Nets, mercurySigns, csis, actionList));
+                    auditLogs.Add(new AuditLogModel(log, users, sccs, scc5Nets, mercurySigns, csis, actionList));
                 }
     
                 ret.Success = true;
@@ -101,7 +101,7 @@ namespace Talrato.Management.Business.Operations
                 _logger.LogError(ex.GetBaseException(), "Failed to get audit logs.");
                 ret.MessageList.Add("Exception occured while getting audit logs:  " + ex.GetBaseException().Message);
             }
-            ret.ReturnObject = result;
+            ret.ReturnObject = auditLogs;
             ret.Filter = filter;
             return ret;
         }
@@ -159,13 +159,13 @@ namespace Talrato.Management.Business.Operations
                     // Both lists are enumerated whatever is selected. Only a failure for a
                     // selected type rejects the filter, but warnings from both are logged. Only
                     // the files of a selected type count as found.
-                    var fileListInService = ZipUtils.GetFilenames(model, settings, LogFileType.SCCApiLog);
+                    var fileListAPI = ZipUtils.GetFilenames(model, settings, LogFileType.SCCApiLog);
                     var fileListUX = ZipUtils.GetFilenames(model, settings, LogFileType.SCCManagerLog);
 
-                    if ((model.IncludeApiLogs && !fileListInService.Success) || (model.IncludeManagerLogs && !fileListUX.Success))
+                    if ((model.IncludeApiLogs && !fileListAPI.Success) || (model.IncludeManagerLogs && !fileListUX.Success))
                     {
                         ret.MessageList.Add("An error occured while enumerating log file list.  Check the log file path.");
-                        foreach (var msg in fileListInService.MessageList)
+                        foreach (var msg in fileListAPI.MessageList)
                         {
                             _logger.LogWarning(msg);
                         }
@@ -175,7 +175,7 @@ namespace Talrato.Management.Business.Operations
                         }
                         ret.ReturnObject = false;
                     }
-                    else if ((model.IncludeApiLogs ? fileListInService.ReturnObject.Count : 0) + (model.IncludeManagerLogs ? fileListUX.ReturnObject.Count : 0) == 0)
+                    else if ((model.IncludeApiLogs ? fileListAPI.ReturnObject.Count : 0) + (model.IncludeManagerLogs ? fileListUX.ReturnObject.Count : 0) == 0)
                     {
                         ret.MessageList.Add("No log files matching the filter criteria found");
                         ret.ReturnObject = false;
@@ -310,18 +310,18 @@ namespace Talrato.Management.Business.Operations
             }
             else
             {
-                var sccs = db.SccData.Include(e => e.Scc)
+                var sccUsers = db.SccData.Include(e => e.Scc)
                                         .Where(e => !e.Deleted && !e.Setting.Deleted
                                                                 && e.Status == (short)SccSettingStatus.Current
                                                                 && e.Scc.RegionId == regionId 
                                                                 && e.Scc.CodecId == codecId
                                                                 && e.Setting.Name == "Users").ToList();
-                foreach (SccData scc in sccs)
+                foreach (SccData sccData in sccUsers)
                 {
-                    var check = CheckPasswords(scc.Value, ps);
+                    var check = CheckPasswords(sccData.Value, ps);
                     foreach (var user in check)
                     {
-                        results.Add("SCC: " + scc.Scc.Name + " CODEC username: " + user);
+                        results.Add("SCC: " + sccData.Scc.Name + " CODEC username: " + user);
                     }
                 }
             }

@@ -523,8 +523,8 @@ namespace Talrato.Management.Business.Operations
                         ms.Position = 0;
                         // Throws if the file is not a certificate X509Certificate2 can parse, so
                         // nothing is stored.
-                        var x = new System.Security.Cryptography.X509Certificates.X509Certificate2(ms.ToArray());
-                        thumbprint = x.Thumbprint.ToLower();
+                        var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(ms.ToArray());
+                        thumbprint = certificate.Thumbprint.ToLower();
                     }
                 }
 
@@ -533,9 +533,9 @@ namespace Talrato.Management.Business.Operations
                 {
                     // Stored text is parsed back from its UTF-8 bytes, so it must stay in the same
                     // form the upload accepted.
-                    var x = new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Text.Encoding.UTF8.GetBytes(ca.Certificate));
+                    var caCertificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Text.Encoding.UTF8.GetBytes(ca.Certificate));
                     // Both thumbprints are lower-cased so the comparison ignores hex letter case.
-                    if (thumbprint == x.Thumbprint.ToLower())
+                    if (thumbprint == caCertificate.Thumbprint.ToLower())
                     {
                         // Caught below, so the caller gets "Certificate already exists" as a
                         // message rather than an error response.

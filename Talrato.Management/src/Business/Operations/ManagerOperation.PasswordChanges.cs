@@ -59,12 +59,12 @@ namespace Talrato.Management.Business.Operations
                     region.Scc5NetPasswordUpdatedBy = userId;
                     region.Scc5NetUsername = Crypto.Encrypt(data.Value2);
 
-                    List<Scc5Net> Scc5nets = db.Scc5Net
+                    List<Scc5Net> scc5Nets = db.Scc5Net
                     .Include(e => e.Region)
                     .Include(e => e.DeviceUpdate)
                     .Where(e => e.RegionId == regionId && e.IsRegistered && !e.Deleted).ToList();
 
-                    foreach (Scc5Net scc5Net in Scc5nets)
+                    foreach (Scc5Net scc5Net in scc5Nets)
                     {
                         scc5Net.AddUpdate(UpdateType.RegionAdminCredentials, -1);                      
                         // Saving happens before the background call starts, because the call
@@ -114,12 +114,12 @@ namespace Talrato.Management.Business.Operations
                     region.Scc5NetInRoomPinUpdateTime = DateTime.UtcNow;
                     region.Scc5NetInRoomPinUpdatedBy = userId;
 
-                    List<Scc5Net> Scc5nets = db.Scc5Net
+                    List<Scc5Net> scc5Nets = db.Scc5Net
                     .Include(e => e.Region)
                     .Include(e => e.DeviceUpdate)
                     .Where(e => e.RegionId == regionId && e.IsRegistered && !e.Deleted).ToList();
 
-                    foreach (Scc5Net scc5Net in Scc5nets)
+                    foreach (Scc5Net scc5Net in scc5Nets)
                     {
                         scc5Net.AddUpdate(UpdateType.RegionInRoomPin, -1);
                         db.SaveChanges();
@@ -394,17 +394,17 @@ namespace Talrato.Management.Business.Operations
         {
             Result<List<CodecSettingModel>> r = new Result<List<CodecSettingModel>>();
 
-            List<CodecSettingModel> pl = new List<CodecSettingModel>();
+            List<CodecSettingModel> settingTypes = new List<CodecSettingModel>();
 
             try
             {
-                List<Codec> cl = db.Codec
+                List<Codec> codecs = db.Codec
                 .Include(e => e.CodecSetting)
                 .Where(e => !e.Deleted)
                 .OrderBy(e => e.Type)
                 .ToList();
 
-                foreach (Codec c in cl)
+                foreach (Codec c in codecs)
                 {
                     foreach (CodecSetting cs in c.CodecSetting)
                     {
@@ -413,7 +413,7 @@ namespace Talrato.Management.Business.Operations
                         // codec's own setting order.
                         if (!cs.IsPassword && !cs.Deleted)
                         {
-                            pl.Add(new CodecSettingModel(cs, c));
+                            settingTypes.Add(new CodecSettingModel(cs, c));
                         }
                     }
                 }
@@ -428,7 +428,7 @@ namespace Talrato.Management.Business.Operations
 
             // The list is set even after a failure, so a caller may get a partial list with
             // Success false.
-            r.ReturnObject = pl;
+            r.ReturnObject = settingTypes;
 
             return r;
         }

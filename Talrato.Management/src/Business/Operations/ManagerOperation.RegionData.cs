@@ -45,8 +45,7 @@ namespace Talrato.Management.Business.Operations
                             if (!setting.IsPassword && !setting.Deleted)
                             {
                                 var codecData = db.CodecData.FirstOrDefault(e => e.CodecSettingId == setting.Id && e.RegionId == region.Id);
-                                var crm = new CodecDataModel(region, codec, setting, users, codecData);
-                                returnList.Add(crm);
+                                returnList.Add(new CodecDataModel(region, codec, setting, users, codecData));
                             }
                         }
                     }

@@ -71,12 +71,12 @@ namespace Talrato.Management.Business.Operations
                             db.SaveChanges();
                         }
 
-                        var op2 = new Scc5NetOperation(_logger);
+                        var setPinOp = new Scc5NetOperation(_logger);
                         // This call is not awaited. Registration reports success whether or not
                         // the PIN is set.
                         Task.Run(() =>
                         {
-                            return op2.SetInRoomPin(scc5Net.Id);
+                            return setPinOp.SetInRoomPin(scc5Net.Id);
                         });
                     }
                 }
@@ -106,7 +106,7 @@ namespace Talrato.Management.Business.Operations
             // The out value is set before the try so it is assigned even when loading fails.
             scc5NetBeforeChange = null;
 
-            var op = new Result<Scc5NetModel>();
+            var result = new Result<Scc5NetModel>();
             try
             {
                 var scc5NetUpdate = db.Scc5Net.Include(e => e.Region).Include(e => e.DeviceUpdate).First(e => e.Id == scc5Net.Id);
@@ -136,8 +136,8 @@ namespace Talrato.Management.Business.Operations
                 scc5NetUpdate.Trusted = scc5Net.Trusted;
                 db.SaveChanges();
 
-                op.ReturnObject = new Scc5NetModel(scc5NetUpdate);
-                op.Success = true;
+                result.ReturnObject = new Scc5NetModel(scc5NetUpdate);
+                result.Success = true;
 
                 if (isMoved)
                 {
@@ -153,10 +153,10 @@ namespace Talrato.Management.Business.Operations
             catch (Exception ex)
             {
                 _logger.LogError(ex.GetBaseException(), "Failed to edit SCC5Net.");
-                op.MessageList.Add(ex.GetBaseException().Message);
+                result.MessageList.Add(ex.GetBaseException().Message);
             }
 
-            return op;
+            return result;
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace Talrato.Management.Business.Operations
         /// <returns></returns>
         internal Result<Scc5NetModel> DeleteScc5Net(Guid id)
         {
-            var op = new Result<Scc5NetModel>();
+            var result = new Result<Scc5NetModel>();
             try
             {
                 var scc5Net = db.Scc5Net.Include(e => e.Region).Include(e => e.DeviceUpdate).First(e => e.Id == id);
@@ -175,16 +175,16 @@ namespace Talrato.Management.Business.Operations
                 scc5Net.RemoveAllUpdates(db);
                 db.SaveChanges();
 
-                op.Success = true;
-                op.ReturnObject = new Scc5NetModel(scc5Net);
+                result.Success = true;
+                result.ReturnObject = new Scc5NetModel(scc5Net);
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex.GetBaseException(), "Failed to delete SCC5Net.");
-                op.MessageList.Add(ex.GetBaseException().Message);
+                result.MessageList.Add(ex.GetBaseException().Message);
             }
 
-            return op;
+            return result;
         }
 
         /// <summary>
@@ -309,7 +309,7 @@ namespace Talrato.Management.Business.Operations
         internal Result<FirmwareBatchModel> BulkPushScc5NetFirmware(JObject input)
         {
             var rslt = new Result<FirmwareBatchModel>();
-            var scc5NetModels = new List<Scc5Net>();
+            var scc5Nets = new List<Scc5Net>();
 
             try
             {
@@ -337,12 +337,12 @@ namespace Talrato.Management.Business.Operations
                     // Unknown or deleted ids are reported but do not stop the batch. Only when
                     // none are found does the push fail.
                     if (scc5Net is not null)
-                        scc5NetModels.Add(scc5Net);
+                        scc5Nets.Add(scc5Net);
                     else
                         rslt.MessageList.Add($"Can't find SCC5Net with Id={scc5NetId}");
                 }
 
-                if (scc5NetModels.Count == 0)
+                if (scc5Nets.Count == 0)
                 {
                     // The summary message goes first, ahead of the per-id messages.
                     rslt.MessageList.Insert(0, "Can't find any SCC5Nets to update.");
@@ -356,18 +356,18 @@ namespace Talrato.Management.Business.Operations
                 batch.FirmwareTask = new List<FirmwareTask>();
                 batch.Deleted = false;
 
-                foreach (var scc5NetModel in scc5NetModels)
+                foreach (var scc5Net in scc5Nets)
                 {
                     var task = new FirmwareTask();
                     task.FirmwareBatch = batch;
                     task.Deleted = false;
                     task.Status = (short)AsyncTaskStatus.NotStarted;
-                    task.Scc5NetId = scc5NetModel.Id;
+                    task.Scc5NetId = scc5Net.Id;
                     // Setting the navigation lets EF link each task to its tracked device in the
                     // same save.
-                    task.Scc5Net = scc5NetModel;
+                    task.Scc5Net = scc5Net;
                     batch.FirmwareTask.Add(task);
-                    scc5NetModel.AddUpdate(UpdateType.Firmware);
+                    scc5Net.AddUpdate(UpdateType.Firmware);
                 }
 
                 db.FirmwareBatch.Add(batch);
@@ -400,17 +400,17 @@ namespace Talrato.Management.Business.Operations
         /// <returns></returns>
         internal Result<Scc5NetModel> UpdateScc5Net(Guid id)
         {
-            var op = new Result<Scc5NetModel>();
+            var result = new Result<Scc5NetModel>();
             try
             {
                 var scc5Net = db.Scc5Net.Include(e => e.DeviceUpdate).Include(e => e.Region).First(e => e.Id == id && !e.Deleted);
                 // An empty queue is still reported as success, with an informational message.
                 if (scc5Net.DeviceUpdate.Count == 0)
                 {
-                    op.MessageList.Add("There are no pending updates.");
-                    op.ReturnObject = new Scc5NetModel(scc5Net);
-                    op.Success = true;
-                    return op;
+                    result.MessageList.Add("There are no pending updates.");
+                    result.ReturnObject = new Scc5NetModel(scc5Net);
+                    result.Success = true;
+                    return result;
                 }
 
                 // Retry runs in the background, so the returned model shows the state before the
@@ -421,16 +421,16 @@ namespace Talrato.Management.Business.Operations
                     op.RetryUpdates(id);
                 });
                 
-                op.ReturnObject = new Scc5NetModel(scc5Net);
-                op.Success = true;
+                result.ReturnObject = new Scc5NetModel(scc5Net);
+                result.Success = true;
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex.GetBaseException(), "Failed to retry SCC5Net updates.");
-                op.MessageList.Add(ex.GetBaseException().Message);
+                result.MessageList.Add(ex.GetBaseException().Message);
             }
 
-            return op;
+            return result;
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Talrato.Management.Business.Operations
         {
             Result<List<SccModel>> result = new Result<List<SccModel>>();
 
-            List<SccModel> scc = new List<SccModel>();
+            List<SccModel> sccModels = new List<SccModel>();
 
             try
             {
@@ -24,30 +24,30 @@ namespace Talrato.Management.Business.Operations
                 {
                     Guid id = Guid.Parse(sccId);
 
-                    Scc res = db.Scc.Include(e => e.SccUpdate).Include(e => e.SccData).Include(e => e.Codec).Include(e => e.Region).Include(e => e.Certificate).FirstOrDefault(e => e.Id == id);
+                    Scc scc = db.Scc.Include(e => e.SccUpdate).Include(e => e.SccData).Include(e => e.Codec).Include(e => e.Region).Include(e => e.Certificate).FirstOrDefault(e => e.Id == id);
 
-                    res.Deleted = true;
-                    res.IsRegistered = false;
-                    res.RegionId = Guid.Empty;
-                    res.Region = db.Region.First(e => e.Id == Guid.Empty);
-                    res.AssignedFirmwareVersion = "";
-                    res.SccUpdate.Clear();
+                    scc.Deleted = true;
+                    scc.IsRegistered = false;
+                    scc.RegionId = Guid.Empty;
+                    scc.Region = db.Region.First(e => e.Id == Guid.Empty);
+                    scc.AssignedFirmwareVersion = "";
+                    scc.SccUpdate.Clear();
 
-                    if (res.Certificate != null)
+                    if (scc.Certificate != null)
                     {
                         // The certificate row is removed, and then both the navigation and the
                         // foreign key are cleared.
-                        db.Remove(res.Certificate);
-                        res.Certificate = null;
-                        res.CertificateId = null;
+                        db.Remove(scc.Certificate);
+                        scc.Certificate = null;
+                        scc.CertificateId = null;
                     }
 
                     // The model is built after the device flags are cleared but before its data
                     // rows are reset.
-                    scc.Add(new SccModel(res));
+                    sccModels.Add(new SccModel(scc));
 
                     // Only Current rows are reset to Passive.
-                    foreach (SccData data in res.SccData.Where(e => e.Status == (short)SccSettingStatus.Current))
+                    foreach (SccData data in scc.SccData.Where(e => e.Status == (short)SccSettingStatus.Current))
                     {
                         data.Status = (short)SccSettingStatus.Passive;
                     }
@@ -58,7 +58,7 @@ namespace Talrato.Management.Business.Operations
                 db.SaveChanges();
 
                 result.Success = true;
-                result.ReturnObject = scc;
+                result.ReturnObject = sccModels;
             }
             catch (Exception ex)
             {
