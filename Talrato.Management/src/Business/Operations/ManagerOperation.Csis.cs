@@ -56,7 +56,7 @@ namespace Talrato.Management.Business.Operations
                         //Set the CSI to show in-room PIN for devices
                         using var dbSetPin = SccContext.GetDb();
                         // Reloads the row in its own context after the connection task has run,
-                        // and queues the SetDevicePin update through that context rather than the
+                        // and queues the RegionInRoomPin update through that context rather than the
                         // request's db.
                         csiUpdate = dbSetPin.Csi.Include(e => e.Region).Include(e => e.DeviceUpdate).First(e => e.Id == csiModel.Id && e.Deleted == false);
                         csiUpdate.AddUpdate(UpdateType.RegionInRoomPin);

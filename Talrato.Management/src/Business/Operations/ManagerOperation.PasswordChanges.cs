@@ -319,7 +319,7 @@ namespace Talrato.Management.Business.Operations
                     }
 
                     // For a newly created row, CodecSettingId equals data.Id. The update is queued
-                    // in the same context, so it is saved together with the row at 301.
+                    // in the same context, so it is saved together with the row.
                     Scc.AddRegionCodecUpdates(db, regionId, data.CodecId, UpdateType.CodecSetting, cd.CodecSettingId, true);
                 }
 

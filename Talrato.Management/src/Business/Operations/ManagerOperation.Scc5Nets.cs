@@ -66,7 +66,7 @@ namespace Talrato.Management.Business.Operations
                         {
                             scc5Net = db.Scc5Net.Include(e => e.Region).Include(e => e.DeviceUpdate).First(e => e.Id == scc5NetModel.Id && !e.Deleted);
                             scc5Net.AddUpdate(UpdateType.RegionInRoomPin);
-                            // The SetInroomPin update is saved before SetInRoomPin starts, so the
+                            // The RegionInRoomPin update is saved before SetInRoomPin starts, so the
                             // queued update already exists when the background call runs.
                             db.SaveChanges();
                         }
@@ -371,7 +371,7 @@ namespace Talrato.Management.Business.Operations
                 }
 
                 db.FirmwareBatch.Add(batch);
-                // The batch, its tasks and the PushFirmwareDevice updates are stored in one save.
+                // The batch, its tasks and the Firmware updates are stored in one save.
                 // Only after that does batch.Id identify a stored batch for RunFirmwareBatch.
                 db.SaveChanges();
 

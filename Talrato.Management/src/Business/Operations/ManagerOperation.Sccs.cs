@@ -120,7 +120,7 @@ namespace Talrato.Management.Business.Operations
                 // result.
                 var updateScc = db.Scc.Include(e => e.SccUpdate).Include(e => e.SccKey).First(e => e.Id == scc.Id);
                 // This check must run before RegionId is overwritten below. A region change
-                // discards pending TvSettings updates and queues fresh ones for the codec's
+                // discards pending CodecSetting updates and queues fresh ones for the codec's
                 // settings.
                 if (updateScc.RegionId != scc.RegionId)
                 {
@@ -144,8 +144,8 @@ namespace Talrato.Management.Business.Operations
                     updateScc.AddUpdate(UpdateType.SccPassword, -1);
                 }
 
-                // Must compare before the name is assigned below. Only P20 hardware gets an
-                // FmsSetting update when its name changes.
+                // Must compare before the name is assigned below. Only P20 hardware gets a
+                // ManagerSetting update when its name changes.
                 if (scc.Name != updateScc.Name && updateScc.Version == (short)(HardwareVersion.SccGen4))
                 {
                     updateScc.AddUpdate(UpdateType.ManagerSetting, -2);

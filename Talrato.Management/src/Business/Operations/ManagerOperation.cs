@@ -180,7 +180,7 @@ namespace Talrato.Management.Business.Operations
                         Key = item.Key,
                         Value = item.Value,
                     });
-                    // A changed version 2 setting queues Update_CodecData on every non-deleted
+                    // A changed version 2 setting queues a ManagerSetting update on every non-deleted
                     // version 2 Scc. A new setting counts as changed from an empty value, so a new
                     // setting with an empty value queues nothing.
                     if (setting.Version == 2 && setting.Value != oldValue)
