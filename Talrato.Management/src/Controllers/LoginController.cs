@@ -111,7 +111,7 @@ namespace Talrato.Management.Controllers
                 var claimsPrincipal = Request.HttpContext.User;
                 WindowsPrincipal windowsUser = claimsPrincipal as WindowsPrincipal;
 
-                AdminUser wUser = db.AdminUser.Where(e => e.UserType==1 && e.UserName.Equals(windowsUser.Identity.Name)).FirstOrDefault();
+                AdminUser wUser = db.AdminUser.Where(e => e.UserType==(short)Enums.UserType.WindowsUser && e.UserName.Equals(windowsUser.Identity.Name)).FirstOrDefault();
                 bool wExists = (wUser != null);
                 if(!wExists) wUser = new AdminUser();
 
@@ -119,7 +119,7 @@ namespace Talrato.Management.Controllers
                 wUser.LastName = "";
                 wUser.Status = 1;
                 wUser.UserName = windowsUser.Identity.Name;
-                wUser.UserType = 1;
+                wUser.UserType = (short)Enums.UserType.WindowsUser;
                 wUser.Password = "";
                 wUser.Email = "";
 
@@ -212,7 +212,7 @@ namespace Talrato.Management.Controllers
                     string encPwd = Crypto.Encrypt(applicationUser.Password);
 
                     var adminUser = db.AdminUser.Where(
-                        e => !e.Deleted && e.UserType==0 && e.UserName.Equals(applicationUser.UserName) && e.Password.Equals(encPwd)
+                        e => !e.Deleted && e.UserType==(short)Enums.UserType.SCCManager && e.UserName.Equals(applicationUser.UserName) && e.Password.Equals(encPwd)
                     ).FirstOrDefault();
 
                     if(adminUser!=null)
@@ -220,7 +220,7 @@ namespace Talrato.Management.Controllers
                         AdminGroup superAdmin = db.AdminGroup.Where(e => e.Name.Equals("superadmin")).FirstOrDefault();
                         if(db.AdminGroupUser.Any(e=>e.AdminUserId==adminUser.Id && e.AdminGroupId==superAdmin.Id))
                         {
-                            AdminUser wUser = db.AdminUser.Where(e => e.UserType==1 && e.UserName.Equals(windowsUser.Identity.Name)).FirstOrDefault();
+                            AdminUser wUser = db.AdminUser.Where(e => e.UserType==(short)Enums.UserType.WindowsUser && e.UserName.Equals(windowsUser.Identity.Name)).FirstOrDefault();
                             bool wExists = (wUser != null);
                             if(!wExists) wUser = new AdminUser();
 
@@ -228,7 +228,7 @@ namespace Talrato.Management.Controllers
                             wUser.LastName = "";
                             wUser.Status = 1;
                             wUser.UserName = windowsUser.Identity.Name;
-                            wUser.UserType = 1;
+                            wUser.UserType = (short)Enums.UserType.WindowsUser;
                             wUser.Password = "";
                             wUser.Email = "";
 

@@ -168,7 +168,7 @@ namespace Talrato.Management.Filters
                                     {
 
                                         wUser = new AdminUser();
-                                        wUser.UserType = 0; //internal user
+                                        wUser.UserType = (short)Enums.UserType.SCCManager; //internal user
                                         wUser.UserName = user.Name;
                                         wUser.FirstName = user.Name;
                                         wUser.LastName = "";

@@ -147,8 +147,8 @@ namespace Talrato.Management.Business.Operations
 
                         // The task's end state is written even when the connection or login fails.
                         task.EndTime = DateTime.UtcNow;
-                        if (task.Status != 2)
-                            task.Status = 3;
+                        if (task.Status != (short)AsyncTaskStatus.Complete)
+                            task.Status = (short)AsyncTaskStatus.Error;
                         task.ErrorMessage = ErrorMessage();
 
                         db.SaveChanges();
@@ -463,11 +463,11 @@ namespace Talrato.Management.Business.Operations
                                                 // The batch and task are reset and saved before the
                                                 // upload starts, so their in-progress state is
                                                 // stored during the long upload.
-                                                task.FirmwareBatch.Status = 1;
+                                                task.FirmwareBatch.Status = (short)AsyncTaskStatus.InProgress;
                                                 task.FirmwareBatch.DateCompleted = null;
                                                 task.StartTime = DateTime.UtcNow;
                                                 task.EndTime = null;
-                                                task.Status = 1;
+                                                task.Status = (short)AsyncTaskStatus.InProgress;
                                                 task.ErrorMessage = String.Empty;
                                                 db.SaveChanges();
                                                 FirmwareContent fc;
@@ -489,22 +489,22 @@ namespace Talrato.Management.Business.Operations
                                                 }
 
                                                 task.EndTime = DateTime.UtcNow;
-                                                // Status 2 is set only by DoUploadFirmware once the
+                                                // Complete is set only by DoUploadFirmware once the
                                                 // reboot request is accepted. Any other value is
-                                                // recorded as 3.
-                                                if (task.Status != 2)
+                                                // recorded as Error.
+                                                if (task.Status != (short)AsyncTaskStatus.Complete)
                                                 {
-                                                    task.Status = 3;
+                                                    task.Status = (short)AsyncTaskStatus.Error;
                                                 }
                                                 else
                                                 {
                                                     localSuccess = true;
                                                 }
                                                 task.ErrorMessage = ErrorMessage();
-                                                // The batch is marked completed with status 2
-                                                // whatever the task outcome was.
+                                                // The batch is marked Complete whatever the task
+                                                // outcome was.
                                                 task.FirmwareBatch.DateCompleted = DateTime.UtcNow;
-                                                task.FirmwareBatch.Status = 2;
+                                                task.FirmwareBatch.Status = (short)AsyncTaskStatus.Complete;
                                                 db.SaveChanges();
                                                 result.ReturnObject = new FirmwareBatchModel(task.FirmwareBatch);
                                                 success &= localSuccess;
@@ -590,7 +590,7 @@ namespace Talrato.Management.Business.Operations
                             {
                                 task.ErrorMessage = "Reboot request sent.";
                                 db.SaveChanges();
-                                task.Status = 2;
+                                task.Status = (short)AsyncTaskStatus.Complete;
                                 success = true;
                             }
                         }

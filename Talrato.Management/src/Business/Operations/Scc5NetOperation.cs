@@ -118,7 +118,7 @@ namespace Talrato.Management.Business.Operations
         }
 
         /// <summary>
-        /// Deleted tasks and tasks with status 2 are left out. Each task carries its batch,
+        /// Deleted and Complete tasks are left out. Each task carries its batch,
         /// firmware and sibling tasks.
         /// </summary>
         protected override List<FirmwareTask> QueryFirmwareTasks(SccContext db)
@@ -127,7 +127,7 @@ namespace Talrato.Management.Business.Operations
                 .Include(e => e.Scc5Net)
                 .Include(e => e.FirmwareBatch).ThenInclude(e => e.Firmware)
                 .Include(e => e.FirmwareBatch).ThenInclude(e => e.FirmwareTask)
-                .Where(e => e.Scc5NetId == _scc5Net.Id && !e.Deleted && e.Status != 2)
+                .Where(e => e.Scc5NetId == _scc5Net.Id && !e.Deleted && e.Status != (short)Enums.AsyncTaskStatus.Complete)
                 .ToList();
             return tasks;
         }
