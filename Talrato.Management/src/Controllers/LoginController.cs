@@ -36,8 +36,8 @@ namespace Talrato.Management.Controllers
                 _tested = true;
                 try
                 {
-                    List<Region> a = db.Region.ToList();
-                    _logger.LogInformation($"Region count {a.Count}");
+                    List<Region> regions = db.Region.ToList();
+                    _logger.LogInformation($"Region count {regions.Count}");
                 }
                 catch (Exception e)
                 {

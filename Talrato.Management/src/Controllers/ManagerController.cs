@@ -204,9 +204,9 @@ namespace Talrato.Management.Controllers
         {
             // The audit entry records the model returned through the out parameter, not the
             // request body, together with the result.
-            var result = _operation.EditScc5Net(scc5Net, out Scc5NetModel newSccCopy);
+            var result = _operation.EditScc5Net(scc5Net, out Scc5NetModel oldScc5Net);
 
-            this.auditManager.LogScc5NetUpdate(loggedInUser!, newSccCopy, result, ipAddress);
+            this.auditManager.LogScc5NetUpdate(loggedInUser!, oldScc5Net, result, ipAddress);
 
             return new ObjectResult(result);
         }
@@ -245,9 +245,9 @@ namespace Talrato.Management.Controllers
         {
             // The region map returned through the out parameter, keyed by Guid, is what the audit
             // call records next to the result.
-            var result = _operation.BulkUpdateScc5NetRegion(input, out Dictionary<Guid, RegionModel> newRegions);
+            var result = _operation.BulkUpdateScc5NetRegion(input, out Dictionary<Guid, RegionModel> oldRegions);
 
-            this.auditManager.LogScc5NetUpdateRegion(loggedInUser!, newRegions, result, ipAddress);
+            this.auditManager.LogScc5NetUpdateRegion(loggedInUser!, oldRegions, result, ipAddress);
 
             return new ObjectResult(result);
         }
@@ -330,9 +330,9 @@ namespace Talrato.Management.Controllers
         {
             // As with the other edits, the model from the out parameter goes to the audit call,
             // not the request body.
-            var result = _operation.EditMercurySign(sign, out MercurySignModel newSccCopy);
+            var result = _operation.EditMercurySign(sign, out MercurySignModel oldSign);
 
-            this.auditManager.LogMercurySignUpdate(loggedInUser!, newSccCopy, result, ipAddress);
+            this.auditManager.LogMercurySignUpdate(loggedInUser!, oldSign, result, ipAddress);
 
             return new ObjectResult(result);
         }
@@ -379,9 +379,9 @@ namespace Talrato.Management.Controllers
         [ManagerAuthorization(new[] { "admin", "superadmin" })]
         public IActionResult BulkUpdateMercurySignRegion([FromBody] JObject input)
         {
-            var result = _operation.BulkUpdateMercurySignRegion(input, out Dictionary<Guid, RegionModel> newRegions);
+            var result = _operation.BulkUpdateMercurySignRegion(input, out Dictionary<Guid, RegionModel> oldRegions);
 
-            this.auditManager.LogMercurySignUpdateRegion(loggedInUser!, newRegions, result, ipAddress);
+            this.auditManager.LogMercurySignUpdateRegion(loggedInUser!, oldRegions, result, ipAddress);
 
             return new ObjectResult(result);
         }
@@ -664,9 +664,9 @@ namespace Talrato.Management.Controllers
         [ManagerAuthorization(new[] { "admin", "superadmin" })]
         public IActionResult EditCsi([FromBody] CsiModel csi)
         {
-            var result = _operation.EditCsi(csi, out CsiModel newSccCopy);
+            var result = _operation.EditCsi(csi, out CsiModel oldCsi);
 
-            this.auditManager.LogCsiUpdate(loggedInUser!, newSccCopy, result, ipAddress);
+            this.auditManager.LogCsiUpdate(loggedInUser!, oldCsi, result, ipAddress);
 
             return new ObjectResult(result);
         }
@@ -700,9 +700,9 @@ namespace Talrato.Management.Controllers
         [ManagerAuthorization(new[] { "admin", "superadmin" })]
         public IActionResult BulkUpdateCsiRegion([FromBody] JObject input)
         {
-            var result = _operation.BulkUpdateCsiRegion(input, out Dictionary<Guid, RegionModel> newRegions);
+            var result = _operation.BulkUpdateCsiRegion(input, out Dictionary<Guid, RegionModel> oldRegions);
 
-            this.auditManager.LogCsiUpdateRegion(loggedInUser!, newRegions, result, ipAddress);
+            this.auditManager.LogCsiUpdateRegion(loggedInUser!, oldRegions, result, ipAddress);
 
             return new ObjectResult(result);
         }
@@ -862,11 +862,11 @@ namespace Talrato.Management.Controllers
         [ManagerAuthorization(new[] { "admin", "superadmin" })]
         public IActionResult BulkAssignSccFirmware([FromBody] JObject input)
         {
-            // oldSccs maps each SCC id to the string the operation returns as its prior state,
-            // which the audit call records next to the result.
-            var result = _operation.BulkAssignSccFirmware(input, out Dictionary<Guid, string> oldSccs);
+            // oldFirmware maps each SCC id to its previously assigned firmware version, which the
+            // audit call records next to the result.
+            var result = _operation.BulkAssignSccFirmware(input, out Dictionary<Guid, string> oldFirmware);
 
-            this.auditManager.LogSccFirmwareAssign(loggedInUser!, oldSccs, result, ipAddress);
+            this.auditManager.LogSccFirmwareAssign(loggedInUser!, oldFirmware, result, ipAddress);
 
             return new ObjectResult(result);
         }
@@ -876,9 +876,9 @@ namespace Talrato.Management.Controllers
         [ManagerAuthorization(new[] { "admin", "superadmin" })]
         public IActionResult BulkUpdateSccRegion([FromBody] JObject input)
         {
-            var result = _operation.BulkUpdateSccRegion(input, out Dictionary<Guid, RegionModel> newRegions);
+            var result = _operation.BulkUpdateSccRegion(input, out Dictionary<Guid, RegionModel> oldRegions);
 
-            this.auditManager.LogSccUpdateRegion(loggedInUser!, newRegions, result, ipAddress);
+            this.auditManager.LogSccUpdateRegion(loggedInUser!, oldRegions, result, ipAddress);
 
             return new ObjectResult(result);
         }
@@ -967,11 +967,11 @@ namespace Talrato.Management.Controllers
         [ManagerAuthorization(new[] { "admin", "superadmin" })]
         public IActionResult SetRegionData(int id, [FromBody] CodecDataModel codecData)
         {
-            // The route id is not passed on; the operation works from the body. The region's
-            // previous name comes back through the out parameter for the audit entry.
-            var result = _operation.SetRegionData(codecData, loggedInUser!.Id, out string regionNameOld);
+            // The route id is not passed on; the operation works from the body. The previous
+            // value comes back through the out parameter for the audit entry.
+            var result = _operation.SetRegionData(codecData, loggedInUser!.Id, out string oldValue);
 
-            this.auditManager.LogRegionDataUpdate(loggedInUser!, result, regionNameOld, ipAddress);
+            this.auditManager.LogRegionDataUpdate(loggedInUser!, result, oldValue, ipAddress);
 
             return new ObjectResult(result);
         }

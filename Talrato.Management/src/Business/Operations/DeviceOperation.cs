@@ -411,10 +411,10 @@ namespace Talrato.Management.Business.Operations
                                     _errorMessages.Clear();
                                     if (result)
                                     {
-                                        bool result2 = DoApplyInRoomPin(db);
-                                        success &= result2;
+                                        bool pinApplied = DoApplyInRoomPin(db);
+                                        success &= pinApplied;
                                         errors.AddRange(_errorMessages);
-                                        LogInRoomPinApply(audit, result2);
+                                        LogInRoomPinApply(audit, pinApplied);
                                     }
                                 }
 
@@ -470,14 +470,14 @@ namespace Talrato.Management.Business.Operations
                                                 task.Status = (short)AsyncTaskStatus.InProgress;
                                                 task.ErrorMessage = String.Empty;
                                                 db.SaveChanges();
-                                                FirmwareContent fc;
+                                                FirmwareContent firmwareContent;
                                                 // This inner catch lets a failed content fetch or
                                                 // upload still write the task's end time, status and
                                                 // errors below.
                                                 try
                                                 {
-                                                    fc = task.FirmwareBatch.Firmware.GetFirmwareContent(db);
-                                                    if (DoUploadFirmware(fc.Content, task.FirmwareBatch.Firmware.FileName, task, db))
+                                                    firmwareContent = task.FirmwareBatch.Firmware.GetFirmwareContent(db);
+                                                    if (DoUploadFirmware(firmwareContent.Content, task.FirmwareBatch.Firmware.FileName, task, db))
                                                     {
                                                         Device.RemoveUpdate(db, UpdateType.Firmware);
                                                     }
@@ -975,9 +975,9 @@ namespace Talrato.Management.Business.Operations
             return doc.RootElement.GetProperty("currentVersion").GetString();
         }
 
-        protected virtual string ParseSerialNumber(string serialNumber)
+        protected virtual string ParseSerialNumber(string serialNumberJson)
         {
-            using var doc = JsonDocument.Parse(serialNumber);
+            using var doc = JsonDocument.Parse(serialNumberJson);
             return doc.RootElement.GetProperty("serialNumber").GetString();
         }
 

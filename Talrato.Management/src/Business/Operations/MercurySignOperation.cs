@@ -303,20 +303,20 @@ namespace Talrato.Management.Business.Operations
                                     JsonArray managers = (JsonArray)snmp["managers"];
                                     foreach (JsonNode manager in managers)
                                     {
-                                        string val = (string)manager["Community"];
-                                        if (!string.IsNullOrEmpty(val))
+                                        string community = (string)manager["Community"];
+                                        if (!string.IsNullOrEmpty(community))
                                         {
-                                            manager["Community"] = Talrato.Fms.Common.Crypto.Encrypt(val);
+                                            manager["Community"] = Talrato.Fms.Common.Crypto.Encrypt(community);
                                         }
-                                        string val2 = (string)manager["AuthKey"];
-                                        if (!string.IsNullOrEmpty(val2))
+                                        string authKey = (string)manager["AuthKey"];
+                                        if (!string.IsNullOrEmpty(authKey))
                                         {
-                                            manager["AuthKey"] = Talrato.Fms.Common.Crypto.Encrypt(val2);
+                                            manager["AuthKey"] = Talrato.Fms.Common.Crypto.Encrypt(authKey);
                                         }
-                                        string val3 = (string)manager["PrivKey"];
-                                        if (!string.IsNullOrEmpty(val3))
+                                        string privKey = (string)manager["PrivKey"];
+                                        if (!string.IsNullOrEmpty(privKey))
                                         {
-                                            manager["PrivKey"] = Talrato.Fms.Common.Crypto.Encrypt(val3);
+                                            manager["PrivKey"] = Talrato.Fms.Common.Crypto.Encrypt(privKey);
                                         }
                                     }
                                 }
@@ -401,7 +401,7 @@ namespace Talrato.Management.Business.Operations
                                 input.Features,
                                 input.Integrations);
                         byte[] body = Encoding.UTF8.GetBytes(opts);
-                        ByteArrayContent opt = new(body);
+                        ByteArrayContent optionsContent = new(body);
 
                         //Construct the config JSON object
                         string data = "{\"version\": \"\", \"security\": \"\", \"dateTime\": \"\", \"features\": \"\", \"integrations\": \"\"}";
@@ -442,20 +442,20 @@ namespace Talrato.Management.Business.Operations
                                 JsonArray managers = (JsonArray)snmp["managers"];
                                 foreach (JsonNode manager in managers)
                                 {
-                                    string value1 = (string)manager["Community"];
-                                    if (!string.IsNullOrEmpty(value1))
+                                    string community = (string)manager["Community"];
+                                    if (!string.IsNullOrEmpty(community))
                                     {
-                                        manager["Community"] = Talrato.Fms.Common.Crypto.Decrypt(value1);
+                                        manager["Community"] = Talrato.Fms.Common.Crypto.Decrypt(community);
                                     }
-                                    string value2 = (string)manager["AuthKey"];
-                                    if (!string.IsNullOrEmpty(value2))
+                                    string authKey = (string)manager["AuthKey"];
+                                    if (!string.IsNullOrEmpty(authKey))
                                     {
-                                        manager["AuthKey"] = Talrato.Fms.Common.Crypto.Decrypt(value2);
+                                        manager["AuthKey"] = Talrato.Fms.Common.Crypto.Decrypt(authKey);
                                     }
-                                    string value3 = (string)manager["PrivKey"];
-                                    if (!string.IsNullOrEmpty(value3))
+                                    string privKey = (string)manager["PrivKey"];
+                                    if (!string.IsNullOrEmpty(privKey))
                                     {
-                                        manager["PrivKey"] = Talrato.Fms.Common.Crypto.Decrypt(value3);
+                                        manager["PrivKey"] = Talrato.Fms.Common.Crypto.Decrypt(privKey);
                                     }
                                 }
                             }
@@ -495,13 +495,13 @@ namespace Talrato.Management.Business.Operations
                         {
                             json["integrations"] = JsonNode.Parse(config.Integrations);
                         }
-                        byte[] body1 = Encoding.UTF8.GetBytes(json.ToJsonString());
-                        ByteArrayContent opt1 = new(body1);
+                        byte[] configBody = Encoding.UTF8.GetBytes(json.ToJsonString());
+                        ByteArrayContent configFile = new(configBody);
 
-                        using MultipartFormDataContent form_data = [];
-                        form_data.Add(opt1, "configFile", "import.json");
-                        form_data.Add(opt, "configOptions");
-                        msg.Content = form_data;
+                        using MultipartFormDataContent formData = [];
+                        formData.Add(configFile, "configFile", "import.json");
+                        formData.Add(optionsContent, "configOptions");
+                        msg.Content = formData;
                         if (SendRequest(msg, out string content))
                         {
                             res.Succeeded = true;
@@ -532,7 +532,7 @@ namespace Talrato.Management.Business.Operations
                 {
                     QueryForDevice(db, signId);
                     // The pending marker is saved before the sign is contacted. If the push fails
-                    // or never runs, RetryCustomUpdates finds MERCURY_CA_PUSH and pushes again.
+                    // or never runs, RetryCustomUpdates finds CertificateAuthorities and pushes again.
                     // DoPushCertificateAuthorities removes the marker only after full success.
                     _sign.AddUpdate(Fms.Data.Utils.Enums.UpdateType.CertificateAuthorities);
                     db.SaveChanges();
@@ -597,7 +597,7 @@ namespace Talrato.Management.Business.Operations
         /// Makes the sign's CA list match cas. It deletes every authority on the sign whose
         /// thumbprint is not in cas, then uploads every entry of cas the sign lacks. An empty cas
         /// therefore removes all authorities from the sign. Single delete or upload failures are
-        /// counted and the loop carries on. Any failure leaves the MERCURY_CA_PUSH marker in place
+        /// counted and the loop carries on. Any failure leaves the CertificateAuthorities marker in place
         /// for a later retry.
         /// </summary>
         private bool DoPushCertificateAuthorities(SccContext db, List<MercuryCertificateAuthorityModel> cas)

@@ -222,9 +222,9 @@ namespace Talrato.Management.Business.Operations
             return json.GetProperty("mac").ToString();
         }
 
-        protected override string ParseSerialNumber(string serialNumber)
+        protected override string ParseSerialNumber(string serialNumberJson)
         {
-            using JsonDocument doc = JsonDocument.Parse(serialNumber);
+            using JsonDocument doc = JsonDocument.Parse(serialNumberJson);
             return doc.RootElement.GetProperty("SerialNumber").GetString();
         }
 
