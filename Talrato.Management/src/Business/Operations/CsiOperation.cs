@@ -211,8 +211,7 @@ namespace Talrato.Management.Business.Operations
                         {
                             break;
                         }
-                        int parsedLength = received;
-                        string newEvent = Encoding.UTF8.GetString(eventData, 0, parsedLength);
+                        string newEvent = Encoding.UTF8.GetString(eventData, 0, received);
 
                         int eventStart = newEvent.IndexOf("event:");
                         // The event line ends at the first newline after "event:"; text before it

@@ -123,13 +123,12 @@ namespace Talrato.Management.Business.Operations
         /// </summary>
         protected override List<FirmwareTask> QueryFirmwareTasks(SccContext db)
         {
-            var tasks = db.FirmwareTask
+            return db.FirmwareTask
                 .Include(e => e.Scc5Net)
                 .Include(e => e.FirmwareBatch).ThenInclude(e => e.Firmware)
                 .Include(e => e.FirmwareBatch).ThenInclude(e => e.FirmwareTask)
                 .Where(e => e.Scc5NetId == _scc5Net.Id && !e.Deleted && e.Status != (short)Enums.AsyncTaskStatus.Complete)
                 .ToList();
-            return tasks;
         }
 
         protected override HttpMethod InRoomPinMethod => HttpMethod.Post;
