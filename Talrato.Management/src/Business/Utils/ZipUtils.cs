@@ -79,14 +79,14 @@ namespace Talrato.Management.Business.Utils
             {
                 if (input.Length == format.Length)
                 {
-                    int yearMonthDay = format.IndexOf("YYYY-MM-DD");
+                    int dateIndex = format.IndexOf("YYYY-MM-DD");
 
-                    if (input.Substring(0, yearMonthDay).Equals(format.Substring(0, yearMonthDay)) &&
-                        input.Substring(yearMonthDay + 10).Equals(format.Substring(yearMonthDay + 10)))
+                    if (input.Substring(0, dateIndex).Equals(format.Substring(0, dateIndex)) &&
+                        input.Substring(dateIndex + 10).Equals(format.Substring(dateIndex + 10)))
                     {
                         // The placeholder offset is reused in the input, which is safe only
                         // because both lengths are equal.
-                        result.ReturnObject = DateTime.ParseExact(input.Substring(yearMonthDay, 10), "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                        result.ReturnObject = DateTime.ParseExact(input.Substring(dateIndex, 10), "yyyy-MM-dd", CultureInfo.InvariantCulture);
                         result.Success = true;
                     }
                 }
