@@ -27,11 +27,11 @@ namespace Talrato.Fms.AuditLogManager.Business
                         // Every per-item result shares the bulk Success flag and the same
                         // MessageList instance, so each item's Details is the first message of the
                         // whole operation.
-                        Result<Scc5NetModel> result2 = new Result<Scc5NetModel>();
-                        result2.Success = result.Success;
-                        result2.MessageList = result.MessageList;
-                        result2.ReturnObject = scc5NetModel;
-                        LogScc5NetDelete(loggedInUser, result2, ipAddress, true);
+                        Result<Scc5NetModel> individualResult = new Result<Scc5NetModel>();
+                        individualResult.Success = result.Success;
+                        individualResult.MessageList = result.MessageList;
+                        individualResult.ReturnObject = scc5NetModel;
+                        LogScc5NetDelete(loggedInUser, individualResult, ipAddress, true);
                     }
                 }
                 else
@@ -201,26 +201,26 @@ namespace Talrato.Fms.AuditLogManager.Business
             {
                 foreach (FirmwareTaskModel firmwareTask in result.ReturnObject.FirmwareTasks)
                 {
-                    Result<FirmwareTaskModel> result2 = new Result<FirmwareTaskModel>();
-                    result2.Success = result.Success;
-                    result2.MessageList = result.MessageList;
-                    result2.ReturnObject = firmwareTask;
+                    Result<FirmwareTaskModel> individualResult = new Result<FirmwareTaskModel>();
+                    individualResult.Success = result.Success;
+                    individualResult.MessageList = result.MessageList;
+                    individualResult.ReturnObject = firmwareTask;
                     // Dispatch order matters. A task with an SCC5Net is logged only as an SCC5Net
                     // push, even if it also has a MercurySign. Any task with neither is handed to
                     // the Csi logger, with no separate no-device case.
                     if (firmwareTask.Scc5Net != null)
                     {
-                        LogScc5NetFirmwarePushStart(loggedInUser, result2, ipAddress, true);
+                        LogScc5NetFirmwarePushStart(loggedInUser, individualResult, ipAddress, true);
                         continue;
                     }
 
                     if (firmwareTask.MercurySign != null)
                     {
-                        LogMercurySignFirmwarePushStart(loggedInUser, result2, ipAddress, true);
+                        LogMercurySignFirmwarePushStart(loggedInUser, individualResult, ipAddress, true);
                         continue;
                     }
 
-                    LogCsiFirmwarePushStart(loggedInUser, result2, ipAddress, true);
+                    LogCsiFirmwarePushStart(loggedInUser, individualResult, ipAddress, true);
                 }
             }
         }
@@ -300,28 +300,28 @@ namespace Talrato.Fms.AuditLogManager.Business
             {
                 foreach (FirmwareTaskModel firmwareTask in result.ReturnObject.FirmwareTasks)
                 {
-                    Result<FirmwareTaskModel> result2 = new Result<FirmwareTaskModel>();
+                    Result<FirmwareTaskModel> individualResult = new Result<FirmwareTaskModel>();
                     // A task counts as successful only when its own Status is 2, whatever the
                     // batch result says. So task Status 2 gives audit Status 1, and any other
                     // value gives audit Status 2.
-                    result2.Success = firmwareTask.Status == (short)Enums.AsyncTaskStatus.Complete;
-                    result2.MessageList = result.MessageList;
-                    result2.ReturnObject = firmwareTask;
+                    individualResult.Success = firmwareTask.Status == (short)Enums.AsyncTaskStatus.Complete;
+                    individualResult.MessageList = result.MessageList;
+                    individualResult.ReturnObject = firmwareTask;
                     if (firmwareTask.Scc5Net != null)
                     {
-                        LogScc5NetFirmwarePushEnd(result2);
+                        LogScc5NetFirmwarePushEnd(individualResult);
                         continue;
                     }
 
                     if (firmwareTask.MercurySign != null)
                     {
-                        LogMercurySignFirmwarePushEnd(result2);
+                        LogMercurySignFirmwarePushEnd(individualResult);
                         continue;
                     }
 
                     if (firmwareTask.Csi != null)
                     {
-                        LogCsiFirmwarePushEnd(result2);
+                        LogCsiFirmwarePushEnd(individualResult);
                         continue;
                     }
 
@@ -597,24 +597,24 @@ namespace Talrato.Fms.AuditLogManager.Business
                     // get no retry entry. Only the remaining tasks are logged as retried.
                     if (firmwareTask.Status != (short)Enums.AsyncTaskStatus.Complete)
                     {
-                        Result<FirmwareTaskModel> result2 = new Result<FirmwareTaskModel>();
+                        Result<FirmwareTaskModel> individualResult = new Result<FirmwareTaskModel>();
                         // Retry entries take the batch's Success, not the task's Status.
-                        result2.Success = result.Success;
-                        result2.MessageList = result.MessageList;
-                        result2.ReturnObject = firmwareTask;
+                        individualResult.Success = result.Success;
+                        individualResult.MessageList = result.MessageList;
+                        individualResult.ReturnObject = firmwareTask;
                         if (firmwareTask.Scc5Net != null)
                         {
-                            LogScc5NetFirmwarePushRetry(loggedInUser, result2, ipAddress, true);
+                            LogScc5NetFirmwarePushRetry(loggedInUser, individualResult, ipAddress, true);
                             continue;
                         }
 
                         if (firmwareTask.MercurySign != null)
                         {
-                            LogMercurySignFirmwarePushRetry(loggedInUser, result2, ipAddress, true);
+                            LogMercurySignFirmwarePushRetry(loggedInUser, individualResult, ipAddress, true);
                             continue;
                         }
 
-                        LogCsiFirmwarePushRetry(loggedInUser, result2, ipAddress, true);
+                        LogCsiFirmwarePushRetry(loggedInUser, individualResult, ipAddress, true);
                     }
                 }
             }
